@@ -9,19 +9,11 @@ namespace PacketConsolePro
         private const int BbsMaximumInputLineLength = 1024;
         private const int BbsMaximumTransportPayloadBytes = 256;
         private const int SoundcardTxQueueMaxFrames = 50;
+        /// <summary>
+        /// Also used as the default TX tail when settings fail to load.
+        /// </summary>
         private const int SoundcardRxUnmuteAfterPttDefaultMilliseconds = 120;
         private const int SoundcardDcdOffLevelDefault = 12;
-
-        private bool bbsEnabledSetting;
-        private string bbsCallsignSetting = "MYCALL-10";
-        private bool bbsAllowPersonalMessagesSetting = true;
-        private bool bbsAllowBulletinsSetting = true;
-        private int bbsMaximumMessageSizeKbSetting = 32;
-        private readonly List<BbsMessageRecord> bbsMessages = new List<BbsMessageRecord>();
-        private readonly Dictionary<string, DateTime> bbsKnownBids = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-        private int bbsNextMessageId = 1;
-        private readonly Dictionary<string, BbsSessionState> bbsActiveSessions = new Dictionary<string, BbsSessionState>(StringComparer.OrdinalIgnoreCase);
-        private readonly object bbsSessionSync = new object();
 
         private List<string> SplitBbsTransportOutput(string outputText, int maximumPayloadBytes)
         {

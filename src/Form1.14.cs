@@ -161,6 +161,17 @@ namespace PacketConsolePro
             return split;
         }
 
+        private Button CreateBbsActionButton(string text, int width)
+        {
+            Button button = new Button();
+            button.Text = text;
+            button.Size = new Size(width, 28);
+            button.Font = new Font("Segoe UI", 9F);
+            button.Margin = new Padding(4, 0, 0, 0);
+            button.UseVisualStyleBackColor = true;
+            return button;
+        }
+
         private bool IsBbsTextsFolderSelected()
         {
             // Index 6 of the folder list is taken to be the texts folder. This number must move

@@ -86,6 +86,10 @@ namespace PacketConsolePro
         private int beaconIntervalSeconds = 300;
         private DateTime nextBeaconUtc = DateTime.MinValue;
         private readonly Dictionary<string, ConnectionRetryState> connectionRetryStates = new Dictionary<string, ConnectionRetryState>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Defaults until setup or settings change them. Limits are in ApplyConnectionSetupValues,
+        /// and all intervals are in milliseconds.
+        /// </summary>
         private int ConnectRetryMaxAttempts = 3;
         private int ConnectRetryIntervalMilliseconds = 5000;
         private int DisconnectRetryMaxAttempts = 2;
@@ -182,6 +186,9 @@ namespace PacketConsolePro
         private int txTailMs = 120;
         private bool ccaEnabled = true;
         private readonly List<string[]> loadedNodeRows = new List<string[]>();
+        /// <summary>
+        /// Range 0..100. At 100 the gain percent is 300.
+        /// </summary>
         private int soundcardRxInputLevelPercent = 100;
         private string soundcardRxDeviceName = string.Empty;
         private string soundcardTxDeviceName = string.Empty;
@@ -228,6 +235,89 @@ namespace PacketConsolePro
         private readonly HashSet<string> unreadStationTabs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private bool terminalAutoScrollEnabled = true;
         private readonly Queue<OutgoingFrame> outgoingTransmitQueue = new Queue<OutgoingFrame>();
+        private bool applicationExitShutdownInProgress;
+        private bool aprsInternetStationsFetchInProgress;
+        private bool aprsIsSendInProgress;
+        private bool aprsMapCenterInitialized;
+        private bool aprsMapDragMoved;
+        private bool aprsMapDragging;
+        private bool aprsMapRadioInternalChange;
+        private bool aprsMapRfOnly;
+        private bool aprsMapSuppressNextClick;
+        private bool aprsMapUserMoved;
+        private bool aprsPendingRfMessageQueueSending;
+        private bool bbsAutomaticForwardingSetting;
+        private bool bbsBeaconEnabledSetting;
+        private bool bbsForwardingEnabledSetting;
+        private bool bbsDatabaseLoaded;
+        private bool bbsRefreshingView;
+        private bool bbsSettingsInitialized;
+        private bool bbsTextEditorFilling;
+        private bool bbsTextEditorSwitching;
+        private bool bbsTextFormClosingAttached;
+        private bool bbsTextTemplatesLoaded;
+        private bool beaconEnabled;
+        private bool diagnosticLoggingInitialized;
+        private bool diagnosticShuttingDown;
+        private bool gpsHasUtcDate;
+        private bool gpsHasUtcTime;
+        private bool gpsMapProviderComboBoxInternalChange;
+        private bool gpsSettingsExitSaveRegistered;
+        private bool gpsSetupControlsInjected;
+        private bool gpsSetupWindowPositioned;
+        private bool heardMainToolbarHideWired;
+        private bool packetMonitorPaused;
+        private bool repeaterGpsBridgeHadFix;
+        private bool repeaterPacketMonitorBridgeWasEnabled;
+        private bool saveSettingsOnClosingAttached;
+        private bool serialKissFrameStarted;
+        private bool soundcardBackendInitialized;
+        private bool soundcardBackendOpen;
+        private bool soundcardDcdActive;
+        private bool soundcardDemodGateOpen;
+        private bool soundcardDeviceLostHandlingInProgress;
+        private bool soundcardPttActive;
+        private bool soundcardRawCaptureEnabled;
+        private bool soundcardRxBurstActive;
+        private bool soundcardSetupTestToneActive;
+        private bool soundcardSetupTestToneStopRequested;
+        private bool soundcardTxActive;
+        private bool splittersInitialized;
+        private bool terminalTabSelectionInternalChange;
+        private bool terminalTabSelectionRestoreGuard;
+        private bool tncAutoStartAttempted;
+        private bool tncSerialPortOpen;
+        private int aprsIsBeaconIntervalMinutes;
+        private int aprsRfBeaconIntervalMinutes;
+        private int aprsMapMarkerRevision;
+        private int aprsMapRequestSerial;
+        private int gpsMapRequestSerial;
+        private int diagnosticTxEventId;
+        private int diagnosticRxEventId;
+        private int bbsLastSelectedFolderIndex;
+        private int gpsSatelliteCount;
+        private int gpsSatellitesInViewCount;
+        private int gpsSatellitesUsedCount;
+        private int lastSoundcardBurstScore;
+        private int openedTncSerialBaudRate;
+        private int retryCount;
+        private int rxDroppedFrameCount;
+        private int rxFrameCount;
+        private int txFrameCount;
+        private int soundcardAudioFallbackFramesInCurrentCapture;
+        private int soundcardLiveFramesInCurrentCapture;
+        private int soundcardCurrentRxLevelCount;
+        private long soundcardCurrentRxLevelSum;
+        private int suppressedSerialRxDecodeErrorCount;
+        private BbsForwardSessionState? bbsForwardSession;
+        private System.IO.StreamWriter? diagnosticLogWriter;
+        private SerialPort? tncSerialPort;
+        private SerialPort? gpsSerialPort;
+        private SerialPort? soundcardPttSerialPortHandle;
+        private RepeaterLeaveGuard? repeaterLeaveGuard;
+        private WaveInProc? soundcardWaveInProc;
+        private object? aprsMapWebViewInstance;
+        private TabPage? terminalTabSelectionRestoreTarget;
         public Form1()
         {
             InitializeComponent();

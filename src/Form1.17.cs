@@ -668,6 +668,21 @@ public partial class Form1 : Form
         return grid;
     }
 
+    // Every grid gets these three handlers from CreateGrid. Sorting, clicking and painting need
+    // nothing beyond the grid's own behaviour; the node LEDs are colored in
+    // NodesGrid_CellFormatting.
+    private void Grid_Sorted(object? sender, EventArgs e)
+    {
+    }
+
+    private void Grid_Click(object? sender, EventArgs e)
+    {
+    }
+
+    private void Grid_CellPainting(object? sender, DataGridViewCellPaintingEventArgs e)
+    {
+    }
+
     private void ConfigureSplitContainer(SplitContainer split, Orientation orientation)
     {
         split.Orientation = orientation;
@@ -716,6 +731,45 @@ public partial class Form1 : Form
         if (menuDisconnectItem != null)
             menuDisconnectItem.Click += BtnDisconnect_Click;
         btnHelp.Click += BtnHelp_Click;
+    }
+
+    private void BtnMonitor_Click(object? sender, EventArgs e)
+    {
+        // The attention mark is dropped once the user is looking at the terminal again.
+        ShowTerminalView();
+        ClearMonitorButtonAttention();
+    }
+
+    private void BtnSend_Click(object? sender, EventArgs e)
+    {
+        SendInputLine();
+    }
+
+    // Nodes and Log start disabled and nothing enables them yet; when enabled they only move the
+    // focus to their grid.
+    private void BtnNodes_Click(object? sender, EventArgs e)
+    {
+        nodesGrid.Focus();
+    }
+
+    private void BtnLog_Click(object? sender, EventArgs e)
+    {
+        messageLogGrid.Focus();
+    }
+
+    private void BtnHeard_Click(object? sender, EventArgs e)
+    {
+        ShowHeardMainView();
+    }
+
+    /// <summary>
+    /// Shows the same command list as typing /HELP. The terminal view is brought up first so the
+    /// text is on screen.
+    /// </summary>
+    private void BtnHelp_Click(object? sender, EventArgs e)
+    {
+        ShowTerminalView();
+        TryHandleLocalTerminalCommand("/HELP");
     }
 
     private void PacketMonitorPauseButton_Click(object? sender, EventArgs e)
@@ -788,5 +842,20 @@ public partial class Form1 : Form
         if (e.RowIndex < 0) return;
         string callsign = GetGridCellValue(nodesGrid, e.RowIndex, "Call");
         StartConnectFromGrid(callsign, string.Empty);
+    }
+
+    /// <summary>
+    /// The row's remote station is the one the Connect item of the context menu would use.
+    /// </summary>
+    private void PacketMonitorGrid_CellDoubleClick(object? sender, DataGridViewCellEventArgs e)
+    {
+        if (e.RowIndex < 0) return;
+        StartConnectFromGrid(GetPacketMonitorRemoteStation(), string.Empty);
+    }
+
+    private void MessageLogGrid_CellDoubleClick(object? sender, DataGridViewCellEventArgs e)
+    {
+        if (e.RowIndex < 0) return;
+        StartConnectFromGrid(GetMessageLogRemoteStation(), string.Empty);
     }
 }

@@ -555,6 +555,33 @@ namespace PacketConsolePro
             grid.CurrentCell = grid.Rows[index].Cells[0];
         }
 
+        private void SelectFirstRows()
+        {
+            SelectFirstGridRow(heardGrid);
+            SelectFirstGridRow(packetMonitorGrid);
+            SelectFirstGridRow(messageLogGrid);
+            SelectFirstGridRow(nodesGrid);
+        }
+
+        private void ClearRuntimeViewsOnStartup()
+        {
+            // The nodes grid is left alone, because saved nodes are put into it later by
+            // ApplyLoadedNodeRowsToGridOnce.
+            ClearPacketGrid(heardGrid);
+            ClearPacketGrid(packetMonitorGrid);
+            ClearPacketGrid(messageLogGrid);
+        }
+
+        private string GetGridCellValue(DataGridView grid, int rowIndex, string columnName)
+        {
+            // A missing grid, row, column or value gives an empty string.
+            if (grid == null || rowIndex < 0 || rowIndex >= grid.Rows.Count || string.IsNullOrWhiteSpace(columnName) || !grid.Columns.Contains(columnName))
+                return string.Empty;
+
+            object value = grid.Rows[rowIndex].Cells[columnName].Value;
+            return value == null ? string.Empty : value.ToString().Trim();
+        }
+
         private void MarkTxStatusForStatusBar() { lastTxStatusUtc = DateTime.UtcNow; UpdateStatusForSelectedTab(); }
 
         private void UpdateStatusForSelectedTab()
@@ -621,6 +648,127 @@ namespace PacketConsolePro
                     }
                 }
             }
+        }
+
+        private void UpdateTncStatusLabels()
+        {
+            // The TNC Status panel does not exist until BuildUi has run.
+            if (tncPortValueLabel == null) return;
+
+            SetLabelText(tncPortValueLabel, GetCurrentTncPortStatusText());
+            SetLabelText(tncBaudValueLabel, GetCurrentTncBaudStatusText());
+            SetLabelText(tncTypeValueLabel, selectedTncMode);
+            SetLabelText(tncPttValueLabel, BuildTncStatusPttText());
+
+            // Connect time belongs to the station whose tab is selected; any other tab shows
+            // 00:00.
+            string connectTime = "00:00";
+            if (IsConnectedStationTabSelected())
+            {
+                string station = NormalizeCallsign(terminalTabs.SelectedTab.Text);
+                if (connectedStationStartUtc.ContainsKey(station))
+                    connectTime = FormatElapsedTime(DateTime.UtcNow - connectedStationStartUtc[station]);
+            }
+
+            SetLabelText(tncConnectTimeValueLabel, connectTime);
+            SetLabelText(tncTxQueueValueLabel, txQueueCount.ToString());
+            SetLabelText(tncRxTxFramesValueLabel, "RX " + rxFrameCount + " / TX " + txFrameCount);
+            SetLabelText(tncErrorValueLabel, BuildRxErrorTncStatusText());
+            SetLabelText(tncRetriesValueLabel, retryCount.ToString());
+            SetLabelText(tncGpsValueLabel, BuildGpsTncStatusText());
+
+            // With the sound card selected, the audio level bar takes the place of the buffer
+            // value and progress bar in the same row.
+            bool soundcardSelected = IsSoundcardTncInterfaceSelected();
+            SetLabelText(tncBufferNameLabel, soundcardSelected ? "Audio:" : "Buffer:");
+            tncBufferValueLabel.Visible = !soundcardSelected;
+            bufferProgressBar.Visible = !soundcardSelected;
+            tncAudioLevelBar.Visible = soundcardSelected;
+            if (soundcardSelected)
+            {
+                tncAudioLevelBar.Level = ApplySoundcardRxInputLevelToLevel(GetSoundcardStatusBarLevel());
+                tncAudioLevelBar.AverageLevel = ApplySoundcardRxInputLevelToLevel(GetSoundcardLastRxAverageLevel());
+            }
+        }
+
+        private void UpdateRuntimeStatusLabels()
+        {
+            if (statusUptimeLabel == null || statusConnectionLabel == null) return;
+
+            // Hours are not wrapped at 24, so a 30-hour run shows 30:00:00.
+            TimeSpan uptime = DateTime.UtcNow - applicationStartUtc;
+            statusUptimeLabel.Text = "Uptime: " + ((int)uptime.TotalHours).ToString("00") + uptime.ToString(@"\:mm\:ss");
+            statusUtcLabel.Text = BuildGpsClockStatusText();
+
+            // Outside sound card mode the text is plain "Buffer" and the bar stays at 0.
+            statusBufferLabel.Text = BuildSoundcardStatusBarText();
+            statusBufferProgressBar.Value = IsSoundcardTncInterfaceSelected()
+                ? Math.Max(0, ApplySoundcardRxInputLevelToLevel(GetSoundcardStatusBarLevel()))
+                : 0;
+
+            // A live sound card TX hold keeps its text on the connection label. Once the hold has
+            // expired, the normal connection text is put back.
+            if (DateTime.UtcNow <= soundcardTxRuntimeStatusHoldUntilUtc)
+                ApplySoundcardTxRuntimeStatusText(soundcardTxActive);
+            else
+                UpdateStatusForSelectedTab();
+        }
+
+        private string BuildRxErrorTncStatusText()
+        {
+            lock (rxDroppedFrameCounterLock)
+            {
+                return "RX drop " + rxDroppedFrameCount;
+            }
+        }
+
+        private void MarkDroppedRxPacket()
+        {
+            // Receive paths can call this off the UI thread, so the count is changed under the
+            // lock.
+            lock (rxDroppedFrameCounterLock)
+            {
+                rxDroppedFrameCount++;
+            }
+        }
+
+        private void SetLabelText(Label label, string text)
+        {
+            // The text is assigned only when it changes, so unchanged labels are not repainted.
+            if (label == null || label.Text == text) return;
+            label.Text = text;
+        }
+
+        private WinFormsTimer? statusTimer;
+
+        private void StartStatusTimer()
+        {
+            if (statusTimer == null)
+            {
+                statusTimer = new WinFormsTimer();
+                // The status labels and the periodic beacon checks run once a second. The timer is
+                // created once and only started if it is not already running.
+                statusTimer.Interval = 1000;
+                statusTimer.Tick += StatusTimer_Tick;
+            }
+
+            if (!statusTimer.Enabled)
+            {
+                statusTimer.Start();
+            }
+        }
+
+        private void StatusTimer_Tick(object sender, EventArgs e)
+        {
+            // The runtime labels come last, so a live sound card TX hold is shown again after the
+            // connection text has been refreshed.
+            UpdateStatusForSelectedTab();
+            UpdateTncStatusLabels();
+            UpdateRuntimeStatusLabels();
+            MaybeTransmitBeacon();
+            MaybeTransmitBbsBeacon();
+            MaybeTransmitGpsAprsPositionBeacons();
+            RefreshNodeActivityMarkers();
         }
 
         private void LoadToolbarIcons()

@@ -640,7 +640,7 @@ namespace PacketConsolePro
             if (portComboBox != null)
             {
                 portComboBox.Items.Clear();
-                string[] ports = GetAvailableGpsPortNames();
+                List<string> ports = GetAvailableGpsPortNames();
                 foreach (string port in ports)
                     portComboBox.Items.Add(port);
 

@@ -177,12 +177,62 @@ namespace PacketConsolePro
         }
 
         /// <summary>
+        /// Checks the N(S) of an I frame for this station against the receive sequence stored for
+        /// the sender, which is the next N(S) expected. The expected frame advances the stored
+        /// value; the frame just before it is a duplicate, and any other number is out of sequence.
+        /// </summary>
+        private IncomingInformationFrameSequenceResult CheckIncomingInformationFrameSequence(DecodedAx25Frame decodedFrame)
+        {
+            if (!IsIncomingIFrameForThisStation(decodedFrame))
+            {
+                return IncomingInformationFrameSequenceResult.NotInformationFrame;
+            }
+
+            string from = NormalizeCallsign(decodedFrame.From);
+
+            // An I frame on a BBS radio link is checked by the BBS handler, which runs after this
+            // one, keeps its own expected N(S) and copies it into the receive sequence table. The
+            // frame is left to it, so that table is not advanced a second time here.
+            BbsRadioLinkState radioState = GetBbsRadioLinkState(from);
+            if (radioState != null &&
+                string.Equals(NormalizeCallsign(decodedFrame.To), radioState.LocalCallsign, StringComparison.OrdinalIgnoreCase))
+            {
+                return IncomingInformationFrameSequenceResult.NotInformationFrame;
+            }
+
+            // As in the BBS handlers, a frame without N(S) is passed on unchecked.
+            int received = NormalizeAx25SequenceValue(decodedFrame.SendSequence);
+            if (received < 0)
+            {
+                return IncomingInformationFrameSequenceResult.Accepted;
+            }
+
+            // The stored value advances before the frame is shown, so the RR that follows carries
+            // the new N(R).
+            int expected = GetAx25ReceiveSequence(from);
+            if (received == expected)
+            {
+                ax25ReceiveSequenceByStation[from] = (expected + 1) & 7;
+                return IncomingInformationFrameSequenceResult.Accepted;
+            }
+
+            // Modulo 8, the frame just before the expected one repeats one already accepted.
+            // Example: expected 0 gives duplicate 7.
+            if (received == ((expected + 7) & 7))
+            {
+                return IncomingInformationFrameSequenceResult.Duplicate;
+            }
+
+            return IncomingInformationFrameSequenceResult.Rejected;
+        }
+
+        /// <summary>
         /// Returns true when the frame was fully handled here and must not be shown as normal
-        /// received data; NonInformation and Accepted frames fall through to regular processing.
+        /// received data; NotInformationFrame and Accepted frames fall through to regular processing.
         /// </summary>
         private bool HandleIncomingInformationFrameSequenceFilter(DecodedAx25Frame decodedFrame, string time, IncomingInformationFrameSequenceResult sequenceResult)
         {
-            if (sequenceResult == IncomingInformationFrameSequenceResult.NonInformation ||
+            if (sequenceResult == IncomingInformationFrameSequenceResult.NotInformationFrame ||
                 sequenceResult == IncomingInformationFrameSequenceResult.Accepted)
             {
                 return false;
@@ -388,6 +438,15 @@ namespace PacketConsolePro
             }
 
             return string.Equals(local, target, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// A connect target must be a valid AX.25 address: a base callsign of 1 to 6 letters or
+        /// digits with an optional SSID of 0 to 15, the same rule the BBS applies.
+        /// </summary>
+        private bool IsConnectableCallsign(string callsign)
+        {
+            return IsValidBbsAx25Callsign(callsign);
         }
 
         private string BuildIncomingTerminalText(DecodedAx25Frame decodedFrame, string time)

@@ -17,62 +17,64 @@ namespace PacketConsolePro
 		private bool setupBatchSaveActive = false;
 		private bool setupBatchSavePending = false;
 
-		private const int SoundcardTxQueueMaxFrames = 50;
-		/// <summary>
-		/// Also used as the default TX tail when settings fail to load.
-		/// </summary>
-		private const int SoundcardRxUnmuteAfterPttDefaultMilliseconds = 120;
-
 		/// <summary>
 		/// DCD turns on at 18 and off at 12. The gap between them keeps carrier detect from
 		/// flickering near one level.
 		/// </summary>
 		private const int SoundcardDcdOnLevelDefault = 18;
-		private const int SoundcardDcdOffLevelDefault = 12;
 		private const int SoundcardTxAudioLevelDefaultPercent = 55;
-
-		private const string MainTerminalTabName = "Terminal";
-		private const string TncInterfaceBackendSoundcard = "Sound Card";
-		private const string TncInterfaceBackendAgwpe = "AGWPE";
-
-		private string lastTncAction;
-
-		private string aprsManualLatitudeText;
-		private string aprsManualLongitudeText;
-
-		private string localCallsign;
-		private string selectedComPort;
-		private int selectedBaudRate;
-		private string selectedTncMode;
-
-		private string pttMode;
-		private string pttSerialPort;
-
-		private int txDelayMs;
-		private int txTailMs;
-
-		private bool ccaEnabled;
-
-		/// <summary>
-		/// Defaults until setup or settings change them. Limits are in ApplyConnectionSetupValues,
-		/// and all intervals are in milliseconds.
-		/// </summary>
-		private int ConnectRetryMaxAttempts = 3;
-		private int ConnectRetryIntervalMilliseconds = 60000;
-		private int DisconnectRetryMaxAttempts = 3;
-		private int DisconnectRetryIntervalMilliseconds = 30000;
-		private int InformationRetryMaxAttempts = 2;
-		private int InformationRetryIntervalMilliseconds = 30000;
-		private int InformationQueueMaxMessages = 20;
-		private int LinkSupervisionIdleMilliseconds = 120000;
-		private int LinkSupervisionRetryMilliseconds = 120000;
-		private int MessageOnlyTabTtlMilliseconds = 900000;
-
-		private readonly List<string[]> loadedNodeRows = new List<string[]>();
-
-		/// <summary>
-		/// Range 0..100. At 100 the gain percent is 300.
-		/// </summary>
-		private int soundcardRxInputLevelPercent = 100;
+		private const string AprsRfPathWide1 = "WIDE1-1";
+		private const string AprsRfPathWide2 = "WIDE1-1,WIDE2-1";
+		private const string AprsRfPathNoneDisplayText = "None";
+		private const string AprsMapProviderAprsFi = "aprs.fi";
+		private const string AprsMapProviderAprsMapInfo = "aprs-map.info";
+		private const int AprsMessageTextMaxLength = 67;
+		private const int AprsRfMapStationExpireMinutes = 60;
+		private const string AprsStatusSendButtonReadyText = "Send";
+		private const string AprsIsSendButtonReadyText = "Send to APRS-IS";
+		private const string AprsRfSendButtonReadyText = "Send to APRS RF";
+		private const string DefaultAprsIsStatusText = "WeltaTec packet station";
+		private const string DefaultAprsRfStatusText = "WeltaTec packet station";
+		private const string BetaLockedAprsBeaconTextNote = "The beacon text is fixed in this beta.";
+		private const string ToolbarAttentionTag = "attention";
+		private const string ConnectionStateConnected = "Connected";
+		private const string ConnectionStateMessageOnly = "Message only";
+		private const string ConnectionStateWaitingUa = "Waiting UA";
+		private const string ConnectionStateDisconnecting = "Disconnecting";
+		private const string ConnectionStateLinkLost = "Link lost";
+		private const string ConnectionStateInactive = "Inactive";
+		private const int BbsAx25DisconnectRetryMilliseconds = 5000;
+		private const int BbsForwardResponseTimeoutMilliseconds = 60000;
+		private const int BbsDefaultTransportPayloadBytes = 128;
+		private const int BbsMaximumQueuedTransportFrames = 64;
+		private const string BbsSettingsFileName = "bbs-settings.xml";
+		private const string BbsLogFileName = "bbs.log";
+		private const string BbsBackupDirectoryName = "Backups";
+		private const string BbsTextsDirectoryName = "BBS texts";
+		private const uint MMSYSERR_NOERROR = 0u;
+		private const uint SoundcardCallbackFunction = 0x00030000u;
+		private const uint SoundcardWaveInDataMessage = 0x3C0u;
+		private const int SoundcardLevelSampleRate = 12000;
+		private const int SoundcardAudioFallbackMaxSamples = 72000;
+		private const double SoundcardTxAudioLevelMinimumDecibels = -40.0;
+		private const string SoundcardDefaultInputDeviceName = "Default input device";
+		private const string SoundcardDefaultOutputDeviceName = "Default output device";
+		private const int SoundcardSetupTestToneMaximumMilliseconds = 5000;
+		private const double SoundcardPllLockHoldSeconds = 1.0;
+		private const int GpsAprsDefaultTxDelayMilliseconds = 300;
+		private const long DiagnosticMaximumFileBytes = 1024L * 1024L;
+		private const string GpsSettingsPortKey = "GpsPort";
+		private const string GpsSettingsBaudKey = "GpsBaudRate";
+		private const string AprsIsServerSettingsKey = "AprsIsServer";
+		private const string AprsIsPortSettingsKey = "AprsIsPort";
+		private const string AprsIsMessageTemplateSettingsKey = "AprsIsMessageTemplate";
+		private const string AprsRfMessageTemplateSettingsKey = "AprsRfMessageTemplate";
+		private const string AprsRfPathSettingsKey = "AprsRfPath";
+		private const string AprsSymbolSettingsKey = "AprsSymbol";
+		private const string AprsIsBeaconIntervalSettingsKey = "AprsIsBeaconIntervalMinutes";
+		private const string AprsRfBeaconIntervalSettingsKey = "AprsRfBeaconIntervalMinutes";
+		private const string AprsManualLatitudeSettingsKey = "AprsManualLatitude";
+		private const string AprsManualLongitudeSettingsKey = "AprsManualLongitude";
+		private const string GpsMapProviderSettingsKey = "GpsMapProvider";
 	}
 }

@@ -813,6 +813,130 @@ namespace PacketConsolePro
             StopAprsWebMapUiCleanupTimer();
         }
 
+        private void ShowAprsNoGpsMap()
+        {
+            if (aprsMapPictureBox != null)
+            {
+                aprsMapPictureBox.Visible = false;
+            }
+
+            if (aprsMapWebViewControl != null)
+            {
+                aprsMapWebViewControl.Visible = false;
+            }
+
+            if (aprsMapWebViewUnavailableLabel != null)
+            {
+                aprsMapWebViewUnavailableLabel.Visible = false;
+            }
+
+            if (aprsNoGpsPictureBox != null)
+            {
+                aprsNoGpsPictureBox.Visible = true;
+                aprsNoGpsPictureBox.BringToFront();
+            }
+        }
+
+        private void ShowAprsOnlineMap()
+        {
+            if (aprsMapPictureBox != null)
+            {
+                aprsMapPictureBox.Visible = true;
+                aprsMapPictureBox.BringToFront();
+            }
+
+            if (aprsMapWebViewControl != null)
+            {
+                aprsMapWebViewControl.Visible = false;
+            }
+
+            if (aprsMapWebViewUnavailableLabel != null)
+            {
+                aprsMapWebViewUnavailableLabel.Visible = false;
+            }
+
+            if (aprsNoGpsPictureBox != null)
+            {
+                aprsNoGpsPictureBox.Visible = false;
+            }
+        }
+
+        private void ShowAprsBrowserMapControl()
+        {
+            // Without the WebView2 component there is no browser control, so the fallback label is
+            // shown in its place.
+            if (aprsMapWebViewControl == null)
+            {
+                ShowAprsBrowserUnavailableMap();
+                return;
+            }
+
+            if (aprsMapPictureBox != null)
+            {
+                aprsMapPictureBox.Visible = false;
+            }
+
+            aprsMapWebViewControl.Visible = true;
+            aprsMapWebViewControl.BringToFront();
+
+            if (aprsMapWebViewUnavailableLabel != null)
+            {
+                aprsMapWebViewUnavailableLabel.Visible = false;
+            }
+
+            if (aprsNoGpsPictureBox != null)
+            {
+                aprsNoGpsPictureBox.Visible = false;
+            }
+        }
+
+        private void ShowAprsBrowserUnavailableMap()
+        {
+            if (aprsMapPictureBox != null)
+            {
+                aprsMapPictureBox.Visible = false;
+            }
+
+            if (aprsMapWebViewControl != null)
+            {
+                aprsMapWebViewControl.Visible = false;
+            }
+
+            if (aprsMapWebViewUnavailableLabel != null)
+            {
+                aprsMapWebViewUnavailableLabel.Visible = true;
+                aprsMapWebViewUnavailableLabel.BringToFront();
+            }
+
+            if (aprsNoGpsPictureBox != null)
+            {
+                aprsNoGpsPictureBox.Visible = false;
+            }
+        }
+
+        private void SetAprsMapImage(Image image)
+        {
+            if (aprsMapPictureBox == null)
+            {
+                // Nowhere to show the image, so it is disposed here as this method takes
+                // ownership.
+                if (image != null)
+                {
+                    image.Dispose();
+                }
+                return;
+            }
+
+            Image oldImage = aprsMapPictureBox.Image;
+            aprsMapPictureBox.Image = image;
+            // The old image is disposed only after the new one is assigned, so the box never holds
+            // a disposed image.
+            if (oldImage != null)
+            {
+                oldImage.Dispose();
+            }
+        }
+
         private void StopAprsWebMapUiCleanupTimer()
         {
         }
@@ -887,6 +1011,18 @@ namespace PacketConsolePro
             return string.Equals(NormalizeAprsMapProvider(provider), AprsMapProviderAprsMapInfo, StringComparison.OrdinalIgnoreCase)
                 ? 7
                 : 8;
+        }
+
+        private string NormalizeAprsMapProvider(string provider)
+        {
+            // Anything other than aprs-map.info, including empty input, maps to aprs.fi.
+            if (!string.IsNullOrWhiteSpace(provider) &&
+                string.Equals(provider.Trim(), AprsMapProviderAprsMapInfo, StringComparison.OrdinalIgnoreCase))
+            {
+                return AprsMapProviderAprsMapInfo;
+            }
+
+            return AprsMapProviderAprsFi;
         }
 
         private string BuildAprsBrowserMapUrl(string provider, double latitude, double longitude)

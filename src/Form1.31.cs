@@ -29,20 +29,6 @@ namespace PacketConsolePro
 
         private Timer transmitTimer;
         private int txQueueCount = 0;
-        private string lastTncAction = "Idle";
-        private string selectedComPort = "COM3";
-        private int selectedBaudRate = 9600;
-        private string selectedTncMode = "KISS TNC";
-
-        // ============================================================
-        // Connected station tabs
-        // ============================================================
-        private readonly List<string> connectedStationTabs = new List<string>();
-
-        // ============================================================
-        // TX queue
-        // ============================================================
-        private readonly Queue<OutgoingFrame> outgoingTransmitQueue = new Queue<OutgoingFrame>();
 
         // ============================================================
         // Main terminal - overlay flow text
@@ -692,6 +678,35 @@ namespace PacketConsolePro
             transmitTimer.Start();
         }
 
+        /// <summary>
+        /// Returns the N(S) for the station's next I frame and stores the one after it, modulo 8.
+        /// A station without a stored value starts at 0.
+        /// </summary>
+        private int GetNextAx25SendSequence(string callsign)
+        {
+            string normalized = NormalizeCallsign(callsign);
+            int sendSequence = GetDiagnosticAx25SendSequence(normalized);
+            ax25SendSequenceByStation[normalized] = (sendSequence + 1) & 7;
+            return sendSequence;
+        }
+
+        /// <summary>
+        /// The stored value is the next N(S) expected from the station, which is the N(R) sent to
+        /// it. A station without a stored value gives 0.
+        /// </summary>
+        private int GetAx25ReceiveSequence(string callsign)
+        {
+            return GetDiagnosticAx25ReceiveSequence(callsign);
+        }
+
+        private void ResetAx25SequenceStateForStation(string callsign)
+        {
+            // With both values removed, the next link to the station numbers from 0 again.
+            string normalized = NormalizeCallsign(callsign);
+            ax25SendSequenceByStation.Remove(normalized);
+            ax25ReceiveSequenceByStation.Remove(normalized);
+        }
+
         private void ProcessNextTransmitFrame()
         {
             if (outgoingTransmitQueue.Count == 0)
@@ -871,6 +886,21 @@ namespace PacketConsolePro
                 return " NR=" + FormatAx25Sequence(frame.ReceiveSequence);
 
             return string.Empty;
+        }
+
+        private string FormatAx25Sequence(int value)
+        {
+            // A missing sequence number (negative) is shown as "-".
+            int normalized = NormalizeAx25SequenceValue(value);
+            if (normalized < 0)
+                return "-";
+
+            return normalized.ToString();
+        }
+
+        private string FormatAx25SequencePair(int sendSequence, int receiveSequence)
+        {
+            return "NS=" + FormatAx25Sequence(sendSequence) + " NR=" + FormatAx25Sequence(receiveSequence);
         }
 
         private string BuildOutgoingFrameTerminalStatusSuffix(string terminalText)

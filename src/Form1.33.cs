@@ -236,6 +236,25 @@ public partial class Form1 : Form
 
     private delegate void WaveInProc(IntPtr waveInHandle, uint message, IntPtr instance, IntPtr parameter1, IntPtr parameter2);
 
+    [DllImport("winmm.dll")] private static extern uint waveInGetNumDevs();
+    [DllImport("winmm.dll", CharSet = CharSet.Auto)] private static extern uint waveInGetDevCaps(uint deviceId, ref WaveInputDeviceCaps caps, int size);
+    [DllImport("winmm.dll")] private static extern uint waveInOpen(out IntPtr handle, int deviceId, ref WaveFormatEx format, WaveInProc callback, IntPtr instance, uint flags);
+    [DllImport("winmm.dll")] private static extern uint waveInPrepareHeader(IntPtr handle, IntPtr header, int size);
+    [DllImport("winmm.dll")] private static extern uint waveInUnprepareHeader(IntPtr handle, IntPtr header, int size);
+    [DllImport("winmm.dll")] private static extern uint waveInAddBuffer(IntPtr handle, IntPtr header, int size);
+    [DllImport("winmm.dll")] private static extern uint waveInStart(IntPtr handle);
+    [DllImport("winmm.dll")] private static extern uint waveInStop(IntPtr handle);
+    [DllImport("winmm.dll")] private static extern uint waveInReset(IntPtr handle);
+    [DllImport("winmm.dll")] private static extern uint waveInClose(IntPtr handle);
+    [DllImport("winmm.dll")] private static extern uint waveOutGetNumDevs();
+    [DllImport("winmm.dll", CharSet = CharSet.Auto)] private static extern uint waveOutGetDevCaps(uint deviceId, ref WaveOutputDeviceCaps caps, int size);
+    [DllImport("winmm.dll")] private static extern uint waveOutOpen(out IntPtr handle, int deviceId, ref WaveFormatEx format, IntPtr callback, IntPtr instance, uint flags);
+    [DllImport("winmm.dll")] private static extern uint waveOutPrepareHeader(IntPtr handle, IntPtr header, int size);
+    [DllImport("winmm.dll")] private static extern uint waveOutUnprepareHeader(IntPtr handle, IntPtr header, int size);
+    [DllImport("winmm.dll")] private static extern uint waveOutWrite(IntPtr handle, IntPtr header, int size);
+    [DllImport("winmm.dll")] private static extern uint waveOutReset(IntPtr handle);
+    [DllImport("winmm.dll")] private static extern uint waveOutClose(IntPtr handle);
+
     private sealed class OutgoingFrame
     {
         public OutgoingFrame(

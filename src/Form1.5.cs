@@ -940,6 +940,13 @@ namespace PacketConsolePro
             return (longitude + 180.0) / 360.0 * worldSize;
         }
 
+        private double LatitudeToAprsMapPixelY(double latitude, int zoom, int tileSize)
+        {
+            // The APRS map uses the same Web Mercator projection as the GPS map, including its
+            // clamp to about 85.05 degrees, which PixelYToAprsMapLatitude below inverts.
+            return LatitudeToGpsMapPixelY(latitude, zoom, tileSize);
+        }
+
         private double PixelXToAprsMapLongitude(double pixelX, int zoom, int tileSize)
         {
             double worldSize = (double)tileSize * (1 << zoom);

@@ -70,6 +70,185 @@ Control BuildBbsPreviewHeader()
     return panel;
 }
 
+private Control? bbsViewControl;
+
+private void BtnBbs_Click(object sender, EventArgs e)
+{
+    ShowBbsView();
+}
+
+private void ShowBbsView()
+{
+    if (mainContentHost == null)
+    {
+        return;
+    }
+
+    // Settings, TXT templates and bbs.db are loaded before the view is built, because the text
+    // editor area fills its first template while it is built.
+    EnsureBbsDataLoaded();
+
+    // The BBS view is built only once, the first time it is shown, and later switches reuse it.
+    if (bbsViewControl == null)
+    {
+        bbsViewControl = BuildBbsView();
+    }
+
+    mainContentHost.SuspendLayout();
+    mainContentHost.Controls.Clear();
+
+    bbsViewControl.Dock = DockStyle.Fill;
+    mainContentHost.Controls.Add(bbsViewControl);
+
+    mainContentHost.ResumeLayout();
+
+    SetMonitorViewActive(false);
+    RefreshBbsView();
+}
+
+private Control BuildBbsView()
+{
+    GroupBox root = CreateGroupBox("BBS");
+
+    TableLayoutPanel layout = new TableLayoutPanel
+    {
+        Dock = DockStyle.Fill,
+        ColumnCount = 2,
+        RowCount = 2,
+        Padding = new Padding(8)
+    };
+    layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170F));
+    layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
+    layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 38F));
+    layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+
+    FlowLayoutPanel buttons = new FlowLayoutPanel
+    {
+        Dock = DockStyle.Fill,
+        FlowDirection = FlowDirection.LeftToRight,
+        WrapContents = false,
+        Margin = new Padding(0),
+        Padding = new Padding(0, 2, 0, 0)
+    };
+    bbsNewMessageButton = CreateBbsActionButton("New", 80);
+    bbsReplyButton = CreateBbsActionButton("Reply", 80);
+    bbsForwardButton = CreateBbsActionButton("Forward", 80);
+    bbsForwardNowButton = CreateBbsActionButton("Forward now", 110);
+    bbsDeleteButton = CreateBbsActionButton("Delete", 130);
+    Button settingsButton = CreateBbsActionButton("Settings", 90);
+    Button logButton = CreateBbsActionButton("Log", 70);
+    Button maintenanceButton = CreateBbsActionButton("Maintenance", 110);
+    bbsNewMessageButton.Click += BbsNewMessageButton_Click;
+    bbsReplyButton.Click += BbsReplyButton_Click;
+    bbsForwardButton.Click += BbsForwardButton_Click;
+    bbsForwardNowButton.Click += BbsForwardNowButton_Click;
+    bbsDeleteButton.Click += BbsDeleteButton_Click;
+    settingsButton.Click += BbsSettingsButton_Click;
+    logButton.Click += BbsLogButton_Click;
+    maintenanceButton.Click += BbsMaintenanceButton_Click;
+    bbsForwardScheduleLabel = new Label
+    {
+        AutoSize = false,
+        Size = new Size(180, 28),
+        TextAlign = ContentAlignment.MiddleLeft,
+        ForeColor = Color.DimGray,
+        Font = new Font("Segoe UI", 8.5F),
+        Margin = new Padding(8, 0, 0, 0)
+    };
+    buttons.Controls.Add(bbsNewMessageButton);
+    buttons.Controls.Add(bbsReplyButton);
+    buttons.Controls.Add(bbsForwardButton);
+    buttons.Controls.Add(bbsForwardNowButton);
+    buttons.Controls.Add(bbsDeleteButton);
+    buttons.Controls.Add(settingsButton);
+    buttons.Controls.Add(logButton);
+    buttons.Controls.Add(maintenanceButton);
+    buttons.Controls.Add(bbsForwardScheduleLabel);
+
+    // The items are filled by UpdateBbsFolderCounts in folder order, with the texts folder last.
+    bbsFolderList = new ListBox
+    {
+        Dock = DockStyle.Fill,
+        IntegralHeight = false,
+        BorderStyle = BorderStyle.FixedSingle,
+        Font = new Font("Segoe UI", 9F),
+        Margin = new Padding(0, 0, 6, 0)
+    };
+    bbsFolderList.SelectedIndexChanged += BbsFolderList_SelectedIndexChanged;
+
+    // The column order matches the Rows.Add call in RefreshBbsMessageGrid, and the status cell is
+    // updated by the name "BbsStatus".
+    bbsMessageGrid = CreateGrid();
+    bbsMessageGrid.Columns.Add("BbsId", "ID");
+    bbsMessageGrid.Columns.Add("BbsStatus", "Status");
+    bbsMessageGrid.Columns.Add("BbsType", "Type");
+    bbsMessageGrid.Columns.Add("BbsFrom", "From");
+    bbsMessageGrid.Columns.Add("BbsTo", "To");
+    bbsMessageGrid.Columns.Add("BbsAtBbs", "@BBS");
+    bbsMessageGrid.Columns.Add("BbsSubject", "Subject");
+    bbsMessageGrid.Columns.Add("BbsDate", "Date");
+    bbsMessageGrid.Columns.Add("BbsSize", "Size");
+    bbsMessageGrid.Columns[0].Width = 50;
+    bbsMessageGrid.Columns[1].Width = 80;
+    bbsMessageGrid.Columns[2].Width = 45;
+    bbsMessageGrid.Columns[3].Width = 90;
+    bbsMessageGrid.Columns[4].Width = 90;
+    bbsMessageGrid.Columns[5].Width = 90;
+    bbsMessageGrid.Columns[6].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+    bbsMessageGrid.Columns[7].Width = 115;
+    bbsMessageGrid.Columns[8].Width = 70;
+    bbsMessageGrid.SelectionChanged += BbsMessageGrid_SelectionChanged;
+
+    bbsMessageBodyBox = new TextBox
+    {
+        Dock = DockStyle.Fill,
+        Multiline = true,
+        ReadOnly = true,
+        WordWrap = true,
+        ScrollBars = ScrollBars.Vertical,
+        BackColor = Color.White,
+        Font = new Font("Consolas", 10F)
+    };
+
+    TableLayoutPanel normalContent = new TableLayoutPanel
+    {
+        Dock = DockStyle.Fill,
+        ColumnCount = 1,
+        RowCount = 3,
+        Margin = new Padding(0)
+    };
+    normalContent.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
+    normalContent.RowStyles.Add(new RowStyle(SizeType.Percent, 45F));
+    normalContent.RowStyles.Add(new RowStyle(SizeType.Absolute, 58F));
+    normalContent.RowStyles.Add(new RowStyle(SizeType.Percent, 55F));
+    normalContent.Controls.Add(bbsMessageGrid, 0, 0);
+    normalContent.Controls.Add(BuildBbsPreviewHeader(), 0, 1);
+    normalContent.Controls.Add(bbsMessageBodyBox, 0, 2);
+    bbsNormalContent = normalContent;
+
+    // RefreshBbsFolderContent shows one of the two panels, the texts editor only for the texts
+    // folder.
+    bbsTextsContent = BuildBbsTextEditorArea();
+    bbsTextsContent.Visible = false;
+
+    Panel content = new Panel
+    {
+        Dock = DockStyle.Fill,
+        Margin = new Padding(0)
+    };
+    content.Controls.Add(bbsNormalContent);
+    content.Controls.Add(bbsTextsContent);
+
+    layout.Controls.Add(buttons, 0, 0);
+    layout.SetColumnSpan(buttons, 2);
+    layout.Controls.Add(bbsFolderList, 0, 1);
+    layout.Controls.Add(content, 1, 1);
+
+    root.Controls.Add(layout);
+
+    return root;
+}
+
 private void BbsSettingsButton_Click(object sender, EventArgs e)
 {
     ShowBbsSettingsDialog();

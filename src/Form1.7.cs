@@ -256,7 +256,7 @@ public partial class Form1 : Form
             if (!SaveBbsSettingsFile())
                 return false;
 
-            ConfigureBbsAutomaticForwardingTimer(start: true);
+            ConfigureBbsAutomaticForwardingTimer(resetSchedule: true);
             ConfigureBbsBeaconSchedule();
             RefreshBbsView();
             return true;

@@ -473,7 +473,7 @@ namespace PacketConsolePro
 			control.Value = ClampInteger(value, control.Minimum, control.Maximum);
 		}
 
-		private void SetSetupValueLabel(Label label, int value, string suffix)
+		private void SetSetupValueLabel(Label label, int value, string suffix = "")
 		{
 			if (label == null)
 				return;

@@ -277,6 +277,18 @@ namespace PacketConsolePro
             return ax25Bytes;
         }
 
+        private int NormalizeAx25SequenceValue(int value)
+        {
+            // Negative values stand for a missing sequence number and all become -1. Other values
+            // are reduced modulo 8, so 9 gives 1.
+            if (value < 0)
+            {
+                return -1;
+            }
+
+            return value & 0x07;
+        }
+
         private byte BuildAx25InformationControl(int sendSequence, int receiveSequence)
         {
             int safeSendSequence = NormalizeAx25SequenceValue(sendSequence);
@@ -698,6 +710,14 @@ namespace PacketConsolePro
             }
 
             return -1;
+        }
+
+        private bool IsAx25NumberedFrameType(string type)
+        {
+            // These are the frame types that carry N(R), the same set DecodeAx25ReceiveSequence
+            // reads it for.
+            string normalized = string.IsNullOrWhiteSpace(type) ? string.Empty : type.Trim().ToUpperInvariant();
+            return normalized == "I" || normalized == "RR" || normalized == "RNR" || normalized == "REJ" || normalized == "SREJ";
         }
 
         private string DecodeAx25ControlType(byte control)

@@ -28,10 +28,10 @@ namespace PacketConsolePro
             rightTopSplit = new SplitContainer();
             bottomSplit = new SplitContainer();
 
-            ConfigureSplitContainer(mainHorizontalSplit, Orientation.Vertical);
-            ConfigureSplitContainer(mainVerticalSplit, Orientation.Horizontal);
-            ConfigureSplitContainer(rightTopSplit, Orientation.Horizontal);
-            ConfigureSplitContainer(bottomSplit, Orientation.Horizontal);
+            ConfigureSplitContainer(mainHorizontalSplit, Orientation.Horizontal);
+            ConfigureSplitContainer(mainVerticalSplit, Orientation.Vertical);
+            ConfigureSplitContainer(rightTopSplit, Orientation.Vertical);
+            ConfigureSplitContainer(bottomSplit, Orientation.Vertical);
             // A 1 px splitter keeps the divider between the top and bottom halves thin.
             mainHorizontalSplit.SplitterWidth = 1;
             mainHorizontalSplit.Dock = DockStyle.Fill;
@@ -65,6 +65,64 @@ namespace PacketConsolePro
             Controls.Add(mainToolStrip);
             ResumeLayout(false);
             PerformLayout();
+        }
+
+        private void SetInitialSplitterPositions()
+        {
+            // Runs once the window is shown and has its size. The first panel of each split gets a
+            // fixed share of the split's length.
+            SafeSetSplitter(mainHorizontalSplit, GetSplitterLength(mainHorizontalSplit) * 70 / 100);
+            SafeSetSplitter(mainVerticalSplit, GetSplitterLength(mainVerticalSplit) * 60 / 100);
+            SafeSetSplitter(rightTopSplit, GetSplitterLength(rightTopSplit) * 60 / 100);
+            SafeSetSplitter(bottomSplit, GetSplitterLength(bottomSplit) * 65 / 100);
+            splittersInitialized = true;
+        }
+
+        private void KeepSplitterPositionsValid()
+        {
+            // Setting each current distance again clamps it into the new size.
+            SafeSetSplitter(mainHorizontalSplit, mainHorizontalSplit.SplitterDistance);
+            SafeSetSplitter(mainVerticalSplit, mainVerticalSplit.SplitterDistance);
+            SafeSetSplitter(rightTopSplit, rightTopSplit.SplitterDistance);
+            SafeSetSplitter(bottomSplit, bottomSplit.SplitterDistance);
+        }
+
+        private void SafeSetSplitter(SplitContainer split, int distance)
+        {
+            if (split == null)
+            {
+                return;
+            }
+
+            // The distance is clamped so both panels keep their minimum sizes. A split too small
+            // for both, as before its first layout, is left as it is.
+            int minimum = split.Panel1MinSize;
+            int maximum = GetSplitterLength(split) - split.Panel2MinSize - split.SplitterWidth;
+            if (maximum < minimum)
+            {
+                return;
+            }
+
+            distance = Math.Max(minimum, Math.Min(maximum, distance));
+            if (distance == split.SplitterDistance)
+            {
+                return;
+            }
+
+            // SplitterDistance can still throw while the control is being laid out.
+            try
+            {
+                split.SplitterDistance = distance;
+            }
+            catch
+            {
+            }
+        }
+
+        private int GetSplitterLength(SplitContainer split)
+        {
+            // A horizontal split stacks its panels, so its length is the height.
+            return split.Orientation == Orientation.Horizontal ? split.Height : split.Width;
         }
 
         private MenuStrip BuildMenuStrip()

@@ -35,6 +35,62 @@ void AddAprsInfoTab()
 		/// The Info tab is only a placeholder, so it is added back only when no tabs are left.
 		/// </summary>
 		void EnsureAprsInfoTabIfNoMessageTabs() { if (aprsMessageTabs == null || aprsMessageTabs.TabPages.Count > 0) return; AddAprsInfoTab(); }
+		TextBox CreateAprsMessageTextBox()
+		{
+			return new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = Color.White };
+		}
+		RichTextBox CreateAprsMessageLogRichTextBox()
+		{
+			return new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BackColor = Color.White, ForeColor = Color.FromArgb(30, 30, 30) };
+		}
+		void BtnAprs_Click(object? sender, EventArgs e)
+		{
+			ShowAprsView();
+		}
+		void ShowAprsView()
+		{
+			if (mainContentHost == null) return;
+			// Built once on first show and reused, as the GPS view.
+			if (aprsViewControl == null) aprsViewControl = BuildAprsView();
+			mainContentHost.SuspendLayout();
+			mainContentHost.Controls.Clear();
+			aprsViewControl.Dock = DockStyle.Fill;
+			mainContentHost.Controls.Add(aprsViewControl);
+			mainContentHost.ResumeLayout();
+			SetMonitorViewActive(false);
+			ClearAprsButtonAttention();
+			StartAprsViewRefreshTimer();
+			UpdateAprsViewLabels();
+		}
+		Control BuildAprsView()
+		{
+			var root = CreateGroupBox("APRS");
+			var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2, Padding = new Padding(8) };
+			layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
+			layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55));
+			layout.RowStyles.Add(new RowStyle(SizeType.Percent, 55));
+			layout.RowStyles.Add(new RowStyle(SizeType.Percent, 45));
+			layout.Controls.Add(BuildAprsStationsArea(), 0, 0);
+			layout.Controls.Add(BuildAprsMessagesArea(), 0, 1);
+			Control map = BuildAprsMapArea();
+			layout.Controls.Add(map, 1, 0);
+			layout.SetRowSpan(map, 2);
+			root.Controls.Add(layout);
+			return root;
+		}
+		Control BuildAprsMessagesArea()
+		{
+			var g = CreateGroupBox("APRS messages");
+			// Owner-drawn so AprsMessageTabs_DrawItem can paint the unread tint and the close "x";
+			// the wider padding leaves room for the "x".
+			aprsMessageTabs = new TabControl { Dock = DockStyle.Fill, DrawMode = TabDrawMode.OwnerDrawFixed, Padding = new Point(18, 4), Font = new Font("Segoe UI", 8.5f) };
+			aprsMessageTabs.DrawItem += AprsMessageTabs_DrawItem;
+			aprsMessageTabs.MouseDown += AprsMessageTabs_MouseDown;
+			aprsMessageTabs.SelectedIndexChanged += AprsMessageTabs_SelectedIndexChanged;
+			AddAprsInfoTab();
+			g.Controls.Add(aprsMessageTabs);
+			return g;
+		}
 		Control BuildAprsStationsArea()
 		{
 			var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, Margin = new Padding(0), Padding = new Padding(0) };
@@ -357,7 +413,7 @@ void AddAprsInfoTab()
 			root.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
 RichTextBox log = CreateAprsMessageLogRichTextBox();
 log.Name = "aprsMessageLogTextBox";
-ApplyAprsMessageHistoryToLog(log, call, forceRebuild: true);
+ApplyAprsMessageHistoryToLog(log, call, forceScrollToEnd: true);
 			var input = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Padding = new Padding(0), Margin = new Padding(0) };
 			input.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 			input.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 54));

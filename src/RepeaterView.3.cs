@@ -14,7 +14,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Windows.Forms;
-using Timer = System.Windows.Forms.Timer;
 using DataFormats = System.Windows.Forms.DataFormats;
 using KeysEventArgs = System.Windows.Forms.KeyEventArgs;
 

@@ -353,7 +353,9 @@ public partial class RepeaterView
         this.passcodeTextBox.Margin = new Padding(3, 4, 3, 3);
         this.passcodeTextBox.MaxLength = 8;
         this.passcodeTextBox.Name = "passcodeTextBox";
+#if NET
         this.passcodeTextBox.PlaceholderText = "Passcode";
+#endif
         this.passcodeTextBox.Size = new Size(64, 23);
         this.passcodeTextBox.TabIndex = 1;
         this.passcodeTextBox.TextAlign = HorizontalAlignment.Center;
@@ -701,5 +703,148 @@ public partial class RepeaterView
         this.mainLayout.ResumeLayout(false);
         this.mainGroupBox.ResumeLayout(false);
         this.ResumeLayout(false);
+    }
+
+    private static Label CreateRepeaterLabel(string name, string text)
+    {
+        Label label = new Label();
+        label.Dock = DockStyle.Fill;
+        label.Name = name;
+        label.Text = text;
+        label.TextAlign = ContentAlignment.MiddleLeft;
+        return label;
+    }
+
+    /// <summary>
+    /// Counters are right-aligned; the "-" time values are centred.
+    /// </summary>
+    private static Label CreateStatisticsValueLabel(string name, string text)
+    {
+        Label label = new Label();
+        label.BackColor = Color.White;
+        label.BorderStyle = BorderStyle.FixedSingle;
+        label.Margin = new Padding(3, 5, 3, 5);
+        label.Name = name;
+        label.Text = text;
+        label.TextAlign = text == "-" ? ContentAlignment.MiddleCenter : ContentAlignment.MiddleRight;
+        return label;
+    }
+
+    private static Button CreateRepeaterButton(string name, string text)
+    {
+        Button button = new Button();
+        button.Name = name;
+        button.Size = new Size(90, 27);
+        button.Text = text;
+        button.UseVisualStyleBackColor = true;
+        return button;
+    }
+
+    private static void ConfigureRepeaterGroupBox(GroupBox box, string name, string text)
+    {
+        box.Dock = DockStyle.Fill;
+        box.Font = new Font("Segoe UI", 9F, FontStyle.Bold, GraphicsUnit.Point);
+        box.ForeColor = Color.FromArgb(20, 45, 90);
+        box.Name = name;
+        box.TabStop = false;
+        box.Text = text;
+    }
+
+    private static void ConfigureComboBox(ComboBox box, string name, object[] items)
+    {
+        box.Dock = DockStyle.Fill;
+        box.DrawMode = DrawMode.OwnerDrawFixed;
+        box.DrawItem += RepeaterComboBox_DrawItem;
+        box.DropDownStyle = ComboBoxStyle.DropDownList;
+        box.FormattingEnabled = true;
+        box.Items.AddRange(items);
+        box.Margin = new Padding(3, 7, 3, 3);
+        box.Name = name;
+        box.SelectedIndex = 0;
+    }
+
+    private static void ConfigureNumericUpDown(NumericUpDown box, string name, int maximum, int increment, int value)
+    {
+        box.Increment = increment;
+        box.Margin = new Padding(3, 7, 3, 3);
+        box.Maximum = maximum;
+        box.Name = name;
+        box.Size = new Size(78, 23);
+        box.Value = value;
+    }
+
+    /// <summary>
+    /// A maxLength of 0 keeps the TextBox default limit.
+    /// </summary>
+    private static void ConfigureTextBox(TextBox box, string name, string text, int maxLength, bool upperCase)
+    {
+        if (upperCase)
+        {
+            box.CharacterCasing = CharacterCasing.Upper;
+        }
+
+        box.Dock = DockStyle.Fill;
+        box.Margin = new Padding(3, 5, 3, 3);
+        if (maxLength > 0)
+        {
+            box.MaxLength = maxLength;
+        }
+
+        box.Name = name;
+        box.Text = text;
+    }
+
+    private static void ConfigureCheckBox(CheckBox box, string name, string text, bool isChecked, int tabIndex)
+    {
+        box.AutoSize = true;
+        box.Checked = isChecked;
+        box.Name = name;
+        box.TabIndex = tabIndex;
+        box.Text = text;
+        box.UseVisualStyleBackColor = true;
+    }
+
+    private static void ConfigureSmallCaption(Label label, string name, string text)
+    {
+        label.AutoSize = true;
+        label.Name = name;
+        label.Text = text;
+    }
+
+    private static void ConfigureMultiLineTextBox(TextBox box, string name)
+    {
+        box.CharacterCasing = CharacterCasing.Upper;
+        box.Dock = DockStyle.Fill;
+        box.Multiline = true;
+        box.Name = name;
+        box.ScrollBars = ScrollBars.Vertical;
+    }
+
+    /// <summary>
+    /// statisticsLayout is a plain Panel, so each row is placed by hand: 34 px rows below the
+    /// panel padding, the name on the left and the value box stretching over the rest.
+    /// </summary>
+    private void ConfigureStatisticsRow(Label nameLabel, Label valueLabel, int row)
+    {
+        int top = this.statisticsLayout.Padding.Top + row * 34;
+        int valueLeft = this.statisticsLayout.Padding.Left + 82;
+
+        nameLabel.Dock = DockStyle.None;
+        nameLabel.Location = new Point(this.statisticsLayout.Padding.Left, top);
+        nameLabel.Size = new Size(82, 34);
+        nameLabel.TabIndex = row * 2;
+
+        valueLabel.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+        valueLabel.Location = new Point(valueLeft + valueLabel.Margin.Left, top + valueLabel.Margin.Top);
+        valueLabel.Size = new Size(this.statisticsLayout.Width - this.statisticsLayout.Padding.Right - valueLabel.Margin.Right - valueLabel.Location.X, 34 - valueLabel.Margin.Vertical);
+        valueLabel.TabIndex = row * 2 + 1;
+    }
+
+    private static void ConfigureGridColumn(DataGridViewTextBoxColumn column, string name, string header, int width)
+    {
+        column.HeaderText = header;
+        column.Name = name;
+        column.ReadOnly = true;
+        column.Width = width;
     }
 }

@@ -39,6 +39,14 @@ namespace PacketConsolePro
         private const int RfRepeatTimerIntervalMs = 200;
         private const int AprsIsUploadTimerIntervalMs = 500;
         private const double GpsPositionLogThresholdDegrees = 0.0001;
+        private static readonly TimeSpan RateLimitWindow = TimeSpan.FromMinutes(1);
+        private static readonly TimeSpan RfOutputRetryDelay = TimeSpan.FromSeconds(2);
+        private static readonly TimeSpan MaxRfRepeatQueuedAge = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan AprsIsUploadRetryDelay = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan MaxAprsIsRecentUploadAge = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan AprsIsReconnectDelay = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan AprsIsPositionBeaconInterval = TimeSpan.FromMinutes(30);
+        private static readonly TimeSpan MaxAprsIsQueuedAge = TimeSpan.FromMinutes(2);
 
         private int rxFrameCount;
         private int txRepeatCount;
@@ -87,90 +95,98 @@ namespace PacketConsolePro
         // If file logging fails once, skip file writes for this run and keep operating.
         private bool repeaterFileLogFailed;
 
-        private IContainer? components;
-        private GroupBox mainGroupBox;
-        private TableLayoutPanel mainLayout;
-        private TableLayoutPanel upperLayout;
-        private GroupBox controlGroupBox;
-        private TableLayoutPanel controlLayout;
-        private Label repeaterEnabledLabel;
-        private RepeaterSlideSwitch repeaterEnabledSwitch;
-        private Label modeLabel;
-        private ComboBox modeComboBox;
-        private Label inputLabel;
-        private ComboBox inputComboBox;
-        private Label outputLabel;
-        private ComboBox outputComboBox;
-        private Label callsignLabel;
-        private TextBox callsignTextBox;
-        private Label ssidLabel;
-        private TableLayoutPanel ssidPasscodeLayout;
-        private NumericUpDown ssidNumericUpDown;
-        private TextBox passcodeTextBox;
-        private Label aliasLabel;
-        private TextBox aliasTextBox;
-        private Panel statusPanel;
-        private Label statusValueLabel;
-        private TableLayoutPanel timingColumnLayout;
-        private GroupBox timingGroupBox;
-        private TableLayoutPanel timingLayout;
-        private Label txDelayLabel;
-        private NumericUpDown txDelayNumericUpDown;
-        private Label idleLabel;
-        private NumericUpDown idleNumericUpDown;
-        private Label holdoffLabel;
-        private NumericUpDown holdoffNumericUpDown;
-        private Label maxTxLabel;
-        private NumericUpDown maxTxNumericUpDown;
-        private GroupBox aprsIsGroupBox;
-        private TableLayoutPanel aprsIsLayout;
-        private CheckBox aprsIsUploadCheckBox;
-        private Label aprsIsServerLabel;
-        private TextBox aprsIsServerTextBox;
-        private Label aprsIsPortLabel;
-        private NumericUpDown aprsIsPortNumericUpDown;
-        private Label latitudeLabel;
-        private TextBox latitudeTextBox;
-        private Label longitudeLabel;
-        private TextBox longitudeTextBox;
-        private GroupBox rulesGroupBox;
-        private TableLayoutPanel rulesLayout;
-        private CheckBox aprsUiOnlyCheckBox;
-        private CheckBox duplicateProtectionCheckBox;
-        private CheckBox wideOneCheckBox;
-        private CheckBox wideTwoOneCheckBox;
-        private CheckBox wideTwoTwoCheckBox;
-        private Label duplicateCacheLabel;
-        private NumericUpDown duplicateCacheNumericUpDown;
-        private Label allowListLabel;
-        private TextBox allowListTextBox;
-        private Label blockListLabel;
-        private TextBox blockListTextBox;
-        private GroupBox statisticsGroupBox;
-        private Panel statisticsLayout;
-        private Label rxFramesNameLabel;
-        private Label rxFramesValueLabel;
-        private Label txFramesNameLabel;
-        private Label txFramesValueLabel;
-        private Label droppedNameLabel;
-        private Label droppedValueLabel;
-        private Label duplicatesNameLabel;
-        private Label duplicatesValueLabel;
-        private Label lastRxNameLabel;
-        private Label lastRxValueLabel;
-        private Label lastTxNameLabel;
-        private Label lastTxValueLabel;
-        private GroupBox logGroupBox;
-        private DataGridView logDataGridView;
-        private DataGridViewTextBoxColumn timeColumn;
-        private DataGridViewTextBoxColumn eventColumn;
-        private DataGridViewTextBoxColumn sourceColumn;
-        private DataGridViewTextBoxColumn pathColumn;
-        private DataGridViewTextBoxColumn decisionColumn;
-        private FlowLayoutPanel buttonPanel;
-        private Button applyButton;
-        private Button clearLogButton;
-        private Button resetStatsButton;
+        public sealed class RepeaterSettings
+        {
+            public bool Enabled { get; set; }
+            public string Mode { get; set; } = string.Empty;
+            public string Input { get; set; } = string.Empty;
+            public string Output { get; set; } = string.Empty;
+            public string Callsign { get; set; } = string.Empty;
+            public int Ssid { get; set; }
+            public string Alias { get; set; } = string.Empty;
+            public int TxDelayMs { get; set; }
+            public int IdleTimeMs { get; set; }
+            public int HoldoffMs { get; set; }
+            public int MaxTxMs { get; set; }
+            public bool AprsUiOnly { get; set; }
+            public bool DuplicateProtection { get; set; }
+            public bool AllowWide11 { get; set; }
+            public bool AllowWide21 { get; set; }
+            public bool AllowWide22 { get; set; }
+            public int DuplicateCacheSeconds { get; set; }
+            public string AllowCallsigns { get; set; } = string.Empty;
+            public string BlockCallsigns { get; set; } = string.Empty;
+            public bool AprsIsUpload { get; set; }
+            public string AprsIsPasscode { get; set; } = string.Empty;
+            public string AprsIsServer { get; set; } = string.Empty;
+            public int AprsIsPort { get; set; }
+            public string Latitude { get; set; } = string.Empty;
+            public string Longitude { get; set; } = string.Empty;
+        }
+
+        /// <summary>
+        /// Outcome of one received frame: Action and Reason say what was done with it, and
+        /// RepeatedPath holds the rewritten path when ShouldRepeatRf is set.
+        /// </summary>
+        public sealed class RepeaterDecision
+        {
+            public string Action { get; set; } = string.Empty;
+            public string Reason { get; set; } = string.Empty;
+            public string Source { get; set; } = string.Empty;
+            public string Destination { get; set; } = string.Empty;
+            public string OriginalPath { get; set; } = string.Empty;
+            public string InformationText { get; set; } = string.Empty;
+            public string RepeatedPath { get; set; } = string.Empty;
+            public bool ShouldRepeatRf { get; set; }
+            public bool ShouldUploadAprsIs { get; set; }
+        }
+
+        private sealed class PendingRfRepeat
+        {
+            public string Source { get; set; } = string.Empty;
+            public string Destination { get; set; } = string.Empty;
+            public string OriginalPath { get; set; } = string.Empty;
+            public string RepeatedPath { get; set; } = string.Empty;
+            public string InformationText { get; set; } = string.Empty;
+            public int TxDelayMs { get; set; }
+            public int MaxTxMs { get; set; }
+            public int EstimatedTxMs { get; set; }
+            public bool Priority { get; set; }
+            public DateTime CreatedUtc { get; set; }
+            public DateTime DueTimeUtc { get; set; }
+            public int AttemptCount { get; set; }
+        }
+
+        private sealed class PendingAprsIsUpload
+        {
+            public string Source { get; set; } = string.Empty;
+            public string Destination { get; set; } = string.Empty;
+            public string Path { get; set; } = string.Empty;
+            public string InformationText { get; set; } = string.Empty;
+            public string Line { get; set; } = string.Empty;
+            public string UploadKey { get; set; } = string.Empty;
+            public bool Priority { get; set; }
+            public DateTime CreatedUtc { get; set; }
+            public DateTime RetryAfterUtc { get; set; } = DateTime.MinValue;
+            public int AttemptCount { get; set; }
+        }
+
+        private sealed class AprsIsServerCandidate
+        {
+            public AprsIsServerCandidate(string host, int port)
+            {
+                Host = host;
+                Port = port;
+            }
+
+            public string Host { get; }
+            public int Port { get; }
+
+            public string ToDisplayString()
+            {
+                return Host + ":" + Port.ToString(CultureInfo.InvariantCulture);
+            }
+        }
 
         public event EventHandler<RepeaterRfRepeatRequestEventArgs>? RfRepeatRequested;
 
@@ -812,6 +828,46 @@ namespace PacketConsolePro
             }
 
             textBox.Text = NormalizeCallsignList(textBox.Text);
+        }
+    }
+
+    /// <summary>
+    /// Raised by RepeaterView for each RF repeat. The handler sends the frame and reports the
+    /// result with MarkSent or MarkFailed; a handler that calls neither counts as sent.
+    /// </summary>
+    public sealed class RepeaterRfRepeatRequestEventArgs : EventArgs
+    {
+        public RepeaterRfRepeatRequestEventArgs(string source, string destination, string path, string informationText, int txDelayMs, int maxTxMs)
+        {
+            Source = source;
+            Destination = destination;
+            Path = path;
+            InformationText = informationText;
+            TxDelayMs = txDelayMs;
+            MaxTxMs = maxTxMs;
+        }
+
+        public string Source { get; }
+        public string Destination { get; }
+        public string Path { get; }
+        public string InformationText { get; }
+        public int TxDelayMs { get; }
+        public int MaxTxMs { get; }
+        public bool SendAttempted { get; private set; }
+        public bool SendSucceeded { get; private set; }
+        public string FailureReason { get; private set; } = string.Empty;
+
+        public void MarkSent()
+        {
+            SendAttempted = true;
+            SendSucceeded = true;
+        }
+
+        public void MarkFailed(string reason)
+        {
+            SendAttempted = true;
+            SendSucceeded = false;
+            FailureReason = reason;
         }
     }
 }
