@@ -745,7 +745,7 @@ namespace PacketConsolePro
         {
             if (statusTimer == null)
             {
-                statusTimer = new WinFormsTimer();
+                statusTimer = new WinFormsTimer(components);
                 // The status labels and the periodic beacon checks run once a second. The timer is
                 // created once and only started if it is not already running.
                 statusTimer.Interval = 1000;
