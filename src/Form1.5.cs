@@ -28,6 +28,8 @@ namespace PacketConsolePro
         /// merges them into the internet marker list on the UI thread. It returns at once when
         /// RF-only mode is on, a fetch is still running, the centre is invalid, or the last fetch
         /// began less than 45 seconds ago.
+        /// Nothing calls it: internet markers reach only the tile map, which is drawn only in
+        /// RF-only mode; without RF only the browser map (or its fallback) shows instead.
         /// </summary>
         private void QueueAprsInternetStationsFetch(double centerLatitude, double centerLongitude)
         {
