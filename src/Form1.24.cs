@@ -655,6 +655,7 @@ namespace PacketConsolePro
                 // not missed.
                 tncSerialPort.DataReceived += TncSerialPort_DataReceived;
                 tncSerialPort.Open();
+                StartDataReceivedPollingWhereNotRaised(tncSerialPort, TncSerialPort_DataReceived);
 
                 tncSerialPortOpen = true;
                 openedTncSerialPortName = normalizedPort;
@@ -886,6 +887,42 @@ namespace PacketConsolePro
                     catch
                     {
                     }
+                }
+
+                /// <summary>
+                /// Mono's SerialPort never raises DataReceived. There a background thread calls the
+                /// handler whenever bytes wait, until the port is closed.
+                /// </summary>
+                private static void StartDataReceivedPollingWhereNotRaised(SerialPort port, SerialDataReceivedEventHandler handler)
+                {
+                    if (Type.GetType("Mono.Runtime") == null)
+                    {
+                        return;
+                    }
+
+                    Thread thread = new Thread(() =>
+                    {
+                        try
+                        {
+                            while (port.IsOpen)
+                            {
+                                if (port.BytesToRead > 0)
+                                {
+                                    handler(port, null!);
+                                }
+                                else
+                                {
+                                    Thread.Sleep(10);
+                                }
+                            }
+                        }
+                        catch
+                        {
+                            // The port was closed or disposed while polling.
+                        }
+                    });
+                    thread.IsBackground = true;
+                    thread.Start();
                 }
 
                 private void HandleRawKissRxBytes(byte[] buffer)

@@ -710,7 +710,9 @@ namespace PacketConsolePro
                 return "COM3";
             }
 
-            return comPort.Trim().ToUpperInvariant();
+            // Device paths (/dev/ttyUSB0 under Mono) are case-sensitive and stay as written.
+            string port = comPort.Trim();
+            return port.StartsWith("/") ? port : port.ToUpperInvariant();
         }
 
         /// <summary>

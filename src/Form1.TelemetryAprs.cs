@@ -701,6 +701,7 @@ namespace PacketConsolePro
                     gpsSerialPort.WriteTimeout = 500;
                     gpsSerialPort.DataReceived += GpsSerialPort_DataReceived;
                     gpsSerialPort.Open();
+                    StartDataReceivedPollingWhereNotRaised(gpsSerialPort, GpsSerialPort_DataReceived);
                     gpsReceiverText = selectedGpsPort + " / " + selectedGpsBaudRate.ToString(CultureInfo.InvariantCulture);
                     lastTncAction = "GPS receiver opened: " + gpsReceiverText;
                 }
