@@ -965,9 +965,8 @@ namespace PacketConsolePro
         /// <summary>
         /// Keeps the best candidate across frames for diagnostics. Once "ok" has been stored, only
         /// a better "ok" can replace it. Any "ok" replaces a "fail" or "short". A failed candidate
-        /// replaces another only when it ranks higher. Frames are queued only through
-        /// StoreCandidate, so a later valid frame that ranks below the stored "ok" candidate is not
-        /// queued.
+        /// replaces another only when it ranks higher. Every "ok" frame is queued, whether or not it
+        /// replaces the stored one.
         /// </summary>
         private void StoreCandidateIfBetter(int phase, int offsetBytes, int byteCount, int remainderBits, int tailPadBits, int tailPadValue, string crcStatus, string hex, int addressScore, string addressText, string addressQualityText, string transformText, byte[] frameBytesWithFcs)
         {
@@ -982,6 +981,10 @@ namespace PacketConsolePro
                 if (candidateIsCrcOk && IsBetterCrcOkCandidate(addressScore, byteCount, offsetBytes, lastCandidateAddressScore, lastCandidateBytes, lastCandidateOffsetBytes))
                 {
                     StoreCandidate(phase, offsetBytes, byteCount, remainderBits, tailPadBits, tailPadValue, crcStatus, hex, addressScore, addressText, addressQualityText, transformText, frameBytesWithFcs);
+                }
+                else if (candidateIsCrcOk)
+                {
+                    EnqueueDecodedFrameNoFcs(frameBytesWithFcs);
                 }
 
                 return;

@@ -559,9 +559,10 @@ namespace PacketConsolePro
 
                 soundcardRawCapture.AppendPllBlock(pllBlock, soundcardAfskPllDemodulator.BuildDiagnosticText());
 
-                // The downstream decoders run only on locked blocks that hold decisions. Unlocked
-                // blocks go to the hold or reset logic below.
-                if (pllBlock.IsLocked && pllBlock.ValidDecisionSampleCount > 0)
+                // The downstream decoders run on every block that holds decisions, so the block
+                // where a frame ends and the lock drops still passes its bits on. Blocks without
+                // any go to the hold or reset logic below.
+                if (pllBlock.ValidDecisionSampleCount > 0)
                 {
                     lastSoundcardPllLockUtc = DateTime.UtcNow;
                     lastSoundcardPllLockHoldUtc = lastSoundcardPllLockUtc;

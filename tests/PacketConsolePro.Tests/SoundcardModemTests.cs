@@ -33,9 +33,9 @@ public class SoundcardModemTests
     /// <summary>
     /// Places the TX audio after silence shifted by offsetSamples and captures it in 4800-byte
     /// stereo blocks. Per block, as Form1: pipeline (2 channels, gain 300 = RX level 100), 3:1
-    /// level smoothing, DCD/demod gate 18/12, PLL, and symbol clock, NRZI and AX.25 decoders only
-    /// on locked blocks. When the gate closes, the audio-phase fallback decodes the burst if no
-    /// live frame came, then every stage is reset. Returns the frames Form1 would dispatch and
+    /// level smoothing, DCD/demod gate 18/12, PLL, and symbol clock, NRZI and AX.25 decoders on
+    /// blocks that hold decisions. When the gate closes, the audio-phase fallback decodes the burst
+    /// if no live frame came, then every stage is reset. Returns the frames Form1 would dispatch and
     /// counts those the live decoders produced.
     /// </summary>
     private static List<byte[]> ReceiveAsForm1(byte[] txPcm, int offsetSamples, ref int liveTotal)
@@ -76,7 +76,7 @@ public class SoundcardModemTests
             }
 
             AfskPllDemodulatorBlock pllBlock = pll.ProcessSamples(rx.ProcessedSamples, rx.SampleCount);
-            if (!pllBlock.IsLocked || pllBlock.ValidDecisionSampleCount == 0)
+            if (pllBlock.ValidDecisionSampleCount == 0)
                 continue; // Form1 holds (or resets the bitstream path) and drops this block.
 
             AfskSymbolClockBlock symbols = clock.ProcessDecisionSamples(pllBlock.DecisionSamples, pllBlock.SampleCount);
