@@ -190,11 +190,12 @@ namespace PacketConsolePro
 
             string from = NormalizeCallsign(decodedFrame.From);
 
-            // An I frame on a BBS radio link is checked by the BBS handler, which runs after this
-            // one, keeps its own expected N(S) and copies it into the receive sequence table. The
-            // frame is left to it, so that table is not advanced a second time here.
+            // An I frame on a BBS radio link under the BBS's direct control is checked by the BBS
+            // handler, which runs after this one, keeps its own expected N(S) and copies it into
+            // the receive sequence table. The frame is left to it, so that table is not advanced a
+            // second time here. Without direct control this check and its RR/REJ own the link.
             BbsRadioLinkState radioState = GetBbsRadioLinkState(from);
-            if (radioState != null &&
+            if (radioState != null && radioState.DirectLinkControl &&
                 string.Equals(NormalizeCallsign(decodedFrame.To), radioState.LocalCallsign, StringComparison.OrdinalIgnoreCase))
             {
                 return IncomingInformationFrameSequenceResult.NotInformationFrame;

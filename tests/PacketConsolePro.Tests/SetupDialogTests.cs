@@ -1,0 +1,98 @@
+namespace PacketConsolePro.Tests;
+
+/// <summary>
+/// Job 2, station and TNC setup through the Setup button's dialog.
+/// </summary>
+public class SetupDialogTests
+{
+    /// <summary>The control on the same row as, and nearest right of, the label with this text.</summary>
+    private static T Beside<T>(Form dialog, string label) where T : Control
+    {
+        List<Control> all = Descendants(dialog).ToList();
+        Control caption = all.Single(c => c is Label && c.Text == label);
+        return all.OfType<T>().Where(c => c.Parent == caption.Parent && c.Left > caption.Left && Math.Abs(c.Top - caption.Top) <= 8).OrderBy(c => c.Left).First();
+    }
+
+    private static IEnumerable<Control> Descendants(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+    /// <summary>Clicks Setup, lets act fill the dialog while it is open, and presses OK.</summary>
+    private static void Setup(Form1 form, Action<Form> act)
+    {
+        Exception? failure = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 500 };
+        timer.Tick += (_, _) =>
+        {
+            Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "WeltaTec setup");
+            if (dialog == null)
+                return;
+            timer.Stop();
+            try
+            {
+                act(dialog);
+                dialog.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+            }
+            catch (Exception ex) { failure = ex; dialog.Close(); }
+        };
+        timer.Start();
+        TestProgram.Get<ToolStripButton>(form, "btnSetup").PerformClick();
+        if (failure != null)
+            throw failure;
+    }
+
+    [Fact]
+    public void SetupOkSavesWithBackupNewStartShowsValuesAndBlankCallsignBecomesNocall()
+    {
+        string settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "weltatec.cfg");
+        byte[]?[] saved = new[] { settings, settings + ".bak" }.Select(f => File.Exists(f) ? File.ReadAllBytes(f) : null).ToArray();
+        try
+        {
+            using (Form1 form = TestProgram.StartMainWindow())
+            {
+                Setup(form, dialog =>
+                {
+                    Beside<TextBox>(dialog, "Local callsign:").Text = "dl1abc-1";
+                    Beside<ComboBox>(dialog, "TNC mode:").SelectedItem = "KISS TNC";
+                    Beside<ComboBox>(dialog, "Serial baud rate:").SelectedItem = "9600";
+                    Beside<NumericUpDown>(dialog, "TX delay ms (500):").Value = 300;
+                    Beside<TrackBar>(dialog, "TX level:").Value = 70;
+                    Beside<NumericUpDown>(dialog, "Connect attempts (3):").Value = 4;
+                    Beside<NumericUpDown>(dialog, "I retry sec (5):").Value = 7;
+                });
+            }
+
+            string[] lines = File.ReadAllLines(settings);
+            foreach (string line in new[] { "LocalCallsign=DL1ABC-1", "TncMode=KISS TNC", "BaudRate=9600", "TxDelayMs=300", "SoundcardTxLevelPercent=70", "ConnectRetryMaxAttempts=4", "InformationRetryIntervalSeconds=7" })
+                Assert.Contains(line, lines);
+
+            // A new start shows the same values; a blank callsign is stored as NOCALL and the
+            // previous file is kept as .bak.
+            using Form1 restarted = TestProgram.StartMainWindow();
+            Setup(restarted, dialog =>
+            {
+                Assert.Equal("DL1ABC-1", Beside<TextBox>(dialog, "Local callsign:").Text);
+                Assert.Equal("KISS TNC", Beside<ComboBox>(dialog, "TNC mode:").Text);
+                Assert.Equal("9600", Beside<ComboBox>(dialog, "Serial baud rate:").Text);
+                Assert.Equal(300, Beside<NumericUpDown>(dialog, "TX delay ms (500):").Value);
+                Assert.Equal(70, Beside<TrackBar>(dialog, "TX level:").Value);
+                Assert.Equal(4, Beside<NumericUpDown>(dialog, "Connect attempts (3):").Value);
+                Assert.Equal(7, Beside<NumericUpDown>(dialog, "I retry sec (5):").Value);
+                Beside<TextBox>(dialog, "Local callsign:").Text = "   ";
+            });
+            Assert.Equal("NOCALL", TestProgram.Get<string>(restarted, "localCallsign"));
+            Assert.Contains("LocalCallsign=NOCALL", File.ReadAllLines(settings));
+            Assert.Contains("LocalCallsign=DL1ABC-1", File.ReadAllLines(settings + ".bak"));
+        }
+        finally
+        {
+            for (int i = 0; i < saved.Length; i++)
+            {
+                string path = i == 0 ? settings : settings + ".bak";
+                if (saved[i] == null)
+                    File.Delete(path);
+                else
+                    File.WriteAllBytes(path, saved[i]!);
+            }
+        }
+    }
+}
