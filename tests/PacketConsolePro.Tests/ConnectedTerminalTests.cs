@@ -79,7 +79,8 @@ public class ConnectedTerminalTests
             // No answer: the SABM goes out the set number of times, then the tab goes inactive.
             Type(form, "/C DB0TST");
             Assert.Contains(TestProgram.Get<TabControl>(form, "terminalTabs").TabPages.Cast<TabPage>(), page => page.Text == "DB0TST");
-            TestProgram.Pump(1500);
+            for (int i = 0; i < 50 && State(form, "DB0TST") != "Inactive"; i++)
+                TestProgram.Pump(100);
             Assert.Equal(new[] { "SABM DB0TST -1/-1 Connect request", "SABM DB0TST -1/-1 Connect request" }, Sent(form));
             Assert.Equal("Inactive", State(form, "DB0TST"));
 

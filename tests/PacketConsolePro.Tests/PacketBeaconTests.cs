@@ -70,7 +70,8 @@ public class PacketBeaconTests
             TestProgram.Pump(1200);
             Assert.Empty(Sent(form));
             TestProgram.Set(form, "nextBeaconUtc", DateTime.UtcNow.AddSeconds(-1));
-            TestProgram.Pump(1200);
+            for (int i = 0; i < 50 && TestProgram.Get<System.Collections.ICollection>(form, "outgoingTransmitQueue").Count == 0; i++)
+                TestProgram.Pump(100);
             Assert.Equal(new[] { "UI ID WIDE1-1 Test beacon" }, Sent(form));
             Assert.InRange((TestProgram.Get<DateTime>(form, "nextBeaconUtc") - DateTime.UtcNow).TotalSeconds, 290, 300);
         }

@@ -16,23 +16,39 @@ public class SetupDialogTests
     private static IEnumerable<Control> Descendants(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
-    /// <summary>Clicks Setup, lets act fill the dialog while it is open, and presses OK.</summary>
+    /// <summary>
+    /// Clicks Setup, waits for the GPS/APRS part that the button adds to the dialog, lets act fill
+    /// the dialog and presses OK; any other dialog that follows is closed as a failure.
+    /// </summary>
     private static void Setup(Form1 form, Action<Form> act)
     {
         Exception? failure = null;
-        using var timer = new System.Windows.Forms.Timer { Interval = 500 };
+        bool done = false;
+        DateTime shown = DateTime.MaxValue;
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
         {
-            Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "WeltaTec setup");
-            if (dialog == null)
-                return;
-            timer.Stop();
-            try
+            foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
             {
-                act(dialog);
-                dialog.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                if (open.Text != "WeltaTec setup")
+                {
+                    failure ??= new InvalidOperationException("Unexpected dialog: " + open.Text);
+                    open.Close();
+                }
+                else if (!done)
+                {
+                    shown = shown == DateTime.MaxValue ? DateTime.UtcNow : shown;
+                    if (!Descendants(open).Any(c => c.Name.StartsWith("WeltaTecGpsSetup")) && DateTime.UtcNow < shown.AddSeconds(5))
+                        return;
+                    done = true;
+                    try
+                    {
+                        act(open);
+                        open.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                    }
+                    catch (Exception ex) { failure = ex; open.Close(); }
+                }
             }
-            catch (Exception ex) { failure = ex; dialog.Close(); }
         };
         timer.Start();
         TestProgram.Get<ToolStripButton>(form, "btnSetup").PerformClick();
