@@ -190,16 +190,6 @@ namespace PacketConsolePro
 
             string from = NormalizeCallsign(decodedFrame.From);
 
-            // An I frame on a BBS radio link is checked by the BBS handler, which runs after this
-            // one, keeps its own expected N(S) and copies it into the receive sequence table. The
-            // frame is left to it, so that table is not advanced a second time here.
-            BbsRadioLinkState radioState = GetBbsRadioLinkState(from);
-            if (radioState != null &&
-                string.Equals(NormalizeCallsign(decodedFrame.To), radioState.LocalCallsign, StringComparison.OrdinalIgnoreCase))
-            {
-                return IncomingInformationFrameSequenceResult.NotInformationFrame;
-            }
-
             // As in the BBS handlers, a frame without N(S) is passed on unchecked.
             int received = NormalizeAx25SequenceValue(decodedFrame.SendSequence);
             if (received < 0)
