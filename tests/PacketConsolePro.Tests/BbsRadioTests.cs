@@ -40,9 +40,11 @@ public sealed class BbsRadioTests : IDisposable
 
     public BbsRadioTests()
     {
-        foreach (string name in new[] { "weltatec.cfg", "weltatec.cfg.bak", "heard.db" })
+        // Under the test host the GPS settings go to weltatec.cfg in Application.StartupPath.
+        foreach (string path in new[] { "weltatec.cfg", "weltatec.cfg.bak", "heard.db" }
+            .Select(name => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name))
+            .Append(Path.Combine(Application.StartupPath, "weltatec.cfg")).Distinct())
         {
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
             savedFiles[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
             File.Delete(path);
         }

@@ -1,0 +1,123 @@
+using System.IO;
+using System.Text;
+
+namespace PacketConsolePro.Tests;
+
+/// <summary>
+/// Job 14: the Nodes grid menu. The node list is kept as Node= lines in weltatec.cfg beside the
+/// program; the test starts without that file and puts back whatever was there.
+/// </summary>
+public sealed class NodesTests : IDisposable
+{
+    private readonly Dictionary<string, byte[]?> savedFiles = new();
+    private readonly string settingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "weltatec.cfg");
+
+    public NodesTests()
+    {
+        // Under the test host the GPS settings go to weltatec.cfg in Application.StartupPath.
+        foreach (string path in new[] { "weltatec.cfg", "weltatec.cfg.bak", "heard.db", "WeltaTec_TX_KISS.log" }
+            .Select(name => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name))
+            .Append(Path.Combine(Application.StartupPath, "weltatec.cfg")).Distinct())
+        {
+            savedFiles[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            File.Delete(path);
+        }
+    }
+
+    public void Dispose()
+    {
+        foreach (KeyValuePair<string, byte[]?> file in savedFiles)
+        {
+            if (file.Value == null)
+                File.Delete(file.Key);
+            else
+                File.WriteAllBytes(file.Key, file.Value);
+        }
+    }
+
+    [Fact]
+    public void AddEditRemoveAndClearChangeTheNodeLinesThatANewStartReadsAndConnectSendsSabm()
+    {
+        using (Form1 form = TestProgram.StartMainWindow())
+        {
+            DataGridView nodes = TestProgram.Get<DataGridView>(form, "nodesGrid");
+            OnDialog(form, dialog => Fill(dialog, "OK", "n0nod-5", "Hilltop"));
+            MenuItem(nodes, "Add station...").PerformClick();
+            OnDialog(form, dialog => Fill(dialog, "OK", "N0TWO", "Valley"));
+            MenuItem(nodes, "Add station...").PerformClick();
+
+            Select(nodes, "N0NOD-5");
+            OnDialog(form, dialog => Fill(dialog, "OK", "N0NOD-5", "Hilltop node"));
+            MenuItem(nodes, "Edit").PerformClick();
+            Select(nodes, "N0TWO");
+            MenuItem(nodes, "Remove").PerformClick();
+
+            // Connect opens the connect dialog for the node; confirming it sends SABM.
+            TestProgram.Set(form, "transmitTimer", new System.Windows.Forms.Timer());
+            Select(nodes, "N0NOD-5");
+            OnDialog(form, dialog => Fill(dialog, "Connect"));
+            MenuItem(nodes, "Connect").PerformClick();
+            object queue = TestProgram.Get<object>(form, "outgoingTransmitQueue");
+            Assert.Contains(((System.Collections.IEnumerable)queue).Cast<object>(), frame =>
+                TestProgram.Get<string>(frame, "Type") == "SABM" && TestProgram.Get<string>(frame, "To") == "N0NOD-5");
+        }
+
+        Assert.Equal(new[] { "N0NOD-5\tHilltop node\t" }, NodeLines());
+
+        using (Form1 form = TestProgram.StartMainWindow())
+        {
+            DataGridView nodes = TestProgram.Get<DataGridView>(form, "nodesGrid");
+            DataGridViewRow row = Assert.Single(nodes.Rows.Cast<DataGridViewRow>());
+            Assert.Equal(("N0NOD-5", "Hilltop node"), ((string)row.Cells["Call"].Value, (string)row.Cells["Info"].Value));
+
+            OnDialog(form, dialog => Fill(dialog, "Yes"));
+            MenuItem(nodes, "Clear Nodes").PerformClick();
+            Assert.Empty(nodes.Rows.Cast<DataGridViewRow>());
+        }
+
+        Assert.Empty(NodeLines());
+    }
+
+    private string[] NodeLines()
+    {
+        return File.ReadAllLines(settingsFile)
+            .Where(line => line.StartsWith("Node=", StringComparison.Ordinal))
+            .Select(line => Encoding.UTF8.GetString(Convert.FromBase64String(line.Substring(5))))
+            .ToArray();
+    }
+
+    private static ToolStripItem MenuItem(DataGridView grid, string text)
+    {
+        return grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(item => item.Text == text);
+    }
+
+    private static void Select(DataGridView grid, string callsign)
+    {
+        grid.ClearSelection();
+        grid.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells["Call"].Value == callsign).Selected = true;
+    }
+
+    /// <summary>Types the texts into the dialog's text boxes, top to bottom, and presses the button.</summary>
+    private static void Fill(Form dialog, string button, params string[] texts)
+    {
+        TextBox[] boxes = dialog.Controls.OfType<TextBox>().OrderBy(box => box.Top).ToArray();
+        for (int i = 0; i < texts.Length; i++)
+            boxes[i].Text = texts[i];
+        dialog.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
+    }
+
+    /// <summary>Acts on the next dialog the program shows over the main window.</summary>
+    private static void OnDialog(Form1 form, Action<Form> act)
+    {
+        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (sender, e) =>
+        {
+            Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Modal);
+            if (dialog == null)
+                return;
+            timer.Dispose();
+            act(dialog);
+        };
+        timer.Start();
+    }
+}
