@@ -684,7 +684,7 @@ public partial class Form1 : Form
 	{
 		if (soundcardTxRuntimeStatusTimer == null)
 		{
-			soundcardTxRuntimeStatusTimer = new System.Windows.Forms.Timer();
+			soundcardTxRuntimeStatusTimer = new System.Windows.Forms.Timer(components);
 			soundcardTxRuntimeStatusTimer.Interval = 250;
 			soundcardTxRuntimeStatusTimer.Tick += new EventHandler(SoundcardTxRuntimeStatusTimer_Tick);
 		}
