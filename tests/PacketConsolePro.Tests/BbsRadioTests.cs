@@ -89,6 +89,9 @@ public sealed class BbsRadioTests : IDisposable
 
         TestProgram.Set(form, "bbsAllowPersonalMessagesSetting", false);
         Assert.Contains("Personal messages are disabled.", Line(form, "SP N0BBS"));
+        Assert.Contains("73 de N0BBS", Line(form, "B"));
+        Assert.NotNull(WaitFor(form, f => f.To == "N0USR" && f.Type == "DISC"));
+        Hear(form, "N0USR", "N0BBS", 0x73);
 
         TestProgram.Set(form, "bbsEnabledSetting", false);
         Hear(form, "N0ABC", "N0BBS", 0x3F);
@@ -128,6 +131,9 @@ public sealed class BbsRadioTests : IDisposable
         Hear(form, "N0FWD", "N0BBS", 0x84, "Message 7 stored.\rN0FWD>\r");
         Assert.Equal("B", WaitFor(form, f => f.To == "N0FWD" && f.Type == "I")!.Info);
         Assert.Contains("folder=\"Sent\"", File.ReadAllText(Path.Combine(dataHome, "WeltaTec", "bbs.db")));
+        Hear(form, "N0FWD", "N0BBS", 0xA1);
+        Hear(form, "N0FWD", "N0BBS", 0x53);
+        Assert.NotNull(WaitFor(form, f => f.To == "N0FWD" && f.Type == "UA"));
 
         // The beacon is due once its interval has run; the status timer sends it.
         TestProgram.Set(form, "bbsNextBeaconUtc", DateTime.UtcNow);

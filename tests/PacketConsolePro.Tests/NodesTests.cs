@@ -60,6 +60,12 @@ public sealed class NodesTests : IDisposable
             object queue = TestProgram.Get<object>(form, "outgoingTransmitQueue");
             Assert.Contains(((System.Collections.IEnumerable)queue).Cast<object>(), frame =>
                 TestProgram.Get<string>(frame, "Type") == "SABM" && TestProgram.Get<string>(frame, "To") == "N0NOD-5");
+            // Disconnect on the node's new tab cancels the connect attempt.
+            TabControl tabs = TestProgram.Get<TabControl>(form, "terminalTabs");
+            TestProgram.Pump(200);
+            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(page => page.Text == "N0NOD-5");
+            TestProgram.Get<ToolStripButton>(form, "btnDisconnect").PerformClick();
+            Assert.False(((System.Collections.IDictionary)TestProgram.Get<object>(form, "connectionRetryStates")).Contains("N0NOD-5"));
         }
 
         Assert.Equal(new[] { "N0NOD-5\tHilltop node\t" }, NodeLines());
