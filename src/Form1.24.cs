@@ -1133,7 +1133,12 @@ namespace PacketConsolePro
             // acknowledgement in the tab.
             AddTerminalToTab(tabName, BuildIncomingTerminalText(decodedFrame, time), TerminalTextColor());
 
-            if (IsIncomingIFrameForThisStation(decodedFrame))
+            // A BBS link under the BBS's direct control is acknowledged by the BBS handler, with
+            // the N(R) it counts; this RR would still carry the count from before the frame.
+            BbsRadioLinkState bbsLink = GetBbsRadioLinkState(decodedFrame.From);
+            bool bbsAcknowledges = bbsLink != null && bbsLink.DirectLinkControl &&
+                string.Equals(NormalizeCallsign(decodedFrame.To), bbsLink.LocalCallsign, StringComparison.OrdinalIgnoreCase);
+            if (IsIncomingIFrameForThisStation(decodedFrame) && !bbsAcknowledges)
             {
                 // Automatically acknowledge received I frames with RR.
                 SendRrReplyToIncomingIFrame(decodedFrame, time, tabName);

@@ -190,6 +190,17 @@ namespace PacketConsolePro
 
             string from = NormalizeCallsign(decodedFrame.From);
 
+            // An I frame on a BBS radio link under the BBS's direct control is checked by the BBS
+            // handler, which runs after this one, keeps its own expected N(S) and copies it into
+            // the receive sequence table. The frame is left to it, so that table is not advanced a
+            // second time here. Without direct control this check and its RR/REJ own the link.
+            BbsRadioLinkState radioState = GetBbsRadioLinkState(from);
+            if (radioState != null && radioState.DirectLinkControl &&
+                string.Equals(NormalizeCallsign(decodedFrame.To), radioState.LocalCallsign, StringComparison.OrdinalIgnoreCase))
+            {
+                return IncomingInformationFrameSequenceResult.NotInformationFrame;
+            }
+
             // As in the BBS handlers, a frame without N(S) is passed on unchecked.
             int received = NormalizeAx25SequenceValue(decodedFrame.SendSequence);
             if (received < 0)

@@ -122,6 +122,9 @@ public sealed class BbsRadioTests : IDisposable
         Hear(form, "N0FWD", "N0BBS", 0x00, "N0FWD BBS\rN0FWD>\r");
         Frame header = WaitFor(form, f => f.To == "N0FWD" && f.Type == "I")!;
         Assert.StartsWith("SP N0XYZ @ N0FWD < N0USR $", header.Info);
+        // The forwarding link is the BBS's own: its RR counts the partner's prompt, and no other RR
+        // goes out with an older count.
+        Assert.Equal(1, WaitFor(form, f => f.To == "N0FWD" && f.Type == "RR")!.ReceiveSequence);
         Hear(form, "N0FWD", "N0BBS", 0x22, "OK\r");
         Assert.Equal("Relayed", WaitFor(form, f => f.To == "N0FWD" && f.Type == "I")!.Info);
         Hear(form, "N0FWD", "N0BBS", 0x41);
