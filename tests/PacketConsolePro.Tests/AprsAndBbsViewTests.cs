@@ -27,7 +27,7 @@ public class AprsAndBbsViewTests
         Find<TextBox>(tab).Single(t => t.Name == "aprsOutgoingMessageTextBox").Text = "hello from test";
         Find<Button>(tab).Single(b => b.Name == "aprsSendMessageToRfButton").PerformClick();
 
-        object frame = Assert.Single(TestProgram.Get<System.Collections.IEnumerable>(form, "outgoingTransmitQueue").Cast<object>());
+        object frame = Assert.Single(TestProgram.QueuedFrames(form));
         Assert.Equal("N0TEST>APREAL,WIDE1-1,WIDE2-1 UI :N0DST-7  :hello from test",
             $"{Property(frame, "From")}>{Property(frame, "To")},{Property(frame, "ViaPath")} {Property(frame, "Type")} {Property(frame, "Info")}");
     }
@@ -35,53 +35,36 @@ public class AprsAndBbsViewTests
     [Fact]
     public void BbsButtonOpensViewListsNewMessageAndDeleteRemovesItFromDatabase()
     {
-        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WeltaTec");
-        bool existed = Directory.Exists(folder);
-        Directory.CreateDirectory(folder);
-        string[] directoriesBefore = Directory.GetDirectories(folder, "*", SearchOption.AllDirectories);
-        Dictionary<string, byte[]> filesBefore = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).ToDictionary(f => f, File.ReadAllBytes);
+        // The BBS keeps bbs.db, its settings and texts in a temporary data folder.
+        using TemporaryDataFolder dataFolder = new("pcp-bbsview-");
         string subject = "Test " + Guid.NewGuid().ToString("N");
-        try
+        using Form1 form = TestProgram.StartMainWindow();
+        ClickToolbar(form, "BBS");
+        Assert.Same(TestProgram.Get<Control>(form, "bbsViewControl"), TestProgram.Get<Panel>(form, "mainContentHost").Controls[0]);
+
+        WhenDialogOpens("New BBS message", dialog =>
         {
-            using Form1 form = TestProgram.StartMainWindow();
-            ClickToolbar(form, "BBS");
-            Assert.Same(TestProgram.Get<Control>(form, "bbsViewControl"), TestProgram.Get<Panel>(form, "mainContentHost").Controls[0]);
+            List<TextBox> boxes = Find<TextBox>(dialog).ToList(); // To, @BBS, Subject, Message
+            boxes[0].Text = "N0DST";
+            boxes[2].Text = subject;
+            boxes[3].Text = "Hello BBS";
+            Find<Button>(dialog).First(b => b.Text == "Store").PerformClick();
+        });
+        TestProgram.Get<Button>(form, "bbsNewMessageButton").PerformClick();
 
-            WhenDialogOpens("New BBS message", dialog =>
-            {
-                List<TextBox> boxes = Find<TextBox>(dialog).ToList(); // To, @BBS, Subject, Message
-                boxes[0].Text = "N0DST";
-                boxes[2].Text = subject;
-                boxes[3].Text = "Hello BBS";
-                Find<Button>(dialog).First(b => b.Text == "Store").PerformClick();
-            });
-            TestProgram.Get<Button>(form, "bbsNewMessageButton").PerformClick();
+        string database = (string)TestProgram.Call(form, "ResolveBbsDatabasePath")!;
+        Assert.Contains(subject, File.ReadAllText(database));
+        SelectMessage(form, subject);
+        TestProgram.Get<Button>(form, "bbsDeleteButton").PerformClick(); // moves it to Trash
 
-            string database = (string)TestProgram.Call(form, "ResolveBbsDatabasePath")!;
-            Assert.Contains(subject, File.ReadAllText(database));
-            SelectMessage(form, subject);
-            TestProgram.Get<Button>(form, "bbsDeleteButton").PerformClick(); // moves it to Trash
+        ListBox folders = TestProgram.Get<ListBox>(form, "bbsFolderList");
+        folders.SelectedIndex = folders.Items.Cast<object>().ToList().FindIndex(item => item.ToString()!.StartsWith("Trash"));
+        SelectMessage(form, subject);
+        WhenDialogOpens("BBS", box => Find<Button>(box).First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+        TestProgram.Get<Button>(form, "bbsDeleteButton").PerformClick();
 
-            ListBox folders = TestProgram.Get<ListBox>(form, "bbsFolderList");
-            folders.SelectedIndex = folders.Items.Cast<object>().ToList().FindIndex(item => item.ToString()!.StartsWith("Trash"));
-            SelectMessage(form, subject);
-            WhenDialogOpens("BBS", box => Find<Button>(box).First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
-            TestProgram.Get<Button>(form, "bbsDeleteButton").PerformClick();
-
-            Assert.DoesNotContain(subject, File.ReadAllText(database));
-            Assert.DoesNotContain(TestProgram.Get<DataGridView>(form, "bbsMessageGrid").Rows.Cast<DataGridViewRow>(), row => (string)row.Cells["BbsSubject"].Value == subject);
-        }
-        finally
-        {
-            foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(f => !filesBefore.ContainsKey(f)))
-                File.Delete(file);
-            foreach (KeyValuePair<string, byte[]> file in filesBefore)
-                File.WriteAllBytes(file.Key, file.Value);
-            foreach (string directory in Directory.GetDirectories(folder, "*", SearchOption.AllDirectories).Except(directoriesBefore).OrderByDescending(d => d.Length))
-                Directory.Delete(directory);
-            if (!existed)
-                Directory.Delete(folder, true);
-        }
+        Assert.DoesNotContain(subject, File.ReadAllText(database));
+        Assert.DoesNotContain(TestProgram.Get<DataGridView>(form, "bbsMessageGrid").Rows.Cast<DataGridViewRow>(), row => (string)row.Cells["BbsSubject"].Value == subject);
     }
 
     private static void ClickToolbar(Form1 form, string text)
@@ -98,30 +81,9 @@ public class AprsAndBbsViewTests
     }
 
     /// <summary>Acts on the modal dialog with this title once the next button click opens it.</summary>
-    private static void WhenDialogOpens(string title, Action<Form> act)
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (s, e) =>
-        {
-            Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible);
-            if (dialog == null)
-                return;
-            timer.Dispose();
-            act(dialog);
-        };
-        timer.Start();
-    }
+    private static void WhenDialogOpens(string title, Action<Form> act) => TestProgram.WhenFormOpens(f => f.Text == title && f.Visible, act);
 
-    private static IEnumerable<T> Find<T>(Control parent) where T : Control
-    {
-        foreach (Control child in parent.Controls)
-        {
-            if (child is T match)
-                yield return match;
-            foreach (T inner in Find<T>(child))
-                yield return inner;
-        }
-    }
+    private static IEnumerable<T> Find<T>(Control parent) where T : Control => TestProgram.Descendants(parent).OfType<T>();
 
     private static object? Property(object target, string name) => target.GetType().GetProperty(name)!.GetValue(target);
 }

@@ -1,9 +1,7 @@
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace PacketConsolePro.Tests;
 
@@ -15,20 +13,13 @@ public sealed class AprsIsTests : IDisposable
 {
     private const string HeardFrame = "DL2XYZ>APRS,WIDE1-1,WIDE2-1:!4807.40N/01130.00E-test";
 
-    private readonly Dictionary<string, byte[]?> savedFiles = new();
+    // Enabling the repeater saves its settings and writes its log beside the program: put back
+    // whatever was there when the test ends.
+    private readonly KeptFiles keptFiles = KeptFiles.BesideProgram(deleteNow: true, "weltatec-repeater.cfg", "weltatec-repeater.log", "weltatec-repeater.log.1");
     private readonly TcpListener listener = new(IPAddress.Loopback, 0);
 
     public AprsIsTests()
     {
-        // Enabling the repeater saves its settings and writes its log beside the program: put
-        // back whatever was there when the test ends.
-        foreach (string name in new[] { "weltatec-repeater.cfg", "weltatec-repeater.log", "weltatec-repeater.log.1" })
-        {
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
-            savedFiles[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            File.Delete(path);
-        }
-
         listener.Start();
     }
 
@@ -37,13 +28,7 @@ public sealed class AprsIsTests : IDisposable
     public void Dispose()
     {
         listener.Stop();
-        foreach (KeyValuePair<string, byte[]?> file in savedFiles)
-        {
-            if (file.Value == null)
-                File.Delete(file.Key);
-            else
-                File.WriteAllBytes(file.Key, file.Value);
-        }
+        keptFiles.Dispose();
     }
 
     [Fact]
@@ -93,12 +78,7 @@ public sealed class AprsIsTests : IDisposable
         Assert.True(view.ProcessReceivedTnc2Line(HeardFrame).ShouldUploadAprsIs);
 
         // The upload timer runs on the message loop, as it does inside Form1.
-        Stopwatch watch = Stopwatch.StartNew();
-        while (!server.IsCompleted && watch.Elapsed < TimeSpan.FromSeconds(15))
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+        TestProgram.PumpUntil(() => server.IsCompleted, 15000);
 
         Assert.Equal(new[]
         {
@@ -137,9 +117,7 @@ public sealed class AprsIsTests : IDisposable
             text = new StreamReader(client.GetStream(), Encoding.ASCII).ReadToEnd();
         }
 
-        Stopwatch watch = Stopwatch.StartNew();
-        while (TestProgram.Get<bool>(form, "aprsIsSendInProgress") && watch.Elapsed < TimeSpan.FromSeconds(10))
-            TestProgram.Pump(20);
+        TestProgram.PumpUntil(() => !TestProgram.Get<bool>(form, "aprsIsSendInProgress"), 10000);
         return text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
     }
 

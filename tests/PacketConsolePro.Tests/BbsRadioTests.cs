@@ -12,9 +12,8 @@ namespace PacketConsolePro.Tests;
 /// </summary>
 public sealed class BbsRadioTests : IDisposable
 {
-    private readonly string dataHome = Path.Combine(Path.GetTempPath(), "pcp-bbs-" + Guid.NewGuid().ToString("N"));
-    private readonly string? savedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly Dictionary<string, byte[]?> savedFiles = new();
+    private readonly TemporaryDataFolder dataFolder = new("pcp-bbs-");
+    private readonly KeptFiles keptFiles = KeptFiles.SettingsAndHeardDatabase();
     private readonly List<Frame> sent = new();
     private int ourSend, ourReceive;
 
@@ -40,31 +39,13 @@ public sealed class BbsRadioTests : IDisposable
 
     public BbsRadioTests()
     {
-        // Under the test host the GPS settings go to weltatec.cfg in Application.StartupPath.
-        foreach (string path in new[] { "weltatec.cfg", "weltatec.cfg.bak", "heard.db" }
-            .Select(name => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name))
-            .Append(Path.Combine(Application.StartupPath, "weltatec.cfg")).Distinct())
-        {
-            savedFiles[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            File.Delete(path);
-        }
-
-        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "weltatec.cfg"), "LocalCallsign=N0BBS\n");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        File.WriteAllText(TestProgram.BesideProgram("weltatec.cfg"), "LocalCallsign=N0BBS\n");
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", savedDataHome);
-        if (Directory.Exists(dataHome))
-            Directory.Delete(dataHome, true);
-        foreach (KeyValuePair<string, byte[]?> file in savedFiles)
-        {
-            if (file.Value == null)
-                File.Delete(file.Key);
-            else
-                File.WriteAllBytes(file.Key, file.Value);
-        }
+        dataFolder.Dispose();
+        keptFiles.Dispose();
     }
 
     [Fact]
@@ -80,12 +61,12 @@ public sealed class BbsRadioTests : IDisposable
         Assert.Contains("/EX", Line(form, "Over the air"));
         Line(form, "First body line");
         Assert.Contains("Message 1 stored.", Line(form, "/EX"));
-        Assert.Contains("<Body>First body line</Body>", File.ReadAllText(Path.Combine(dataHome, "WeltaTec", "bbs.db")));
+        Assert.Contains("<Body>First body line</Body>", File.ReadAllText(Path.Combine(dataFolder.WeltaTecFolder, "bbs.db")));
 
         Assert.Contains("Over the air", Line(form, "L"));
         Assert.Contains("First body line", Line(form, "R 1"));
         Assert.Contains("Message 1 deleted.", Line(form, "K 1"));
-        Assert.Contains("folder=\"Trash\"", File.ReadAllText(Path.Combine(dataHome, "WeltaTec", "bbs.db")));
+        Assert.Contains("folder=\"Trash\"", File.ReadAllText(Path.Combine(dataFolder.WeltaTecFolder, "bbs.db")));
 
         TestProgram.Set(form, "bbsAllowPersonalMessagesSetting", false);
         Assert.Contains("Personal messages are disabled.", Line(form, "SP N0BBS"));
@@ -101,9 +82,9 @@ public sealed class BbsRadioTests : IDisposable
     [Fact]
     public void MessageForAnotherBbsIsForwardedToThePartnerAndBeaconGoesOut()
     {
-        Directory.CreateDirectory(Path.Combine(dataHome, "WeltaTec"));
+        Directory.CreateDirectory(dataFolder.WeltaTecFolder);
         File.WriteAllText(
-            Path.Combine(dataHome, "WeltaTec", "bbs-settings.xml"),
+            Path.Combine(dataFolder.WeltaTecFolder, "bbs-settings.xml"),
             "<BbsSettings><ForwardingEnabled>true</ForwardingEnabled><ForwardPartnerCallsign>N0FWD</ForwardPartnerCallsign>" +
             "<BeaconEnabled>true</BeaconEnabled><BeaconText>{CALLSIGN} mailbox</BeaconText></BbsSettings>");
         using Form1 form = Start();
@@ -133,7 +114,7 @@ public sealed class BbsRadioTests : IDisposable
         Assert.Equal("\x1a\r", WaitFor(form, f => f.To == "N0FWD" && f.Type == "I")!.Info);
         Hear(form, "N0FWD", "N0BBS", 0x84, "Message 7 stored.\rN0FWD>\r");
         Assert.Equal("B", WaitFor(form, f => f.To == "N0FWD" && f.Type == "I")!.Info);
-        Assert.Contains("folder=\"Sent\"", File.ReadAllText(Path.Combine(dataHome, "WeltaTec", "bbs.db")));
+        Assert.Contains("folder=\"Sent\"", File.ReadAllText(Path.Combine(dataFolder.WeltaTecFolder, "bbs.db")));
         Hear(form, "N0FWD", "N0BBS", 0xA1);
         Hear(form, "N0FWD", "N0BBS", 0x53);
         Assert.NotNull(WaitFor(form, f => f.To == "N0FWD" && f.Type == "UA"));
@@ -147,9 +128,7 @@ public sealed class BbsRadioTests : IDisposable
     private Form1 Start()
     {
         Form1 form = TestProgram.StartMainWindow();
-        // A timer that is never wired stands in for the transmit timer, so queued frames stay
-        // where the test reads them.
-        TestProgram.Set(form, "transmitTimer", new System.Windows.Forms.Timer());
+        TestProgram.HoldTransmitTimer(form);
         return form;
     }
 
@@ -203,25 +182,6 @@ public sealed class BbsRadioTests : IDisposable
         return null;
     }
 
-    private static void Hear(Form1 form, string from, string to, byte control, string? info = null)
-    {
-        List<byte> frame = new List<byte>();
-        frame.AddRange(Address(to, false));
-        frame.AddRange(Address(from, true));
-        frame.Add(control);
-        if (info != null)
-        {
-            frame.Add(0xF0);
-            frame.AddRange(Encoding.ASCII.GetBytes(info));
-        }
-
-        TestProgram.Call(form, "DispatchSoundcardDecodedAx25Frame", frame.ToArray());
-    }
-
-    private static IEnumerable<byte> Address(string callsign, bool last)
-    {
-        foreach (char c in callsign.PadRight(6))
-            yield return (byte)(c << 1);
-        yield return (byte)(last ? 0x61 : 0x60);
-    }
+    private static void Hear(Form1 form, string from, string to, byte control, string? info = null) =>
+        TestProgram.Call(form, "DispatchSoundcardDecodedAx25Frame", TestProgram.Ax25Frame(from, to, control, info));
 }

@@ -26,12 +26,9 @@ public class ConnectedTerminalSequenceTests
     // An I frame DL2XYZ>DL1ABC with the given N(S), decoded and checked as the receive path does.
     private static string CheckReceivedIFrame(Form1 form, int sendSequence)
     {
-        byte[] ax25 = Address("DL1ABC", 0xE0).Concat(Address("DL2XYZ", 0x61))
+        byte[] ax25 = TestProgram.Ax25Address("DL1ABC", 0xE0).Concat(TestProgram.Ax25Address("DL2XYZ", 0x61))
             .Concat(new[] { (byte)(sendSequence << 1), (byte)0xF0 }).Concat(System.Text.Encoding.ASCII.GetBytes("hi")).ToArray();
         object decoded = TestProgram.Call(form, "DecodeAx25Frame", ax25)!;
         return TestProgram.Call(form, "CheckIncomingInformationFrameSequence", decoded)!.ToString();
     }
-
-    internal static byte[] Address(string callsign, byte ssidByte) =>
-        callsign.PadRight(6).Select(c => (byte)(c << 1)).Append(ssidByte).ToArray();
 }

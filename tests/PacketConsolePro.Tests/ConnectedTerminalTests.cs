@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace PacketConsolePro.Tests;
 
 /// <summary>
@@ -9,17 +7,10 @@ namespace PacketConsolePro.Tests;
 /// </summary>
 public class ConnectedTerminalTests
 {
-    private static void Hold(Form1 form) => TestProgram.Set(form, "transmitTimer", new System.Windows.Forms.Timer());
-
     /// <summary>Takes the frames queued so far as "TYPE TO NS/NR info".</summary>
-    private static List<string> Sent(Form1 form)
-    {
-        var queue = (System.Collections.IEnumerable)TestProgram.Get<object>(form, "outgoingTransmitQueue");
-        var frames = queue.Cast<object>().Select(f => TestProgram.Get<string>(f, "Type") + " " + TestProgram.Get<string>(f, "To") + " " +
-            TestProgram.Get<int>(f, "SendSequence") + "/" + TestProgram.Get<int>(f, "ReceiveSequence") + " " + TestProgram.Get<string>(f, "Info")).ToList();
-        TestProgram.Call(form, "ClearOutgoingTransmitQueue");
-        return frames;
-    }
+    private static List<string> Sent(Form1 form) =>
+        TestProgram.TakeQueuedFrames(form, f => TestProgram.Get<string>(f, "Type") + " " + TestProgram.Get<string>(f, "To") + " " +
+            TestProgram.Get<int>(f, "SendSequence") + "/" + TestProgram.Get<int>(f, "ReceiveSequence") + " " + TestProgram.Get<string>(f, "Info"));
 
     private static void Type(Form1 form, string line)
     {
@@ -27,41 +18,10 @@ public class ConnectedTerminalTests
         TestProgram.Call(form, "SendInputLine");
     }
 
-    private static byte[] Address(string call, bool last)
-    {
-        string[] parts = call.Split('-');
-        byte[] bytes = Encoding.ASCII.GetBytes(parts[0].PadRight(6)).Select(b => (byte)(b << 1)).ToList().Concat(new byte[1]).ToArray();
-        bytes[6] = (byte)(0x60 | ((parts.Length > 1 ? int.Parse(parts[1]) : 0) << 1) | (last ? 1 : 0));
-        return bytes;
-    }
-
     private static void Receive(Form1 form, string from, string to, byte control, string? info = null)
     {
-        var frame = new List<byte>(Address(to, false));
-        frame.AddRange(Address(from, true));
-        frame.Add(control);
-        if (info != null)
-        {
-            frame.Add(0xF0);
-            frame.AddRange(Encoding.ASCII.GetBytes(info));
-        }
-        TestProgram.Call(form, "ProcessSoundcardDecodedAx25Frame", frame.ToArray());
+        TestProgram.Call(form, "ProcessSoundcardDecodedAx25Frame", TestProgram.Ax25Frame(from, to, control, info));
         TestProgram.Pump(100);
-    }
-
-    /// <summary>The BBS writes bbs.db, its log and texts under LocalApplicationData.</summary>
-    private static Dictionary<string, byte[]> Snapshot(string folder) =>
-        Directory.Exists(folder) ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories).ToDictionary(f => f, File.ReadAllBytes) : new Dictionary<string, byte[]>();
-
-    private static void Restore(string folder, Dictionary<string, byte[]> snapshot)
-    {
-        foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-        {
-            if (snapshot.TryGetValue(file, out byte[]? content))
-                File.WriteAllBytes(file, content);
-            else
-                File.Delete(file);
-        }
     }
 
     private static string State(Form1 form, string call) => (string)TestProgram.Call(form, "GetConnectedStationState", call)!;
@@ -70,7 +30,7 @@ public class ConnectedTerminalTests
     public void ConnectRetriesThenLinksSendsNumberedLinesAndDisconnects()
     {
         using Form1 form = TestProgram.StartMainWindow();
-        Hold(form);
+        TestProgram.HoldTransmitTimer(form);
         TestProgram.Set(form, "localCallsign", "DL1ABC");
         TestProgram.Set(form, "ConnectRetryMaxAttempts", 2);
         TestProgram.Set(form, "ConnectRetryIntervalMilliseconds", 300);
@@ -79,8 +39,7 @@ public class ConnectedTerminalTests
             // No answer: the SABM goes out the set number of times, then the tab goes inactive.
             Type(form, "/C DB0TST");
             Assert.Contains(TestProgram.Get<TabControl>(form, "terminalTabs").TabPages.Cast<TabPage>(), page => page.Text == "DB0TST");
-            for (int i = 0; i < 50 && State(form, "DB0TST") != "Inactive"; i++)
-                TestProgram.Pump(100);
+            TestProgram.PumpUntil(() => State(form, "DB0TST") == "Inactive", 5000);
             Assert.Equal(new[] { "SABM DB0TST -1/-1 Connect request", "SABM DB0TST -1/-1 Connect request" }, Sent(form));
             Assert.Equal("Inactive", State(form, "DB0TST"));
 
@@ -119,10 +78,10 @@ public class ConnectedTerminalTests
     [Fact]
     public void BbsOnLocalCallsignAcknowledgesEachIFrameWithTheNextNr()
     {
-        string dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WeltaTec");
-        Dictionary<string, byte[]> before = Snapshot(dataFolder);
+        // The BBS writes bbs.db, its log and texts to a temporary data folder.
+        using TemporaryDataFolder dataFolder = new("pcp-terminal-");
         using Form1 form = TestProgram.StartMainWindow();
-        Hold(form);
+        TestProgram.HoldTransmitTimer(form);
         TestProgram.Set(form, "localCallsign", "DB0TST");
         try
         {
@@ -142,7 +101,6 @@ public class ConnectedTerminalTests
         {
             TestProgram.Call(form, "StopInformationRetryForStation", "DL1ABC");
             TestProgram.Call(form, "DropBbsRadioSessionForStation", "DL1ABC", "test end");
-            Restore(dataFolder, before);
         }
     }
 }

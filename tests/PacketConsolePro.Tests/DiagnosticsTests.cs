@@ -8,41 +8,24 @@ namespace PacketConsolePro.Tests;
 /// </summary>
 public sealed class DiagnosticsTests : IDisposable
 {
-    private readonly string dataHome = Path.Combine(Path.GetTempPath(), "pcp-diag-" + Guid.NewGuid().ToString("N"));
-    private readonly string? savedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly TemporaryDataFolder dataFolder = new("pcp-diag-");
 
-    public DiagnosticsTests()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", savedDataHome);
-        if (Directory.Exists(dataHome))
-            Directory.Delete(dataHome, true);
-    }
+    public void Dispose() => dataFolder.Dispose();
 
     [Fact]
     public void DialogShowsTheCurrentStateCopiesItAndTheLogIsWritten()
     {
         using Form1 form = TestProgram.StartMainWindow();
         string status = string.Empty;
-        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (sender, e) =>
+        TestProgram.WhenDialogOpens(form, dialog =>
         {
-            Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Modal);
-            if (dialog == null)
-                return;
-            timer.Dispose();
             status = dialog.Controls.OfType<TextBox>().Single().Text;
-            dialog.Controls.OfType<Button>().Single(b => b.Text == "Copy status").PerformClick();
-            dialog.Controls.OfType<Button>().Single(b => b.Text == "Close").PerformClick();
-        };
-        timer.Start();
+            TestProgram.Press(dialog, "Copy status");
+            TestProgram.Press(dialog, "Close");
+        });
         TestProgram.Get<ToolStripButton>(form, "btnDiagnostic").PerformClick();
 
-        string logFolder = Path.Combine(dataHome, "WeltaTec", "DiagnosticLogs");
+        string logFolder = Path.Combine(dataFolder.WeltaTecFolder, "DiagnosticLogs");
         Assert.Contains("Status: active", status);
         Assert.Contains("Folder: " + logFolder, status);
         Assert.Contains("Mode: " + TestProgram.Get<string>(form, "selectedTncMode"), status);

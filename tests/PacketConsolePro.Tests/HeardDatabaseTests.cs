@@ -1,6 +1,3 @@
-using System.IO;
-using System.Text;
-
 namespace PacketConsolePro.Tests;
 
 /// <summary>
@@ -9,31 +6,10 @@ namespace PacketConsolePro.Tests;
 /// </summary>
 public sealed class HeardDatabaseTests : IDisposable
 {
-    private readonly Dictionary<string, byte[]?> savedFiles = new();
-    private readonly string heardDb = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "heard.db");
+    private readonly KeptFiles keptFiles = KeptFiles.SettingsAndHeardDatabase();
+    private readonly string heardDb = TestProgram.BesideProgram("heard.db");
 
-    public HeardDatabaseTests()
-    {
-        // Under the test host the GPS settings go to weltatec.cfg in Application.StartupPath.
-        foreach (string path in new[] { "heard.db", "weltatec.cfg", "weltatec.cfg.bak" }
-            .Select(name => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name))
-            .Append(Path.Combine(Application.StartupPath, "weltatec.cfg")).Distinct())
-        {
-            savedFiles[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            File.Delete(path);
-        }
-    }
-
-    public void Dispose()
-    {
-        foreach (KeyValuePair<string, byte[]?> file in savedFiles)
-        {
-            if (file.Value == null)
-                File.Delete(file.Key);
-            else
-                File.WriteAllBytes(file.Key, file.Value);
-        }
-    }
+    public void Dispose() => keptFiles.Dispose();
 
     [Fact]
     public void HeardStationsAreListedWithCountsAndCopyDeleteAndClearChangeHeardDb()
@@ -69,33 +45,9 @@ public sealed class HeardDatabaseTests : IDisposable
     }
 
     /// <summary>Answers Yes to the confirmation the next action asks for.</summary>
-    private static void AnswerYes(Form1 form)
-    {
-        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (sender, e) =>
-        {
-            Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Modal);
-            if (dialog == null)
-                return;
-            timer.Dispose();
-            dialog.Controls.OfType<Button>().Single(b => b.Text == "Yes").PerformClick();
-        };
-        timer.Start();
-    }
+    private static void AnswerYes(Form1 form) => TestProgram.WhenDialogOpens(form, dialog => TestProgram.Press(dialog, "Yes"));
 
     /// <summary>A UI frame from the station to CQ, handed over as the sound card decodes it.</summary>
-    private static void Hear(Form1 form, string from)
-    {
-        List<byte> frame = new List<byte>();
-        foreach (char c in "CQ    ")
-            frame.Add((byte)(c << 1));
-        frame.Add(0x60);
-        foreach (char c in from.PadRight(6))
-            frame.Add((byte)(c << 1));
-        frame.Add(0x61);
-        frame.Add(0x03);
-        frame.Add(0xF0);
-        frame.AddRange(Encoding.ASCII.GetBytes("hello"));
-        TestProgram.Call(form, "DispatchSoundcardDecodedAx25Frame", frame.ToArray());
-    }
+    private static void Hear(Form1 form, string from) =>
+        TestProgram.Call(form, "DispatchSoundcardDecodedAx25Frame", TestProgram.Ax25Frame(from, "CQ", 0x03, "hello"));
 }

@@ -1,7 +1,3 @@
-using System.Diagnostics;
-using System.IO;
-using System.Threading;
-
 namespace PacketConsolePro.Tests;
 
 /// <summary>
@@ -10,30 +6,9 @@ namespace PacketConsolePro.Tests;
 /// </summary>
 public sealed class KissDebugTests : IDisposable
 {
-    private readonly Dictionary<string, byte[]?> savedFiles = new();
+    private readonly KeptFiles keptFiles = KeptFiles.SettingsAndHeardDatabase("WeltaTec_TX_KISS.log");
 
-    public KissDebugTests()
-    {
-        // Under the test host the GPS settings go to weltatec.cfg in Application.StartupPath.
-        foreach (string path in new[] { "WeltaTec_TX_KISS.log", "heard.db", "weltatec.cfg", "weltatec.cfg.bak" }
-            .Select(name => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name))
-            .Append(Path.Combine(Application.StartupPath, "weltatec.cfg")).Distinct())
-        {
-            savedFiles[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            File.Delete(path);
-        }
-    }
-
-    public void Dispose()
-    {
-        foreach (KeyValuePair<string, byte[]?> file in savedFiles)
-        {
-            if (file.Value == null)
-                File.Delete(file.Key);
-            else
-                File.WriteAllBytes(file.Key, file.Value);
-        }
-    }
+    public void Dispose() => keptFiles.Dispose();
 
     [Fact]
     public void LastSentFrameIsShownInHexAndPastedHexIsDecodedAsReceivedOrReported()
@@ -41,31 +16,26 @@ public sealed class KissDebugTests : IDisposable
         using Form1 form = TestProgram.StartMainWindow();
         TestProgram.Get<TextBox>(form, "inputTextBox").Text = "kiss check";
         TestProgram.Get<ToolStripButton>(form, "btnSend").PerformClick();
-        Stopwatch watch = Stopwatch.StartNew();
-        while (TestProgram.Get<string>(form, "lastKissFrameHex").Length == 0 && watch.ElapsedMilliseconds < 5000)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
+        TestProgram.PumpUntil(() => TestProgram.Get<string>(form, "lastKissFrameHex").Length > 0, 5000);
 
         string shown = string.Empty;
         string afterBadHex = "not decoded";
         int reports = 0;
-        OnDialog(new Form[] { form }, kiss =>
+        TestProgram.WhenDialogOpens(form, kiss =>
         {
             TextBox[] boxes = kiss.Controls.OfType<TextBox>().OrderBy(box => box.Top).ToArray();
             shown = boxes[0].Text;
 
             boxes[1].Text = "C0 00 ZZ C0";
-            OnDialog(new Form[] { form, kiss }, report => { reports++; Press(report, "OK"); });
-            Press(kiss, "Decode as RX");
+            TestProgram.WhenDialogOpens(new Form[] { form, kiss }, report => { reports++; TestProgram.Press(report, "OK"); });
+            TestProgram.Press(kiss, "Decode as RX");
             afterBadHex = TestProgram.Get<string>(form, "lastDecodedRxFrameText");
 
             // N0KSS>CQ, UI frame "pasted".
             boxes[1].Text = "C0 00 86 A2 40 40 40 40 60 9C 60 96 A6 A6 40 61 03 F0 70 61 73 74 65 64 C0";
-            OnDialog(new Form[] { form, kiss }, decoded => { reports++; Press(decoded, "OK"); });
-            Press(kiss, "Decode as RX");
-            Press(kiss, "Close");
+            TestProgram.WhenDialogOpens(new Form[] { form, kiss }, decoded => { reports++; TestProgram.Press(decoded, "OK"); });
+            TestProgram.Press(kiss, "Decode as RX");
+            TestProgram.Press(kiss, "Close");
         });
         TestProgram.Get<ToolStripButton>(form, "btnKiss").PerformClick();
 
@@ -78,25 +48,5 @@ public sealed class KissDebugTests : IDisposable
         DataGridView monitor = TestProgram.Get<DataGridView>(form, "packetMonitorGrid");
         DataGridViewRow row = monitor.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == "N0KSS");
         Assert.Equal(("CQ", "UI", "pasted"), ((string)row.Cells[2].Value, (string)row.Cells[4].Value, (string)row.Cells[5].Value));
-    }
-
-    private static void Press(Form dialog, string button)
-    {
-        dialog.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
-    }
-
-    /// <summary>Acts on the next modal dialog that is not one of the given windows.</summary>
-    private static void OnDialog(Form[] open, Action<Form> act)
-    {
-        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (sender, e) =>
-        {
-            Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && !open.Contains(f));
-            if (dialog == null)
-                return;
-            timer.Dispose();
-            act(dialog);
-        };
-        timer.Start();
     }
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text;
 
 namespace PacketConsolePro.Tests;
@@ -9,31 +8,10 @@ namespace PacketConsolePro.Tests;
 /// </summary>
 public sealed class NodesTests : IDisposable
 {
-    private readonly Dictionary<string, byte[]?> savedFiles = new();
-    private readonly string settingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "weltatec.cfg");
+    private readonly KeptFiles keptFiles = KeptFiles.SettingsAndHeardDatabase("WeltaTec_TX_KISS.log");
+    private readonly string settingsFile = TestProgram.BesideProgram("weltatec.cfg");
 
-    public NodesTests()
-    {
-        // Under the test host the GPS settings go to weltatec.cfg in Application.StartupPath.
-        foreach (string path in new[] { "weltatec.cfg", "weltatec.cfg.bak", "heard.db", "WeltaTec_TX_KISS.log" }
-            .Select(name => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name))
-            .Append(Path.Combine(Application.StartupPath, "weltatec.cfg")).Distinct())
-        {
-            savedFiles[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            File.Delete(path);
-        }
-    }
-
-    public void Dispose()
-    {
-        foreach (KeyValuePair<string, byte[]?> file in savedFiles)
-        {
-            if (file.Value == null)
-                File.Delete(file.Key);
-            else
-                File.WriteAllBytes(file.Key, file.Value);
-        }
-    }
+    public void Dispose() => keptFiles.Dispose();
 
     [Fact]
     public void AddEditRemoveAndClearChangeTheNodeLinesThatANewStartReadsAndConnectSendsSabm()
@@ -41,24 +19,23 @@ public sealed class NodesTests : IDisposable
         using (Form1 form = TestProgram.StartMainWindow())
         {
             DataGridView nodes = TestProgram.Get<DataGridView>(form, "nodesGrid");
-            OnDialog(form, dialog => Fill(dialog, "OK", "n0nod-5", "Hilltop"));
+            TestProgram.WhenDialogOpens(form, dialog => Fill(dialog, "OK", "n0nod-5", "Hilltop"));
             MenuItem(nodes, "Add station...").PerformClick();
-            OnDialog(form, dialog => Fill(dialog, "OK", "N0TWO", "Valley"));
+            TestProgram.WhenDialogOpens(form, dialog => Fill(dialog, "OK", "N0TWO", "Valley"));
             MenuItem(nodes, "Add station...").PerformClick();
 
             Select(nodes, "N0NOD-5");
-            OnDialog(form, dialog => Fill(dialog, "OK", "N0NOD-5", "Hilltop node"));
+            TestProgram.WhenDialogOpens(form, dialog => Fill(dialog, "OK", "N0NOD-5", "Hilltop node"));
             MenuItem(nodes, "Edit").PerformClick();
             Select(nodes, "N0TWO");
             MenuItem(nodes, "Remove").PerformClick();
 
             // Connect opens the connect dialog for the node; confirming it sends SABM.
-            TestProgram.Set(form, "transmitTimer", new System.Windows.Forms.Timer());
+            TestProgram.HoldTransmitTimer(form);
             Select(nodes, "N0NOD-5");
-            OnDialog(form, dialog => Fill(dialog, "Connect"));
+            TestProgram.WhenDialogOpens(form, dialog => Fill(dialog, "Connect"));
             MenuItem(nodes, "Connect").PerformClick();
-            object queue = TestProgram.Get<object>(form, "outgoingTransmitQueue");
-            Assert.Contains(((System.Collections.IEnumerable)queue).Cast<object>(), frame =>
+            Assert.Contains(TestProgram.QueuedFrames(form), frame =>
                 TestProgram.Get<string>(frame, "Type") == "SABM" && TestProgram.Get<string>(frame, "To") == "N0NOD-5");
             // Disconnect on the node's new tab cancels the connect attempt.
             TabControl tabs = TestProgram.Get<TabControl>(form, "terminalTabs");
@@ -76,7 +53,7 @@ public sealed class NodesTests : IDisposable
             DataGridViewRow row = Assert.Single(nodes.Rows.Cast<DataGridViewRow>());
             Assert.Equal(("N0NOD-5", "Hilltop node"), ((string)row.Cells["Call"].Value, (string)row.Cells["Info"].Value));
 
-            OnDialog(form, dialog => Fill(dialog, "Yes"));
+            TestProgram.WhenDialogOpens(form, dialog => Fill(dialog, "Yes"));
             MenuItem(nodes, "Clear Nodes").PerformClick();
             Assert.Empty(nodes.Rows.Cast<DataGridViewRow>());
         }
@@ -109,21 +86,6 @@ public sealed class NodesTests : IDisposable
         TextBox[] boxes = dialog.Controls.OfType<TextBox>().OrderBy(box => box.Top).ToArray();
         for (int i = 0; i < texts.Length; i++)
             boxes[i].Text = texts[i];
-        dialog.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
-    }
-
-    /// <summary>Acts on the next dialog the program shows over the main window.</summary>
-    private static void OnDialog(Form1 form, Action<Form> act)
-    {
-        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (sender, e) =>
-        {
-            Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Modal);
-            if (dialog == null)
-                return;
-            timer.Dispose();
-            act(dialog);
-        };
-        timer.Start();
+        TestProgram.Press(dialog, button);
     }
 }

@@ -7,14 +7,9 @@ namespace PacketConsolePro.Tests;
 public class PacketBeaconTests
 {
     /// <summary>Takes the frames queued so far as "TYPE TO VIA info".</summary>
-    private static List<string> Sent(Form1 form)
-    {
-        var queue = (System.Collections.IEnumerable)TestProgram.Get<object>(form, "outgoingTransmitQueue");
-        var frames = queue.Cast<object>().Select(f => TestProgram.Get<string>(f, "Type") + " " + TestProgram.Get<string>(f, "To") + " " +
-            TestProgram.Get<string>(f, "ViaPath") + " " + TestProgram.Get<string>(f, "Info")).ToList();
-        TestProgram.Call(form, "ClearOutgoingTransmitQueue");
-        return frames;
-    }
+    private static List<string> Sent(Form1 form) =>
+        TestProgram.TakeQueuedFrames(form, f => TestProgram.Get<string>(f, "Type") + " " + TestProgram.Get<string>(f, "To") + " " +
+            TestProgram.Get<string>(f, "ViaPath") + " " + TestProgram.Get<string>(f, "Info"));
 
     /// <summary>The control on the same row as, and nearest right of, the label with this text.</summary>
     private static T Beside<T>(Control parent, string label) where T : Control
@@ -26,39 +21,25 @@ public class PacketBeaconTests
     [Fact]
     public void BeaconDialogSavesSettingsSendsNowAndBeaconGoesOutWhenDue()
     {
-        string settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "weltatec.cfg");
-        byte[]?[] saved = new[] { settings, settings + ".bak" }.Select(f => File.Exists(f) ? File.ReadAllBytes(f) : null).ToArray();
+        string settings = TestProgram.BesideProgram("weltatec.cfg");
+        using KeptFiles keptFiles = KeptFiles.BesideProgram(deleteNow: false, "weltatec.cfg", "weltatec.cfg.bak");
         using Form1 form = TestProgram.StartMainWindow();
-        TestProgram.Set(form, "transmitTimer", new System.Windows.Forms.Timer());
+        TestProgram.HoldTransmitTimer(form);
         TestProgram.Set(form, "localCallsign", "DL1ABC");
         try
         {
             List<string> sentNow = new();
-            Exception? failure = null;
-            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (_, _) =>
+            TestProgram.WhileDialogOpen(TestProgram.Get<ToolStripButton>(form, "btnBeacon").PerformClick, "Beacon setup", dialog =>
             {
-                Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Beacon setup");
-                if (dialog == null)
-                    return;
-                timer.Stop();
-                try
-                {
-                    GroupBox packet = dialog.Controls.OfType<GroupBox>().Single(g => g.Text == "Packet beacon");
-                    Beside<ComboBox>(packet, "Interval:").SelectedItem = "5 min";
-                    Beside<TextBox>(packet, "Destination:").Text = "id";
-                    Beside<TextBox>(packet, "Via:").Text = "wide1-1";
-                    Beside<TextBox>(packet, "Text:").Text = "Test beacon";
-                    packet.Controls.OfType<Button>().Single(b => b.Text == "Send").PerformClick();
-                    sentNow = Sent(form);
-                    dialog.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
-                }
-                catch (Exception ex) { failure = ex; dialog.Close(); }
-            };
-            timer.Start();
-            TestProgram.Get<ToolStripButton>(form, "btnBeacon").PerformClick();
-            if (failure != null)
-                throw failure;
+                GroupBox packet = dialog.Controls.OfType<GroupBox>().Single(g => g.Text == "Packet beacon");
+                Beside<ComboBox>(packet, "Interval:").SelectedItem = "5 min";
+                Beside<TextBox>(packet, "Destination:").Text = "id";
+                Beside<TextBox>(packet, "Via:").Text = "wide1-1";
+                Beside<TextBox>(packet, "Text:").Text = "Test beacon";
+                TestProgram.Press(packet, "Send");
+                sentNow = Sent(form);
+                TestProgram.Press(dialog, "OK");
+            });
 
             Assert.Equal(new[] { "UI ID WIDE1-1 Test beacon" }, sentNow);
             string[] lines = File.ReadAllLines(settings);
@@ -70,22 +51,13 @@ public class PacketBeaconTests
             TestProgram.Pump(1200);
             Assert.Empty(Sent(form));
             TestProgram.Set(form, "nextBeaconUtc", DateTime.UtcNow.AddSeconds(-1));
-            for (int i = 0; i < 50 && TestProgram.Get<System.Collections.ICollection>(form, "outgoingTransmitQueue").Count == 0; i++)
-                TestProgram.Pump(100);
+            TestProgram.PumpUntil(() => TestProgram.QueuedFrames(form).Count > 0, 5000);
             Assert.Equal(new[] { "UI ID WIDE1-1 Test beacon" }, Sent(form));
             Assert.InRange((TestProgram.Get<DateTime>(form, "nextBeaconUtc") - DateTime.UtcNow).TotalSeconds, 290, 300);
         }
         finally
         {
             TestProgram.Set(form, "beaconEnabled", false);
-            for (int i = 0; i < saved.Length; i++)
-            {
-                string path = i == 0 ? settings : settings + ".bak";
-                if (saved[i] == null)
-                    File.Delete(path);
-                else
-                    File.WriteAllBytes(path, saved[i]!);
-            }
         }
     }
 }

@@ -1,37 +1,14 @@
-using System.Diagnostics;
-using System.IO;
-using System.Threading;
-
 namespace PacketConsolePro.Tests;
 
 public sealed class RepeaterViewTests : IDisposable
 {
     private const string AprsFrame = "DL2XYZ>APRS,WIDE1-1,WIDE2-1:!4807.40N/01130.00E-test";
 
-    private readonly Dictionary<string, byte[]?> savedFiles = new();
+    // The view keeps its settings and log beside the program: start without them and put back
+    // whatever was there when the test ends.
+    private readonly KeptFiles keptFiles = KeptFiles.BesideProgram(deleteNow: true, "weltatec-repeater.cfg", "weltatec-repeater.log", "weltatec-repeater.log.1");
 
-    public RepeaterViewTests()
-    {
-        // The view keeps its settings and log beside the program: start without them and put back
-        // whatever was there when the test ends.
-        foreach (string name in new[] { "weltatec-repeater.cfg", "weltatec-repeater.log", "weltatec-repeater.log.1" })
-        {
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
-            savedFiles[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            File.Delete(path);
-        }
-    }
-
-    public void Dispose()
-    {
-        foreach (KeyValuePair<string, byte[]?> file in savedFiles)
-        {
-            if (file.Value == null)
-                File.Delete(file.Key);
-            else
-                File.WriteAllBytes(file.Key, file.Value);
-        }
-    }
+    public void Dispose() => keptFiles.Dispose();
 
     [Fact]
     public void Wide1FrameIsRepeatedOnceAndBlockedCallIsDropped()
@@ -71,12 +48,7 @@ public sealed class RepeaterViewTests : IDisposable
 
         // The repeat timer runs on the message loop, as it does inside Form1.
         Label dropped = Find<Label>(view, "droppedValueLabel");
-        Stopwatch watch = Stopwatch.StartNew();
-        while (dropped.Text == "0" && watch.Elapsed < TimeSpan.FromSeconds(20))
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+        TestProgram.PumpUntil(() => dropped.Text != "0", 20000);
 
         Assert.Equal(new[] { "DL1ABC-3*,WIDE2-1", "DL1ABC-3*,WIDE2-1", "DL1ABC-3*,WIDE2-1" }, requestedPaths);
         Assert.Equal("1", dropped.Text);
@@ -97,7 +69,7 @@ public sealed class RepeaterViewTests : IDisposable
             Find<Button>(view, "applyButton").PerformClick();
         }
 
-        Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "weltatec-repeater.cfg")));
+        Assert.True(File.Exists(TestProgram.BesideProgram("weltatec-repeater.cfg")));
         using RepeaterView reloaded = new RepeaterView();
         RepeaterView.RepeaterSettings settings = reloaded.GetCurrentSettings();
         Assert.Equal("DL1ABC", settings.Callsign);

@@ -1,31 +1,11 @@
-using System.IO;
-
 namespace PacketConsolePro.Tests;
 
 public sealed class SerialKissReceiveTests : IDisposable
 {
-    private readonly Dictionary<string, byte[]?> savedFiles = new();
+    // Received frames go to heard.db and the KISS RX log beside the program: put back what was there.
+    private readonly KeptFiles keptFiles = KeptFiles.BesideProgram(deleteNow: false, "heard.db", "WeltaTec_RX_KISS.log", "weltatec.cfg");
 
-    public SerialKissReceiveTests()
-    {
-        // Received frames go to heard.db and the KISS RX log beside the program: put back what was there.
-        foreach (string name in new[] { "heard.db", "WeltaTec_RX_KISS.log", "weltatec.cfg" })
-        {
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
-            savedFiles[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-        }
-    }
-
-    public void Dispose()
-    {
-        foreach (KeyValuePair<string, byte[]?> file in savedFiles)
-        {
-            if (file.Value == null)
-                File.Delete(file.Key);
-            else
-                File.WriteAllBytes(file.Key, file.Value);
-        }
-    }
+    public void Dispose() => keptFiles.Dispose();
 
     [Fact]
     public void ReceivedKissFrameReachesPacketMonitorAndHeard()
@@ -33,7 +13,7 @@ public sealed class SerialKissReceiveTests : IDisposable
         using Form1 form = TestProgram.StartMainWindow();
 
         // UI frame DL2XYZ>APRS:hello as the serial port delivers it, with idle FENDs around it.
-        byte[] ax25 = ConnectedTerminalSequenceTests.Address("APRS", 0xE0).Concat(ConnectedTerminalSequenceTests.Address("DL2XYZ", 0x61))
+        byte[] ax25 = TestProgram.Ax25Address("APRS", 0xE0).Concat(TestProgram.Ax25Address("DL2XYZ", 0x61))
             .Concat(new byte[] { 0x03, 0xF0 }).Concat(System.Text.Encoding.ASCII.GetBytes("hello")).ToArray();
         byte[] serialBytes = new byte[] { 0xC0, 0xC0, 0x00 }.Concat(ax25).Append((byte)0xC0).ToArray();
         TestProgram.Call(form, "HandleRawKissRxBytes", serialBytes);

@@ -12,7 +12,9 @@ namespace PacketConsolePro.Tests;
 /// </summary>
 public sealed class SerialPortTests : IDisposable
 {
-    private readonly Dictionary<string, byte[]?> savedFiles = new();
+    // The program keeps its settings, heard list and KISS logs beside itself: start without them
+    // and put back whatever was there when the test ends.
+    private readonly KeptFiles keptFiles = KeptFiles.BesideProgram(deleteNow: true, "weltatec.cfg", "weltatec.cfg.bak", "heard.db", "WeltaTec_RX_KISS.log", "WeltaTec_TX_KISS.log");
     private readonly string ptyDirectory = Path.Combine(Path.GetTempPath(), "pcp-serial-" + Guid.NewGuid().ToString("N"));
     private readonly Process socat;
     private readonly string programEnd;
@@ -20,15 +22,6 @@ public sealed class SerialPortTests : IDisposable
 
     public SerialPortTests()
     {
-        // The program keeps its settings, heard list and KISS logs beside itself: start without
-        // them and put back whatever was there when the test ends.
-        foreach (string name in new[] { "weltatec.cfg", "weltatec.cfg.bak", "heard.db", "WeltaTec_RX_KISS.log", "WeltaTec_TX_KISS.log" })
-        {
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
-            savedFiles[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            File.Delete(path);
-        }
-
         Directory.CreateDirectory(ptyDirectory);
         programEnd = Path.Combine(ptyDirectory, "program");
         string deviceEndPath = Path.Combine(ptyDirectory, "device");
@@ -46,19 +39,13 @@ public sealed class SerialPortTests : IDisposable
         socat.Kill();
         socat.WaitForExit();
         Directory.Delete(ptyDirectory, true);
-        foreach (KeyValuePair<string, byte[]?> file in savedFiles)
-        {
-            if (file.Value == null)
-                File.Delete(file.Key);
-            else
-                File.WriteAllBytes(file.Key, file.Value);
-        }
+        keptFiles.Dispose();
     }
 
     [Fact]
     public void KissTncFramesAreReceivedIntoPacketMonitorAndSentKissFramed()
     {
-        File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "weltatec.cfg"),
+        File.WriteAllLines(TestProgram.BesideProgram("weltatec.cfg"),
             new[] { "LocalCallsign=N0TST", "ComPort=" + programEnd, "BaudRate=9600", "TncMode=KISS TNC" });
         using Form1 form = TestProgram.StartMainWindow();
         Assert.True((bool)TestProgram.Call(form, "IsTncSerialPortOpen")!);
@@ -77,7 +64,7 @@ public sealed class SerialPortTests : IDisposable
         deviceEnd.Write(kiss.ToArray(), 0, kiss.Count);
 
         DataGridView monitor = TestProgram.Get<DataGridView>(form, "packetMonitorGrid");
-        Assert.True(PumpUntil(() => monitor.Rows.Cast<DataGridViewRow>().Any(row => RowText(row) == "N0CALL-13|APRS||UI|A?B")),
+        Assert.True(TestProgram.PumpUntil(() => monitor.Rows.Cast<DataGridViewRow>().Any(row => RowText(row) == "N0CALL-13|APRS||UI|A?B"), 5000),
             string.Join("\n", monitor.Rows.Cast<DataGridViewRow>().Select(RowText)));
 
         // Free text on the Terminal tab goes out as a UI frame N0TST>CQ, KISS-framed as data on port 0.
@@ -85,11 +72,12 @@ public sealed class SerialPortTests : IDisposable
         TestProgram.Get<TextBox>(form, "inputTextBox").Text = "test line";
         TestProgram.Get<Button>(form, "inputSendButton").PerformClick();
         var sent = new List<byte>();
-        PumpUntil(() =>
+        // Each look drains the device end after 200 ms of pumping; 15 s allow about 50 looks.
+        TestProgram.PumpUntil(() =>
         {
             sent.AddRange(DrainDeviceEnd());
             return sent.Count > 0 && sent[sent.Count - 1] == 0xC0 && sent.Count > 2;
-        });
+        }, 15000);
         byte[] frame = sent.ToArray();
         Assert.Equal(new byte[] { 0xC0, 0x00 }, frame.Take(2));
         Assert.Equal(Shifted("CQ    "), frame.Skip(2).Take(6));
@@ -114,7 +102,7 @@ public sealed class SerialPortTests : IDisposable
         deviceEnd.Write(nmea, 0, nmea.Length);
 
         Label latitude = TestProgram.Get<Label>(form, "gpsLatitudeValueLabel");
-        Assert.True(PumpUntil(() => latitude.Text == "47.502057 N"), latitude.Text);
+        Assert.True(TestProgram.PumpUntil(() => latitude.Text == "47.502057 N", 5000), latitude.Text);
         Assert.Equal("19.059463 E", TestProgram.Get<Label>(form, "gpsLongitudeValueLabel").Text);
         Assert.Equal("Fix", TestProgram.Get<Label>(form, "gpsFixValueLabel").Text);
     }
@@ -133,16 +121,5 @@ public sealed class SerialPortTests : IDisposable
         byte[] bytes = new byte[deviceEnd.BytesToRead];
         int count = deviceEnd.Read(bytes, 0, bytes.Length);
         return bytes.Take(count).ToArray();
-    }
-
-    private static bool PumpUntil(Func<bool> condition)
-    {
-        for (int i = 0; i < 50; i++)
-        {
-            if (condition())
-                return true;
-            TestProgram.Pump(100);
-        }
-        return condition();
     }
 }

@@ -8,13 +8,10 @@ public class SetupDialogTests
     /// <summary>The control on the same row as, and nearest right of, the label with this text.</summary>
     private static T Beside<T>(Form dialog, string label) where T : Control
     {
-        List<Control> all = Descendants(dialog).ToList();
+        List<Control> all = TestProgram.Descendants(dialog).ToList();
         Control caption = all.Single(c => c is Label && c.Text == label);
         return all.OfType<T>().Where(c => c.Parent == caption.Parent && c.Left > caption.Left && Math.Abs(c.Top - caption.Top) <= 8).OrderBy(c => c.Left).First();
     }
-
-    private static IEnumerable<Control> Descendants(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
     /// <summary>
     /// Clicks Setup, waits for the GPS/APRS part that the button adds to the dialog, lets act fill
@@ -38,13 +35,13 @@ public class SetupDialogTests
                 else if (!done)
                 {
                     shown = shown == DateTime.MaxValue ? DateTime.UtcNow : shown;
-                    if (!Descendants(open).Any(c => c.Name.StartsWith("WeltaTecGpsSetup")) && DateTime.UtcNow < shown.AddSeconds(5))
+                    if (!TestProgram.Descendants(open).Any(c => c.Name.StartsWith("WeltaTecGpsSetup")) && DateTime.UtcNow < shown.AddSeconds(5))
                         return;
                     done = true;
                     try
                     {
                         act(open);
-                        open.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                        TestProgram.Press(open, "OK");
                     }
                     catch (Exception ex) { failure = ex; open.Close(); }
                 }
@@ -59,56 +56,42 @@ public class SetupDialogTests
     [Fact]
     public void SetupOkSavesWithBackupNewStartShowsValuesAndBlankCallsignBecomesNocall()
     {
-        string settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "weltatec.cfg");
-        byte[]?[] saved = new[] { settings, settings + ".bak" }.Select(f => File.Exists(f) ? File.ReadAllBytes(f) : null).ToArray();
-        try
+        string settings = TestProgram.BesideProgram("weltatec.cfg");
+        using KeptFiles keptFiles = KeptFiles.BesideProgram(deleteNow: false, "weltatec.cfg", "weltatec.cfg.bak");
+        using (Form1 form = TestProgram.StartMainWindow())
         {
-            using (Form1 form = TestProgram.StartMainWindow())
+            Setup(form, dialog =>
             {
-                Setup(form, dialog =>
-                {
-                    Beside<TextBox>(dialog, "Local callsign:").Text = "dl1abc-1";
-                    Beside<ComboBox>(dialog, "TNC mode:").SelectedItem = "KISS TNC";
-                    Beside<ComboBox>(dialog, "Serial baud rate:").SelectedItem = "9600";
-                    Beside<NumericUpDown>(dialog, "TX delay ms (500):").Value = 300;
-                    Beside<TrackBar>(dialog, "TX level:").Value = 70;
-                    Beside<NumericUpDown>(dialog, "Connect attempts (3):").Value = 4;
-                    Beside<NumericUpDown>(dialog, "I retry sec (5):").Value = 7;
-                });
-            }
-
-            string[] lines = File.ReadAllLines(settings);
-            foreach (string line in new[] { "LocalCallsign=DL1ABC-1", "TncMode=KISS TNC", "BaudRate=9600", "TxDelayMs=300", "SoundcardTxLevelPercent=70", "ConnectRetryMaxAttempts=4", "InformationRetryIntervalSeconds=7" })
-                Assert.Contains(line, lines);
-
-            // A new start shows the same values; a blank callsign is stored as NOCALL and the
-            // previous file is kept as .bak.
-            using Form1 restarted = TestProgram.StartMainWindow();
-            Setup(restarted, dialog =>
-            {
-                Assert.Equal("DL1ABC-1", Beside<TextBox>(dialog, "Local callsign:").Text);
-                Assert.Equal("KISS TNC", Beside<ComboBox>(dialog, "TNC mode:").Text);
-                Assert.Equal("9600", Beside<ComboBox>(dialog, "Serial baud rate:").Text);
-                Assert.Equal(300, Beside<NumericUpDown>(dialog, "TX delay ms (500):").Value);
-                Assert.Equal(70, Beside<TrackBar>(dialog, "TX level:").Value);
-                Assert.Equal(4, Beside<NumericUpDown>(dialog, "Connect attempts (3):").Value);
-                Assert.Equal(7, Beside<NumericUpDown>(dialog, "I retry sec (5):").Value);
-                Beside<TextBox>(dialog, "Local callsign:").Text = "   ";
+                Beside<TextBox>(dialog, "Local callsign:").Text = "dl1abc-1";
+                Beside<ComboBox>(dialog, "TNC mode:").SelectedItem = "KISS TNC";
+                Beside<ComboBox>(dialog, "Serial baud rate:").SelectedItem = "9600";
+                Beside<NumericUpDown>(dialog, "TX delay ms (500):").Value = 300;
+                Beside<TrackBar>(dialog, "TX level:").Value = 70;
+                Beside<NumericUpDown>(dialog, "Connect attempts (3):").Value = 4;
+                Beside<NumericUpDown>(dialog, "I retry sec (5):").Value = 7;
             });
-            Assert.Equal("NOCALL", TestProgram.Get<string>(restarted, "localCallsign"));
-            Assert.Contains("LocalCallsign=NOCALL", File.ReadAllLines(settings));
-            Assert.Contains("LocalCallsign=DL1ABC-1", File.ReadAllLines(settings + ".bak"));
         }
-        finally
+
+        string[] lines = File.ReadAllLines(settings);
+        foreach (string line in new[] { "LocalCallsign=DL1ABC-1", "TncMode=KISS TNC", "BaudRate=9600", "TxDelayMs=300", "SoundcardTxLevelPercent=70", "ConnectRetryMaxAttempts=4", "InformationRetryIntervalSeconds=7" })
+            Assert.Contains(line, lines);
+
+        // A new start shows the same values; a blank callsign is stored as NOCALL and the
+        // previous file is kept as .bak.
+        using Form1 restarted = TestProgram.StartMainWindow();
+        Setup(restarted, dialog =>
         {
-            for (int i = 0; i < saved.Length; i++)
-            {
-                string path = i == 0 ? settings : settings + ".bak";
-                if (saved[i] == null)
-                    File.Delete(path);
-                else
-                    File.WriteAllBytes(path, saved[i]!);
-            }
-        }
+            Assert.Equal("DL1ABC-1", Beside<TextBox>(dialog, "Local callsign:").Text);
+            Assert.Equal("KISS TNC", Beside<ComboBox>(dialog, "TNC mode:").Text);
+            Assert.Equal("9600", Beside<ComboBox>(dialog, "Serial baud rate:").Text);
+            Assert.Equal(300, Beside<NumericUpDown>(dialog, "TX delay ms (500):").Value);
+            Assert.Equal(70, Beside<TrackBar>(dialog, "TX level:").Value);
+            Assert.Equal(4, Beside<NumericUpDown>(dialog, "Connect attempts (3):").Value);
+            Assert.Equal(7, Beside<NumericUpDown>(dialog, "I retry sec (5):").Value);
+            Beside<TextBox>(dialog, "Local callsign:").Text = "   ";
+        });
+        Assert.Equal("NOCALL", TestProgram.Get<string>(restarted, "localCallsign"));
+        Assert.Contains("LocalCallsign=NOCALL", File.ReadAllLines(settings));
+        Assert.Contains("LocalCallsign=DL1ABC-1", File.ReadAllLines(settings + ".bak"));
     }
 }

@@ -12,28 +12,13 @@ namespace PacketConsolePro.Tests;
 public class SoundcardTncTests : IDisposable
 {
     private const int OutputPort = 15211;
-    private readonly Dictionary<string, byte[]?> savedFiles = new();
-
-    public SoundcardTncTests()
-    {
-        foreach (string name in new[] { "heard.db", "WeltaTec_TX_KISS.log" })
-        {
-            string path = Path.Combine(AppContext.BaseDirectory, name);
-            savedFiles[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-        }
-    }
+    private readonly KeptFiles keptFiles = KeptFiles.BesideProgram(deleteNow: false, "heard.db", "WeltaTec_TX_KISS.log");
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("WINMM_STUB_INPUT", null);
         Environment.SetEnvironmentVariable("WINMM_STUB_OUTPUT", null);
-        foreach (KeyValuePair<string, byte[]?> file in savedFiles)
-        {
-            if (file.Value == null)
-                File.Delete(file.Key);
-            else
-                File.WriteAllBytes(file.Key, file.Value);
-        }
+        keptFiles.Dispose();
     }
 
     private static Form1 StartOnStandIn(string? input, string? output)
@@ -59,7 +44,7 @@ public class SoundcardTncTests : IDisposable
     public void ReceivedAudioOfFramesReachesPacketMonitorAsThoseFrames()
     {
         string wav = Path.Combine(Path.GetTempPath(), "soundcard-tnc-rx-" + Guid.NewGuid().ToString("N") + ".wav");
-        savedFiles[wav] = null;
+        keptFiles.Keep(wav); // not there yet, so deleted when the test ends
         using (var transmitter = new Form1())
         {
             var pcm = new List<byte>(new byte[(1200 + 789) * 4]);
@@ -77,8 +62,7 @@ public class SoundcardTncTests : IDisposable
         }
 
         using Form1 form = StartOnStandIn(wav, null);
-        for (int waited = 0; waited < 6000 && MonitorRows(form).Count < 2; waited += 100)
-            TestProgram.Pump(100);
+        TestProgram.PumpUntil(() => MonitorRows(form).Count >= 2, 6000);
         Assert.Equal(new[]
         {
             new[] { "N0CALL-8", "APRS", "", "UI", ">second" },
@@ -103,8 +87,7 @@ public class SoundcardTncTests : IDisposable
 
         var pcm = new List<byte>();
         var from = new IPEndPoint(IPAddress.Any, 0);
-        for (int waited = 0; waited < 8000 && !TestProgram.Get<string>(form, "soundcardLastStatus").StartsWith("Sound Card TX audio done"); waited += 100)
-            TestProgram.Pump(100);
+        TestProgram.PumpUntil(() => TestProgram.Get<string>(form, "soundcardLastStatus").StartsWith("Sound Card TX audio done"), 8000);
         TestProgram.Pump(200);
         while (listener.Available > 0)
             pcm.AddRange(listener.Receive(ref from));

@@ -7,13 +7,8 @@ namespace PacketConsolePro.Tests;
 public class UnconnectedSendingTests
 {
     /// <summary>Takes the frames queued so far as "TYPE TO info".</summary>
-    private static List<string> Sent(Form1 form)
-    {
-        var queue = (System.Collections.IEnumerable)TestProgram.Get<object>(form, "outgoingTransmitQueue");
-        var frames = queue.Cast<object>().Select(f => TestProgram.Get<string>(f, "Type") + " " + TestProgram.Get<string>(f, "To") + " " + TestProgram.Get<string>(f, "Info")).ToList();
-        TestProgram.Call(form, "ClearOutgoingTransmitQueue");
-        return frames;
-    }
+    private static List<string> Sent(Form1 form) =>
+        TestProgram.TakeQueuedFrames(form, f => TestProgram.Get<string>(f, "Type") + " " + TestProgram.Get<string>(f, "To") + " " + TestProgram.Get<string>(f, "Info"));
 
     private static List<string> Type(Form1 form, string line)
     {
@@ -22,31 +17,11 @@ public class UnconnectedSendingTests
         return Sent(form);
     }
 
-    /// <summary>Clicks a button that shows a modal dialog and acts on the dialog.</summary>
-    private static void WhileDialogOpen(Button button, string title, Action<Form> act)
-    {
-        Exception? failure = null;
-        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
-        timer.Tick += (_, _) =>
-        {
-            Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title);
-            if (dialog == null)
-                return;
-            timer.Stop();
-            try { act(dialog); }
-            catch (Exception ex) { failure = ex; dialog.Close(); }
-        };
-        timer.Start();
-        button.PerformClick();
-        if (failure != null)
-            throw failure;
-    }
-
     [Fact]
     public void TextAndSlashCommandsGoOutAsUiFramesAndMacrosSend()
     {
         using Form1 form = TestProgram.StartMainWindow();
-        TestProgram.Set(form, "transmitTimer", new System.Windows.Forms.Timer());
+        TestProgram.HoldTransmitTimer(form);
         TestProgram.Set(form, "localCallsign", "DL1ABC");
 
         Assert.Equal(new[] { "UI CQ hello all" }, Type(form, "hello all"));
@@ -64,11 +39,11 @@ public class UnconnectedSendingTests
         Assert.EndsWith("*** Usage: /UI CALL TEXT", TestProgram.Get<string>(lines[lines.Count - 1]!, "Text"));
 
         // Macros: pick "73" and press Send in the macro dialog.
-        WhileDialogOpen(TestProgram.Get<Button>(form, "macrosButton"), "Terminal macros", dialog =>
+        TestProgram.WhileDialogOpen(TestProgram.Get<Button>(form, "macrosButton").PerformClick, "Terminal macros", dialog =>
         {
             ListBox list = dialog.Controls.OfType<ListBox>().Single();
             list.SelectedIndex = list.FindStringExact("73");
-            dialog.Controls.OfType<Button>().Single(b => b.Text == "Send").PerformClick();
+            TestProgram.Press(dialog, "Send");
         });
         Assert.Equal(new[] { "UI CQ 73 DE DL1ABC" }, Sent(form));
     }
