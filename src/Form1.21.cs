@@ -15,7 +15,12 @@ namespace PacketConsolePro
     {
         private void SetGpsMapImage(Image image)
         {
-            if (gpsMapPictureBox == null)
+            SetMapPictureImage(gpsMapPictureBox, image);
+        }
+
+        private void SetMapPictureImage(PictureBox pictureBox, Image image)
+        {
+            if (pictureBox == null)
             {
                 // Nowhere to show the image, so it is disposed here as this method takes
                 // ownership.
@@ -23,8 +28,8 @@ namespace PacketConsolePro
                 return;
             }
 
-            Image oldImage = gpsMapPictureBox.Image;
-            gpsMapPictureBox.Image = image;
+            Image oldImage = pictureBox.Image;
+            pictureBox.Image = image;
             // The old image is disposed only after the new one is assigned, so the box never holds
             // a disposed image.
             if (oldImage != null) oldImage.Dispose();

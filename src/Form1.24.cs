@@ -1172,10 +1172,7 @@ namespace PacketConsolePro
 
             // A BBS link under the BBS's direct control is acknowledged by the BBS handler, with
             // the N(R) it counts; this RR would still carry the count from before the frame.
-            BbsRadioLinkState bbsLink = GetBbsRadioLinkState(decodedFrame.From);
-            bool bbsAcknowledges = bbsLink != null && bbsLink.DirectLinkControl &&
-                string.Equals(NormalizeCallsign(decodedFrame.To), bbsLink.LocalCallsign, StringComparison.OrdinalIgnoreCase);
-            if (IsIncomingIFrameForThisStation(decodedFrame) && !bbsAcknowledges)
+            if (IsIncomingIFrameForThisStation(decodedFrame) && !IsFrameOnBbsControlledLink(decodedFrame))
             {
                 // Automatically acknowledge received I frames with RR.
                 SendRrReplyToIncomingIFrame(decodedFrame, time, tabName);

@@ -177,6 +177,17 @@ namespace PacketConsolePro
         }
 
         /// <summary>
+        /// True for a frame on a BBS radio link that the BBS controls itself: the BBS handler
+        /// counts and acknowledges its I frames.
+        /// </summary>
+        private bool IsFrameOnBbsControlledLink(DecodedAx25Frame decodedFrame)
+        {
+            BbsRadioLinkState radioState = GetBbsRadioLinkState(NormalizeCallsign(decodedFrame.From));
+            return radioState != null && radioState.DirectLinkControl &&
+                string.Equals(NormalizeCallsign(decodedFrame.To), radioState.LocalCallsign, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
         /// Checks the N(S) of an I frame for this station against the receive sequence stored for
         /// the sender, which is the next N(S) expected. The expected frame advances the stored
         /// value; the frame just before it is a duplicate, and any other number is out of sequence.
@@ -194,9 +205,7 @@ namespace PacketConsolePro
             // handler, which runs after this one, keeps its own expected N(S) and copies it into
             // the receive sequence table. The frame is left to it, so that table is not advanced a
             // second time here. Without direct control this check and its RR/REJ own the link.
-            BbsRadioLinkState radioState = GetBbsRadioLinkState(from);
-            if (radioState != null && radioState.DirectLinkControl &&
-                string.Equals(NormalizeCallsign(decodedFrame.To), radioState.LocalCallsign, StringComparison.OrdinalIgnoreCase))
+            if (IsFrameOnBbsControlledLink(decodedFrame))
             {
                 return IncomingInformationFrameSequenceResult.NotInformationFrame;
             }

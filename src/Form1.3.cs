@@ -815,126 +815,49 @@ namespace PacketConsolePro
 
         private void ShowAprsNoGpsMap()
         {
-            if (aprsMapPictureBox != null)
-            {
-                aprsMapPictureBox.Visible = false;
-            }
-
-            if (aprsMapWebViewControl != null)
-            {
-                aprsMapWebViewControl.Visible = false;
-            }
-
-            if (aprsMapWebViewUnavailableLabel != null)
-            {
-                aprsMapWebViewUnavailableLabel.Visible = false;
-            }
-
-            if (aprsNoGpsPictureBox != null)
-            {
-                aprsNoGpsPictureBox.Visible = true;
-                aprsNoGpsPictureBox.BringToFront();
-            }
+            ShowAprsMapChild(aprsNoGpsPictureBox);
         }
 
         private void ShowAprsOnlineMap()
         {
-            if (aprsMapPictureBox != null)
-            {
-                aprsMapPictureBox.Visible = true;
-                aprsMapPictureBox.BringToFront();
-            }
-
-            if (aprsMapWebViewControl != null)
-            {
-                aprsMapWebViewControl.Visible = false;
-            }
-
-            if (aprsMapWebViewUnavailableLabel != null)
-            {
-                aprsMapWebViewUnavailableLabel.Visible = false;
-            }
-
-            if (aprsNoGpsPictureBox != null)
-            {
-                aprsNoGpsPictureBox.Visible = false;
-            }
+            ShowAprsMapChild(aprsMapPictureBox);
         }
 
         private void ShowAprsBrowserMapControl()
         {
             // Without the WebView2 component there is no browser control, so the fallback label is
             // shown in its place.
-            if (aprsMapWebViewControl == null)
-            {
-                ShowAprsBrowserUnavailableMap();
-                return;
-            }
-
-            if (aprsMapPictureBox != null)
-            {
-                aprsMapPictureBox.Visible = false;
-            }
-
-            aprsMapWebViewControl.Visible = true;
-            aprsMapWebViewControl.BringToFront();
-
-            if (aprsMapWebViewUnavailableLabel != null)
-            {
-                aprsMapWebViewUnavailableLabel.Visible = false;
-            }
-
-            if (aprsNoGpsPictureBox != null)
-            {
-                aprsNoGpsPictureBox.Visible = false;
-            }
+            ShowAprsMapChild(aprsMapWebViewControl ?? aprsMapWebViewUnavailableLabel);
         }
 
         private void ShowAprsBrowserUnavailableMap()
         {
-            if (aprsMapPictureBox != null)
+            ShowAprsMapChild(aprsMapWebViewUnavailableLabel);
+        }
+
+        /// <summary>
+        /// The map host holds four views on top of each other; the given one is shown in front and
+        /// the others are hidden.
+        /// </summary>
+        private void ShowAprsMapChild(Control shown)
+        {
+            foreach (Control child in new Control[] { aprsMapPictureBox, aprsMapWebViewControl, aprsMapWebViewUnavailableLabel, aprsNoGpsPictureBox })
             {
-                aprsMapPictureBox.Visible = false;
+                if (child != null)
+                {
+                    child.Visible = child == shown;
+                }
             }
 
-            if (aprsMapWebViewControl != null)
+            if (shown != null)
             {
-                aprsMapWebViewControl.Visible = false;
-            }
-
-            if (aprsMapWebViewUnavailableLabel != null)
-            {
-                aprsMapWebViewUnavailableLabel.Visible = true;
-                aprsMapWebViewUnavailableLabel.BringToFront();
-            }
-
-            if (aprsNoGpsPictureBox != null)
-            {
-                aprsNoGpsPictureBox.Visible = false;
+                shown.BringToFront();
             }
         }
 
         private void SetAprsMapImage(Image image)
         {
-            if (aprsMapPictureBox == null)
-            {
-                // Nowhere to show the image, so it is disposed here as this method takes
-                // ownership.
-                if (image != null)
-                {
-                    image.Dispose();
-                }
-                return;
-            }
-
-            Image oldImage = aprsMapPictureBox.Image;
-            aprsMapPictureBox.Image = image;
-            // The old image is disposed only after the new one is assigned, so the box never holds
-            // a disposed image.
-            if (oldImage != null)
-            {
-                oldImage.Dispose();
-            }
+            SetMapPictureImage(aprsMapPictureBox, image);
         }
 
         private void StopAprsWebMapUiCleanupTimer()

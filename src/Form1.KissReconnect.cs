@@ -703,8 +703,7 @@ namespace PacketConsolePro
 
         private int DecodeAx25ReceiveSequence(byte control, string type)
         {
-            string normalized = string.IsNullOrWhiteSpace(type) ? string.Empty : type.Trim().ToUpperInvariant();
-            if (normalized == "I" || normalized == "RR" || normalized == "RNR" || normalized == "REJ" || normalized == "SREJ")
+            if (IsAx25NumberedFrameType(type))
             {
                 return (control >> 5) & 0x07;
             }
@@ -714,8 +713,7 @@ namespace PacketConsolePro
 
         private bool IsAx25NumberedFrameType(string type)
         {
-            // These are the frame types that carry N(R), the same set DecodeAx25ReceiveSequence
-            // reads it for.
+            // These are the frame types that carry N(R).
             string normalized = string.IsNullOrWhiteSpace(type) ? string.Empty : type.Trim().ToUpperInvariant();
             return normalized == "I" || normalized == "RR" || normalized == "RNR" || normalized == "REJ" || normalized == "SREJ";
         }
