@@ -667,6 +667,7 @@ namespace PacketConsolePro
             string terminalText;
             if (retry)
             {
+                retryCount++;
                 // Both connect and disconnect attempts report "waiting UA", because the peer
                 // acknowledges SABM and DISC alike with UA.
                 terminalText = time + "  *** " + requestLabel + " retry " + attemptText + " to " + callsign + FormatViaText(state.ViaPath) + " - waiting UA";

@@ -399,8 +399,9 @@ namespace PacketConsolePro
             }
 
             // 0x60 sets the two reserved bits. The SSID sits in bits 1-4. For example, SSID 9
-            // gives 0x60 | 0x12 = 0x72, or 0x73 when this is the last address.
-            byte ssidByte = (byte)(0x60 | ((ssid & 0x0F) << 1));
+            // gives 0x60 | 0x12 = 0x72, or 0x73 when this is the last address. A call marked '*'
+            // (already repeated) also gets the has-been-repeated bit 0x80.
+            byte ssidByte = (byte)(0x60 | ((ssid & 0x0F) << 1) | (callsign.EndsWith("*") ? 0x80 : 0));
 
             if (lastAddress)
             {
@@ -433,14 +434,15 @@ namespace PacketConsolePro
 
                 int parsedSsid;
 
-                if (int.TryParse(normalized.Substring(dashIndex + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedSsid))
+                if (int.TryParse(normalized.Substring(dashIndex + 1).TrimEnd('*'), NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedSsid))
                 {
                     ssid = Math.Max(0, Math.Min(15, parsedSsid));
                 }
             }
 
-            // Stripping happens after the split, so a trailing '*' or other marks are dropped from
-            // the base.
+            // The has-been-repeated '*' is cut from the SSID before it is read (the caller sets the
+            // H bit for it). Stripping happens after the split, so a '*' or other marks after a call
+            // without SSID are dropped from the base.
             baseCallsign = Regex.Replace(baseCallsign, "[^A-Z0-9]", string.Empty);
 
             if (baseCallsign.Length == 0)

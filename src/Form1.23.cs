@@ -1230,6 +1230,7 @@ namespace PacketConsolePro
 
             if (retry)
             {
+                retryCount++;
                 tabText =
                     time + "  *** I RETRY " + state.AttemptCount + "/" + InformationRetryMaxAttempts +
                     " to " + callsign + FormatViaText(state.ViaPath) + ": " + state.Info;

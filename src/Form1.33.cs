@@ -42,9 +42,10 @@ public partial class Form1 : Form
             }
 
             var target = Control.FromHandle(m.HWnd);
-            // Clicks on windows that are not WinForms controls, or that are inside the repeater
-            // view, are let through.
-            if (target == null || IsChildOfRepeaterView(target))
+            // Clicks on windows that are not WinForms controls, on other forms (dialogs such as a
+            // message box, which Mono makes a WinForms form), or inside the repeater view, are let
+            // through.
+            if (target == null || !ReferenceEquals(target.FindForm(), owner) || IsChildOfRepeaterView(target))
             {
                 return false;
             }

@@ -755,6 +755,10 @@ namespace PacketConsolePro
             // after the third.
             radioState.DisconnectAttemptCount++;
             radioState.NextDisconnectRetryUtc = DateTime.UtcNow.AddMilliseconds(5000);
+            if (retry)
+            {
+                retryCount++;
+            }
 
             string time = DateTime.UtcNow.ToString("HH:mm:ss");
             string terminalText = retry

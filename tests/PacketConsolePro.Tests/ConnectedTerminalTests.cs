@@ -36,12 +36,16 @@ public class ConnectedTerminalTests
         TestProgram.Set(form, "ConnectRetryIntervalMilliseconds", 300);
         try
         {
-            // No answer: the SABM goes out the set number of times, then the tab goes inactive.
+            // No answer: the SABM goes out the set number of times, then the tab goes inactive;
+            // TNC Status counts the one retry.
+            Label retries = TestProgram.Get<Label>(form, "tncRetriesValueLabel");
+            Assert.Equal("0", retries.Text);
             Type(form, "/C DB0TST");
             Assert.Contains(TestProgram.Get<TabControl>(form, "terminalTabs").TabPages.Cast<TabPage>(), page => page.Text == "DB0TST");
             TestProgram.PumpUntil(() => State(form, "DB0TST") == "Inactive", 5000);
             Assert.Equal(new[] { "SABM DB0TST -1/-1 Connect request", "SABM DB0TST -1/-1 Connect request" }, Sent(form));
             Assert.Equal("Inactive", State(form, "DB0TST"));
+            Assert.Equal("1", retries.Text);
 
             Type(form, "/C DB0TST");
             Assert.Equal(new[] { "SABM DB0TST -1/-1 Connect request" }, Sent(form));

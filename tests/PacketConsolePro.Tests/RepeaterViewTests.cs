@@ -20,6 +20,14 @@ public sealed class RepeaterViewTests : IDisposable
         RepeaterView.RepeaterDecision first = view.ProcessReceivedTnc2Line(AprsFrame);
         Assert.True(first.ShouldRepeatRf);
         Assert.Equal("DL1ABC-3*,WIDE2-1", first.RepeatedPath);
+        // The frame the program sends for it: the repeater's address (after destination and
+        // source) carries SSID 3 and the has-been-repeated bit 0x80; the unmarked WIDE2-1 lacks 0x80.
+        using (Form1 form = TestProgram.StartMainWindow())
+        {
+            byte[] frame = (byte[])TestProgram.Call(form, "BuildAx25UiFrame", "APRS", "DL2XYZ", first.RepeatedPath, "test")!;
+            Assert.Equal(TestProgram.Ax25Address("DL1ABC", 0x60 | 3 << 1 | 0x80), frame.Skip(14).Take(7));
+            Assert.Equal(TestProgram.Ax25Address("WIDE2", 0x60 | 1 << 1 | 0x01), frame.Skip(21).Take(7));
+        }
 
         RepeaterView.RepeaterDecision second = view.ProcessReceivedTnc2Line(AprsFrame);
         Assert.Equal("DUP", second.Action);
