@@ -101,6 +101,9 @@ private void ShowBbsView()
     mainContentHost.Controls.Add(bbsViewControl);
 
     mainContentHost.ResumeLayout();
+    // Mono leaves the keyboard focus on a removed control (e.g. the terminal input), and a click
+    // then can't move it to the TXT editor, so the focus is brought into this view.
+    bbsFolderList!.Focus();
 
     SetMonitorViewActive(false);
     RefreshBbsView();

@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace PacketConsolePro.Tests;
 
 /// <summary>
@@ -65,6 +67,29 @@ public class AprsAndBbsViewTests
 
         Assert.DoesNotContain(subject, File.ReadAllText(database));
         Assert.DoesNotContain(TestProgram.Get<DataGridView>(form, "bbsMessageGrid").Rows.Cast<DataGridViewRow>(), row => (string)row.Cells["BbsSubject"].Value == subject);
+    }
+
+    [Fact]
+    public void TextsFolderEditorTakesTypingWhenTerminalInputHadFocus()
+    {
+        using TemporaryDataFolder dataFolder = new("pcp-bbstexts-");
+        using Form1 form = TestProgram.StartMainWindow();
+        TestProgram.Get<TextBox>(form, "inputTextBox").Focus();
+        ClickToolbar(form, "BBS");
+        ListBox folders = TestProgram.Get<ListBox>(form, "bbsFolderList");
+        folders.SelectedIndex = folders.Items.Count - 1; // the texts folder
+        RichTextBox editor = TestProgram.Get<RichTextBox>(form, "bbsTextEditorBox");
+        editor.Select(); // as a click into it does
+
+        // SendKeys.SendWait's own path, aimed at the main window: under Xvfb no window manager names an
+        // active window for SendKeys. Mono hands the keys to the control that holds the keyboard focus.
+        typeof(SendKeys).GetMethod("Parse", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { "typed" });
+        var keys = (System.Collections.Queue)typeof(SendKeys).GetField("keys", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI")!.GetMethod("SendInput", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { form.Handle, keys });
+        keys.Clear();
+        TestProgram.Pump(300);
+
+        Assert.Contains("typed", editor.Text);
     }
 
     private static void ClickToolbar(Form1 form, string text)
