@@ -3,8 +3,8 @@ using System;
 namespace PacketConsolePro
 {
     /// <summary>
-    /// Classifies fixed, non-overlapping windows of one symbol length as mark or space by comparing
-    /// the energy at the two tone frequencies, then repeats that decision for every input sample.
+    /// Classifies non-overlapping windows of one symbol length as mark or space by comparing the
+    /// energy at the two tone frequencies, then repeats that decision for every input sample.
     /// </summary>
     internal sealed class AfskPllDemodulator
     {
@@ -12,6 +12,9 @@ namespace PacketConsolePro
         private const double SpaceFrequencyHz = 2200.0;
         private const double CenterFrequencyHz = 1700.0;
         private const double MinimumDecisionQuality = 0.05;
+        // A window on one symbol scores about 0.6 and more; one that a symbol edge cuts near its
+        // middle scores less than this.
+        private const double MinimumAlignedWindowQuality = 0.2;
         private const double MinimumWindowEnergy = 0.0000005;
         private const int SymbolWindowPhaseOffsetSamples = 1;
         private const int DecisionHoldSymbolCount = 1;
@@ -147,17 +150,9 @@ namespace PacketConsolePro
             if (absoluteSampleIndex < SymbolWindowPhaseOffsetSamples)
                 return;
 
-            long windowIndex = absoluteSampleIndex - SymbolWindowPhaseOffsetSamples;
-
-            // Start a new non-overlapping symbol window at each symbol boundary.
             // Integrate over one full symbol. No per-sample classification.
-            if (windowIndex % samplesPerSymbol == 0)
-            {
-                symbolWindowSampleCount = 0;
-            }
-
-            // Guards the array; the count is reset at every boundary and after each completed
-            // window, so it stays within the window length.
+            // Guards the array; the count is reset after each completed window, so it stays within
+            // the window length.
             if (symbolWindowSampleCount < symbolWindow.Length)
             {
                 symbolWindow[symbolWindowSampleCount] = sample;
@@ -168,6 +163,15 @@ namespace PacketConsolePro
             {
                 UpdateDecisionFromSymbolWindow();
                 symbolWindowSampleCount = 0;
+
+                // Windows must start at the symbol boundaries, wherever the received symbols
+                // begin: when an edge near the middle leaves the two tones close, the second half
+                // of the window starts the next one, so later windows lie on one symbol each.
+                if (quality < MinimumAlignedWindowQuality)
+                {
+                    symbolWindowSampleCount = samplesPerSymbol - (samplesPerSymbol / 2);
+                    Array.Copy(symbolWindow, samplesPerSymbol / 2, symbolWindow, 0, symbolWindowSampleCount);
+                }
             }
         }
 

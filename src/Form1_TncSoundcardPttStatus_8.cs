@@ -11,9 +11,9 @@ public partial class Form1 : Form
 {
 	/// <summary>
 	/// Order of checks: a closed backend or an active test tone rejects the frame outright. A busy
-	/// transmitter or a busy channel queues it instead. Only when all checks pass does audio start
-	/// now. actualTxStarted is true only in that last case; a queued frame returns true with it
-	/// false.
+	/// transmitter, frames already waiting in the queue (the frame must not overtake them) or a
+	/// busy channel queue it instead. Only when all checks pass does audio start now.
+	/// actualTxStarted is true only in that last case; a queued frame returns true with it false.
 	/// </summary>
 	private bool SendKissFrameThroughSoundcardTncBackend(OutgoingFrame frame, byte[] kissFrame, string frameType, string destination, out bool actualTxStarted)
 	{
@@ -36,7 +36,7 @@ public partial class Form1 : Form
 			DiagnosticLog("SOUNDCARD_TX", "Blocked because setup test tone is active");
 			return false;
 		}
-		if (soundcardTxActive)
+		if (soundcardTxActive || soundcardTxQueue.Count > 0)
 		{
 			return EnqueueSoundcardTxFrame(frame, kissFrame, frameType, destination, "TX queued: audio TX busy");
 		}

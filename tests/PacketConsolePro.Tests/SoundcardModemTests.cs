@@ -21,13 +21,13 @@ public class SoundcardModemTests
         return frame.ToArray();
     }
 
-    private static byte[] TxPcm(byte[] ax25)
+    private static byte[] TxPcm(byte[] ax25, int txDelayMs = 500, int txTailMs = 120)
     {
         var kiss = new List<byte> { 0xC0, 0x00 };
         kiss.AddRange(ax25);
         kiss.Add(0xC0);
         // Form1 defaults: TX level 55 %, TX delay 500 ms, TX tail 120 ms.
-        return new SoundcardAfskTransmitter(12000).BuildTransmitAudioFromKissFrame(kiss.ToArray(), 55, 500, 120).PcmBytes;
+        return new SoundcardAfskTransmitter(12000).BuildTransmitAudioFromKissFrame(kiss.ToArray(), 55, txDelayMs, txTailMs).PcmBytes;
     }
 
     /// <summary>
@@ -155,5 +155,29 @@ public class SoundcardModemTests
         int live = 0;
         foreach (int offset in Offsets)
             Assert.Empty(ReceiveAsForm1(corrupted, offset, ref live));
+    }
+
+    /// <summary>
+    /// One burst as a BBS answers a connect: its UA and greeting I frame in one transmission, then,
+    /// 325 samples (27 ms, as gen_packets leaves between packets) later and so half a symbol off
+    /// its symbol grid, a separate packet. Every frame must come back, in order, at every offset.
+    /// </summary>
+    [Fact]
+    public void EveryFrameOfSeveralTransmissionsInOneBurstComesBack()
+    {
+        byte[][] sent =
+        {
+            TestProgram.Ax25Frame("N0CALL", "DL1ABC", 0x73),
+            TestProgram.Ax25Frame("N0CALL", "DL1ABC", 0x00, "Welcome to the N0CALL BBS\r"),
+            UiFrame(Encoding.ASCII.GetBytes(">separate packet")),
+        };
+        var pcm = new List<byte>(TxPcm(sent[0], txTailMs: 0));
+        pcm.AddRange(TxPcm(sent[1], 0, 0));
+        pcm.AddRange(new byte[325 * 4]);
+        pcm.AddRange(TxPcm(sent[2]));
+
+        int live = 0;
+        foreach (int offset in Offsets)
+            Assert.Equal(sent, ReceiveAsForm1(pcm.ToArray(), offset, ref live));
     }
 }

@@ -104,6 +104,37 @@ public class SoundcardTncTests : IDisposable
         Assert.Equal(new[] { sent, sent }, MonitorRows(form));
     }
 
+    /// <summary>
+    /// A frame sent while another waits in the sound-card TX queue goes out after it, even when the
+    /// transmitter has just come free: the queue timer is held, so the waiting frame stays queued
+    /// until the test runs the timer's step itself.
+    /// </summary>
+    [Fact]
+    public void FrameSentWhileAnotherWaitsInTxQueueGoesOutAfterIt()
+    {
+        using Form1 form = StartOnStandIn(null, null);
+        TestProgram.Set(form, "soundcardTxQueueTimer", new System.Windows.Forms.Timer());
+        Func<string[]> waiting = () => TestProgram.Get<System.Collections.IEnumerable>(form, "soundcardTxQueue").Cast<object>()
+            .Select(queued => TestProgram.Get<string>(queued, "Destination")).ToArray();
+        foreach (string destination in new[] { "FIRST", "SECOND" })
+            SendThroughSoundcardBackend(form, destination);
+        Assert.Equal(new[] { "SECOND" }, waiting());
+        Assert.True(TestProgram.PumpUntil(() => !TestProgram.Get<bool>(form, "soundcardTxActive"), 8000));
+
+        SendThroughSoundcardBackend(form, "THIRD");
+        Assert.False(TestProgram.Get<bool>(form, "soundcardTxActive"));
+        Assert.Equal(new[] { "SECOND", "THIRD" }, waiting());
+        TestProgram.Call(form, "ProcessSoundcardTxQueueIfReady");
+        Assert.StartsWith("Sound Card TX audio queued UI SECOND", TestProgram.Get<string>(form, "soundcardLastStatus"));
+        Assert.Equal(new[] { "THIRD" }, waiting());
+    }
+
+    private static void SendThroughSoundcardBackend(Form1 form, string destination)
+    {
+        byte[] ax25 = (byte[])TestProgram.Call(form, "BuildAx25UiFrame", destination, "N0CALL", "", "queue order")!;
+        TestProgram.Call(form, "SendKissFrameThroughSoundcardTncBackend", null, TestProgram.Call(form, "BuildKissDataFrame", ax25), "UI", destination, false);
+    }
+
     [Fact]
     public void WithoutSourceMonitorStaysEmptyAndLevelShowsSilence()
     {
