@@ -95,6 +95,12 @@ namespace PacketConsolePro
             {
                 RefreshBbsTextEditorButtons();
             };
+            // Mono gives the window no keyboard focus back when a dialog closes, and a click only
+            // selects a RichTextBox (a TextBox takes the focus), so the editor takes it itself.
+            bbsTextEditorBox.MouseDown += delegate
+            {
+                bbsTextEditorBox.Focus();
+            };
 
             FlowLayoutPanel buttons = new FlowLayoutPanel();
             buttons.Dock = DockStyle.Fill;

@@ -422,7 +422,6 @@ public partial class Form1 : Form
             Minimum = 1,
             Maximum = BbsMaximumInputLineLength,
             Increment = 1,
-            TextAlign = HorizontalAlignment.Right,
             Margin = new Padding(0, 5, 0, 4)
         };
         retentionNumeric = new NumericUpDown
@@ -431,7 +430,6 @@ public partial class Form1 : Form
             Minimum = 0,
             Maximum = 3650,
             Increment = 1,
-            TextAlign = HorizontalAlignment.Right,
             Margin = new Padding(0, 5, 0, 4)
         };
 

@@ -82,7 +82,6 @@ namespace PacketConsolePro
                 Minimum = 1,
                 Maximum = 1440,
                 Increment = 1,
-                TextAlign = HorizontalAlignment.Right,
                 Margin = new Padding(0, 5, 0, 4)
             };
             automaticForwardRetryNumeric = new NumericUpDown
@@ -91,7 +90,6 @@ namespace PacketConsolePro
                 Minimum = 1,
                 Maximum = 1440,
                 Increment = 1,
-                TextAlign = HorizontalAlignment.Right,
                 Margin = new Padding(0, 5, 0, 4)
             };
             layout.Controls.Add(CreateBbsSettingsLabel("Forward every:"), 0, 2);
@@ -148,7 +146,6 @@ namespace PacketConsolePro
                 Minimum = 1,
                 Maximum = 1440,
                 Increment = 1,
-                TextAlign = HorizontalAlignment.Right,
                 Margin = new Padding(2, 5, 2, 4)
             };
             layout.Controls.Add(beaconIntervalNumeric, 2, 0);

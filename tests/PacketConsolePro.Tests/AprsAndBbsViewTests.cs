@@ -70,7 +70,7 @@ public class AprsAndBbsViewTests
     }
 
     [Fact]
-    public void TextsFolderEditorTakesTypingWhenTerminalInputHadFocus()
+    public void TextsFolderEditorTakesTypingAfterTerminalInputAndDialogHadFocus()
     {
         using TemporaryDataFolder dataFolder = new("pcp-bbstexts-");
         using Form1 form = TestProgram.StartMainWindow();
@@ -78,8 +78,12 @@ public class AprsAndBbsViewTests
         ClickToolbar(form, "BBS");
         ListBox folders = TestProgram.Get<ListBox>(form, "bbsFolderList");
         folders.SelectedIndex = folders.Items.Count - 1; // the texts folder
+        WhenDialogOpens("BBS settings", dialog => dialog.Close()); // the window has no keyboard focus after it
+        Find<Button>(TestProgram.Get<Control>(form, "bbsViewControl")).Single(b => b.Text == "Settings").PerformClick();
         RichTextBox editor = TestProgram.Get<RichTextBox>(form, "bbsTextEditorBox");
-        editor.Select(); // as a click into it does
+        MethodInfo windowProcedure = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        foreach (int mouseMessage in new[] { 0x0201, 0x0202 }) // a click into it: WM_LBUTTONDOWN, WM_LBUTTONUP
+            windowProcedure.Invoke(editor, new object[] { Message.Create(editor.Handle, mouseMessage, (IntPtr)1, (IntPtr)((10 << 16) | 10)) });
 
         // SendKeys.SendWait's own path, aimed at the main window: under Xvfb no window manager names an
         // active window for SendKeys. Mono hands the keys to the control that holds the keyboard focus.
