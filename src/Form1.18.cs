@@ -383,7 +383,7 @@ namespace PacketConsolePro
                 AddPacketMonitorRowToGrid(rowValues);
 
             pausedPacketMonitorRows.Clear();
-            if (packetMonitorAutoScrollEnabled) SelectLastGridRow(packetMonitorGrid);
+            if (packetMonitorAutoScrollEnabled) SelectFirstGridRow(packetMonitorGrid);
         }
 
         /// <summary>
