@@ -128,9 +128,9 @@ namespace PacketConsolePro
             RegisterAprsMessageInputClearOnTxStart(inputTextBox, destinationCallsign, viaPath, info);
             QueueTransmitFrame(destinationCallsign, viaPath, "UI", info, MainTerminalTabName, String.Empty, TerminalDarkGreenColor());
 
-            // The box is cleared and re-enabled right after queueing. The pending entry still
-            // clears the box again when transmission starts, which may wipe text typed in the
-            // meantime.
+            // The box is cleared and re-enabled right after queueing. The pending entry clears
+            // the box at transmission start only while it is still disabled, so text typed in the
+            // meantime is kept.
             if (inputTextBox != null && !inputTextBox.IsDisposed)
             {
                 inputTextBox.Clear();
@@ -218,7 +218,10 @@ namespace PacketConsolePro
                 TextBox pendingInputTextBox = pending.InputTextBox;
                 if (pendingInputTextBox != null && !pendingInputTextBox.IsDisposed)
                 {
-                    pendingInputTextBox.Clear();
+                    if (!pendingInputTextBox.Enabled)
+                    {
+                        pendingInputTextBox.Clear();
+                    }
                     SetAprsMessageInputControlsEnabled(pendingInputTextBox, true);
                 }
 
