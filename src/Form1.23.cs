@@ -960,6 +960,12 @@ namespace PacketConsolePro
             }
 
             InformationRetryState state = informationRetryStates[normalizedCallsign];
+
+            if (remoteWasNotReady && state.NextRetryUtc == DateTime.MaxValue)
+            {
+                state.NextRetryUtc = DateTime.UtcNow.AddMilliseconds(InformationRetryIntervalMilliseconds);
+            }
+
             int normalizedAck = NormalizeAx25SequenceValue(receiveSequence);
             int expectedAck = GetExpectedInformationAckSequence(state);
 

@@ -60,6 +60,12 @@ public class ConnectedTerminalTests
             Assert.Equal(new[] { "I DB0TST 0/1 hello" }, Sent(form));
             Receive(form, "DB0TST", "DL1ABC", 0x09); // REJ N(R)=0: send N(S)=0 again
             Assert.Equal(new[] { "I DB0TST 0/1 hello" }, Sent(form));
+            // RNR holds the frame; an RR that does not count it ends the hold, and it goes again.
+            TestProgram.Set(form, "InformationRetryIntervalMilliseconds", 300);
+            Receive(form, "DB0TST", "DL1ABC", 0x05); // RNR N(R)=0
+            Receive(form, "DB0TST", "DL1ABC", 0x01); // RR N(R)=0
+            TestProgram.PumpUntil(() => TestProgram.QueuedFrames(form).Count > 0, 3000);
+            Assert.Equal(new[] { "I DB0TST 0/1 hello" }, Sent(form));
             Receive(form, "DB0TST", "DL1ABC", 0x21); // RR N(R)=1
             Assert.Empty(TestProgram.Get<System.Collections.IDictionary>(form, "informationRetryStates"));
 
