@@ -876,9 +876,13 @@ namespace PacketConsolePro
                         }
 
                         // The array holds only the bytes counted; Read may return fewer, and the
-                        // unread tail stays zero and is still parsed.
+                        // array is then trimmed to the bytes actually read.
                         byte[] buffer = new byte[count];
-                        tncSerialPort.Read(buffer, 0, buffer.Length);
+                        int bytesRead = tncSerialPort.Read(buffer, 0, buffer.Length);
+                        if (bytesRead < buffer.Length)
+                        {
+                            Array.Resize(ref buffer, bytesRead);
+                        }
                         BeginInvoke(new Action(() =>
                         {
                             HandleRawKissRxBytes(buffer);
