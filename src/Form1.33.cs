@@ -143,7 +143,9 @@ public partial class Form1 : Form
 
             if (DataHandle.IsAllocated)
             {
-                DataHandle.Free();
+                var handle = DataHandle;
+                handle.Free();
+                DataHandle = default(GCHandle);
             }
         }
     }
