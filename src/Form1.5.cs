@@ -421,7 +421,7 @@ namespace PacketConsolePro
             }
             else if (infoText.Length > 29 && (infoText[0] == ';' || infoText[0] == ')'))
             {
-                comment = infoText.Substring(Math.Min(infoText.Length, 29)).Trim();
+                comment = infoText.Substring(Math.Min(infoText.Length, infoText[0] == ';' ? 37 : 29)).Trim();
             }
 
             // Comments are cut to 90 characters plus "..." so one long report cannot widen the
