@@ -660,6 +660,7 @@ namespace PacketConsolePro
                     session.LastInputWasCarriageReturn = false;
                     continue;
                 }
+                session.SkipEndOfLineAfterControlZ = false;
 
                 if (ch == '\r')
                 {

@@ -68,6 +68,12 @@ public sealed class BbsRadioTests : IDisposable
         Assert.Contains("Message 1 deleted.", Line(form, "K 1"));
         Assert.Contains("folder=\"Trash\"", File.ReadAllText(Path.Combine(dataFolder.WeltaTecFolder, "bbs.db")));
 
+        // A body ended by Ctrl-Z with no line end after it: the next command's CR still counts.
+        Line(form, "SP N0BBS");
+        Line(form, "Ended by Ctrl-Z");
+        Assert.Contains("Message 2 stored.", Line(form, "Second body\r\x1a"));
+        Assert.Contains("Ended by Ctrl-Z", Line(form, "L\r"));
+
         TestProgram.Set(form, "bbsAllowPersonalMessagesSetting", false);
         Assert.Contains("Personal messages are disabled.", Line(form, "SP N0BBS"));
         Assert.Contains("73 de N0BBS", Line(form, "B"));
