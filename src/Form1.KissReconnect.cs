@@ -107,7 +107,14 @@ namespace PacketConsolePro
                                  lastKissFrameHex + Environment.NewLine;
                 // UTF8Encoding(false) writes no byte-order mark, so appending to the log never
                 // puts a BOM mid-file.
-                File.AppendAllText(lastKissLogPath, logText, new UTF8Encoding(false));
+                try
+                {
+                    File.AppendAllText(lastKissLogPath, logText, new UTF8Encoding(false));
+                }
+                catch (Exception logEx) when (logEx is IOException || logEx is UnauthorizedAccessException)
+                {
+                    // The log is diagnostic only; a failed write never stops the frame.
+                }
 
                 return kissFrame;
             }
