@@ -686,9 +686,9 @@ namespace PacketConsolePro
                 return decision;
             }
 
-            // The key uses the original path, so the same payload arriving again over another path
-            // is treated as a separate frame.
-            string duplicateKey = BuildDuplicateKey(decision.Source, decision.Destination, decision.OriginalPath, decision.InformationText);
+            // The key leaves the path out, so the same payload arriving again over another path
+            // is treated as the same frame.
+            string duplicateKey = BuildDuplicateKey(decision.Source, decision.Destination, string.Empty, decision.InformationText);
             if (IsDuplicateFrame(duplicateKey, decision.Source, decision.OriginalPath))
             {
                 decision.Action = "DUP";
