@@ -138,10 +138,27 @@ namespace PacketConsolePro
                 payload.Add(value);
             }
 
-            // If no FEND delimiters were found and the input does not start with FEND, the whole
-            // buffer is treated as an unframed KISS payload.
+            // If no payload was found and the input does not start with FEND, the buffer up to the
+            // first FEND is treated as an unframed KISS payload and unescaped.
             if (payload.Count == 0 && kissFrame.Length > 1 && kissFrame[0] != KissFend)
-                payload.AddRange(kissFrame);
+            {
+                bool rawEscaping = false;
+
+                for (int i = 0; i < kissFrame.Length && kissFrame[i] != KissFend; i++)
+                {
+                    byte value = kissFrame[i];
+
+                    if (rawEscaping)
+                    {
+                        payload.Add(value == KissTfend ? KissFend : value == KissTfesc ? KissFesc : value);
+                        rawEscaping = false;
+                    }
+                    else if (value == KissFesc)
+                        rawEscaping = true;
+                    else
+                        payload.Add(value);
+                }
+            }
 
             if (payload.Count < 2)
                 throw new InvalidOperationException("invalid KISS frame");
