@@ -4,7 +4,7 @@ namespace PacketConsolePro.Tests;
 
 /// <summary>
 /// Sound-card modem round trip: SoundcardAfskTransmitter audio (16-bit stereo, as played by
-/// Form1) is received the way Form1.28.cs UpdateSoundcardInputLevelFromPcm does it.
+/// Form1) is received the way Form1.SoundcardReceive.cs UpdateSoundcardInputLevelFromPcm does it.
 /// </summary>
 public class SoundcardModemTests
 {
