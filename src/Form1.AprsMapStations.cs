@@ -492,12 +492,12 @@ namespace PacketConsolePro
             aprsMapDragStartCenterPixelX = LongitudeToAprsMapPixelX(
                 aprsMapCenterLongitude,
                 aprsCurrentMapZoom,
-                BbsMaximumTransportPayloadBytes);
+                256);
 
             aprsMapDragStartCenterPixelY = LatitudeToAprsMapPixelY(
                 aprsMapCenterLatitude,
                 aprsCurrentMapZoom,
-                BbsMaximumTransportPayloadBytes);
+                256);
 
             // Capturing the mouse keeps MouseUp coming to this control even if the pointer is
             // released outside it.
@@ -553,12 +553,12 @@ namespace PacketConsolePro
             aprsMapCenterLongitude = PixelXToAprsMapLongitude(
                 newCenterPixelX,
                 aprsCurrentMapZoom,
-                BbsMaximumTransportPayloadBytes);
+                256);
 
             aprsMapCenterLatitude = PixelYToAprsMapLatitude(
                 newCenterPixelY,
                 aprsCurrentMapZoom,
-                BbsMaximumTransportPayloadBytes);
+                256);
 
             // The latitude is clamped to ±85 degrees after a drag so the center stays inside the
             // range the map projection can show.
@@ -657,12 +657,12 @@ namespace PacketConsolePro
             double centerPixelX = LongitudeToAprsMapPixelX(
                 centerLongitude,
                 zoom,
-                BbsMaximumTransportPayloadBytes);
+                256);
 
             double centerPixelY = LatitudeToAprsMapPixelY(
                 centerLatitude,
                 zoom,
-                BbsMaximumTransportPayloadBytes);
+                256);
 
             double left = centerPixelX - (width / 2.0);
             double top = centerPixelY - (height / 2.0);
@@ -681,12 +681,12 @@ namespace PacketConsolePro
                 double markerPixelX = LongitudeToAprsMapPixelX(
                     marker.Longitude,
                     zoom,
-                    BbsMaximumTransportPayloadBytes) - left;
+                    256) - left;
 
                 double markerPixelY = LatitudeToAprsMapPixelY(
                     marker.Latitude,
                     zoom,
-                    BbsMaximumTransportPayloadBytes) - top;
+                    256) - top;
 
                 double deltaX = markerPixelX - clickPoint.X;
                 double deltaY = markerPixelY - clickPoint.Y;

@@ -1017,8 +1017,8 @@ namespace PacketConsolePro
             // Zoom is clamped to 2..18. The tile count per axis is 2^zoom, e.g. zoom 8 gives 256.
             int tileZoom = Math.Max(2, Math.Min(18, zoom));
             int tileCount = 1 << tileZoom;
-            double centerWorldX = LongitudeToAprsMapPixelX(centerLongitude, tileZoom, BbsMaximumTransportPayloadBytes);
-            double centerWorldY = LatitudeToAprsMapPixelY(centerLatitude, tileZoom, BbsMaximumTransportPayloadBytes);
+            double centerWorldX = LongitudeToAprsMapPixelX(centerLongitude, tileZoom, 256);
+            double centerWorldY = LatitudeToAprsMapPixelY(centerLatitude, tileZoom, 256);
             double originX = centerWorldX - width / 2.0;
             double originY = centerWorldY - height / 2.0;
             // These are the tile indices covering the view, given 256-pixel tiles and the view's
@@ -1055,13 +1055,13 @@ namespace PacketConsolePro
                         {
                             if (tile != null)
                             {
-                                g.DrawImage(tile, drawX, drawY, BbsMaximumTransportPayloadBytes, BbsMaximumTransportPayloadBytes);
+                                g.DrawImage(tile, drawX, drawY, 256, 256);
                             }
                         }
                     }
                 }
 
-                DrawAprsStationMarkers(g, centerLatitude, centerLongitude, width, height, tileZoom, BbsMaximumTransportPayloadBytes);
+                DrawAprsStationMarkers(g, centerLatitude, centerLongitude, width, height, tileZoom, 256);
                 DrawAprsMapCaption(g, NormalizeAprsMapProvider(provider), centerLatitude, centerLongitude, tileZoom);
             }
 

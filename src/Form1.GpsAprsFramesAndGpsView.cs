@@ -943,8 +943,8 @@ namespace PacketConsolePro
             int zoom = 15;
             int tilesPerAxis = 1 << zoom;
 
-            double centerX = LongitudeToGpsMapPixelX(longitude, zoom, BbsMaximumTransportPayloadBytes);
-            double centerY = LatitudeToGpsMapPixelY(latitude, zoom, BbsMaximumTransportPayloadBytes);
+            double centerX = LongitudeToGpsMapPixelX(longitude, zoom, 256);
+            double centerY = LatitudeToGpsMapPixelY(latitude, zoom, 256);
 
             double left = centerX - ((double)width / 2.0);
             double top = centerY - ((double)height / 2.0);
@@ -973,14 +973,14 @@ namespace PacketConsolePro
                             continue;
                         }
 
-                        int drawX = (int)Math.Round((tileX * BbsMaximumTransportPayloadBytes) - left);
-                        int drawY = (int)Math.Round((tileY * BbsMaximumTransportPayloadBytes) - top);
+                        int drawX = (int)Math.Round((tileX * 256) - left);
+                        int drawY = (int)Math.Round((tileY * 256) - top);
 
                         using (Image tile = LoadGpsMapTile(provider, zoom, wrappedTileX, tileY))
                         {
                             if (tile != null)
                             {
-                                graphics.DrawImage(tile, drawX, drawY, BbsMaximumTransportPayloadBytes, BbsMaximumTransportPayloadBytes);
+                                graphics.DrawImage(tile, drawX, drawY, 256, 256);
                             }
                         }
                     }
