@@ -54,7 +54,7 @@ namespace PacketConsolePro
 
             // samplesPerSymbol must be derived from the real sample rate.
             // Do not estimate the tone from one sample and do not mix partial symbol windows.
-            samplesPerSymbol = Math.Max(1, (int)Math.Round(this.sampleRate / MarkFrequencyHz));
+            samplesPerSymbol = Math.Max(1, (int)Math.Round(this.sampleRate / 1200.0));
 
             // The reference tables cover exactly one window and start at phase zero for every
             // window; only magnitudes are used, so the phase of the incoming tone does not matter.

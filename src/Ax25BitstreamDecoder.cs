@@ -1038,7 +1038,7 @@ namespace PacketConsolePro
 
         /// <summary>
         /// Strips the two FCS bytes and queues the frame. The queue is capped at
-        /// MinimumCrcCandidateBytes (16) entries, and the oldest are dropped.
+        /// 16 entries, and the oldest are dropped.
         /// decodedFrameQueueTotal still counts every frame that was queued.
         /// </summary>
         private void EnqueueDecodedFrameNoFcs(byte[] frameBytesWithFcs)
@@ -1061,7 +1061,7 @@ namespace PacketConsolePro
 
             decodedFrameQueue.Enqueue(payload);
             decodedFrameQueueTotal++;
-            while (decodedFrameQueue.Count > MinimumCrcCandidateBytes)
+            while (decodedFrameQueue.Count > 16)
             {
                 decodedFrameQueue.Dequeue();
             }
@@ -1082,7 +1082,7 @@ namespace PacketConsolePro
 
             int bestAddressScore = 0;
             // Offsets are limited so that at least 14 bytes remain for the two address fields.
-            for (int offsetBytes = 0; offsetBytes <= frameByteCount - MinimumAx25CandidateBytes - 6; offsetBytes++)
+            for (int offsetBytes = 0; offsetBytes <= frameByteCount - 14; offsetBytes++)
             {
                 int addressScore = ScoreAx25HeaderCandidate(frameBuffer, offsetBytes, frameByteCount - offsetBytes);
                 if (addressScore > bestAddressScore)
@@ -1105,9 +1105,9 @@ namespace PacketConsolePro
                 }
             }
 
-            // MinimumTailPadAddressScore is 100 and is used here as a percentage base: flag-like
+            // 100 is used here as a percentage base: flag-like
             // bytes * 100 >= bytes * 60. Example: 6 of 10 bytes passes.
-            if (flagLikeBytes >= 4 && flagLikeBytes * MinimumTailPadAddressScore >= frameByteCount * 60)
+            if (flagLikeBytes >= 4 && flagLikeBytes * 100 >= frameByteCount * 60)
             {
                 return true;
             }

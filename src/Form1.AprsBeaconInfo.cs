@@ -360,10 +360,9 @@ namespace PacketConsolePro
 
             string clean = info.Replace("\r", " ").Replace("\n", " ").Trim();
 
-            // Caps the cleaned text at the length held in
-            // SoundcardRxUnmuteAfterPttDefaultMilliseconds; any longer text is cut, not rejected.
-            if (clean.Length > SoundcardRxUnmuteAfterPttDefaultMilliseconds)
-                clean = clean.Substring(0, SoundcardRxUnmuteAfterPttDefaultMilliseconds);
+            // Caps the cleaned text at 120 characters; any longer text is cut, not rejected.
+            if (clean.Length > 120)
+                clean = clean.Substring(0, 120);
 
             return clean;
         }
@@ -568,10 +567,10 @@ namespace PacketConsolePro
 
                 portLabel.Text = "GPS port:";
                 portLabel.AutoSize = true;
-                portLabel.Location = new Point(SoundcardDcdOffLevelDefault, 18);
+                portLabel.Location = new Point(12, 18);
 
                 portBox.DropDownStyle = ComboBoxStyle.DropDownList;
-                portBox.Location = new Point(SoundcardRxUnmuteAfterPttDefaultMilliseconds, 14);
+                portBox.Location = new Point(120, 14);
                 portBox.Width = 380;
                 foreach (string portName in GetAvailableGpsPortNames())
                     portBox.Items.Add(portName);
@@ -581,10 +580,10 @@ namespace PacketConsolePro
 
                 baudLabel.Text = "Baud rate:";
                 baudLabel.AutoSize = true;
-                baudLabel.Location = new Point(SoundcardDcdOffLevelDefault, 53);
+                baudLabel.Location = new Point(12, 53);
 
                 baudBox.DropDownStyle = ComboBoxStyle.DropDownList;
-                baudBox.Location = new Point(SoundcardRxUnmuteAfterPttDefaultMilliseconds, 49);
+                baudBox.Location = new Point(120, 49);
                 baudBox.Width = 380;
                 foreach (int baudRate in new int[] { 4800, 9600, 19200, 38400, 57600, 115200 })
                     baudBox.Items.Add(baudRate.ToString(CultureInfo.InvariantCulture));
@@ -597,26 +596,26 @@ namespace PacketConsolePro
 
                 aprsIsLabel.Text = "APRS-IS:";
                 aprsIsLabel.AutoSize = true;
-                aprsIsLabel.Location = new Point(SoundcardDcdOffLevelDefault, 88);
+                aprsIsLabel.Location = new Point(12, 88);
 
-                aprsIsBox.Location = new Point(SoundcardRxUnmuteAfterPttDefaultMilliseconds, 84);
+                aprsIsBox.Location = new Point(120, 84);
                 aprsIsBox.Width = 380;
                 aprsIsBox.Text = aprsIsServer;
 
                 aprsPortLabel.Text = "APRS-IS port:";
                 aprsPortLabel.AutoSize = true;
-                aprsPortLabel.Location = new Point(SoundcardDcdOffLevelDefault, 123);
+                aprsPortLabel.Location = new Point(12, 123);
 
-                aprsPortBox.Location = new Point(SoundcardRxUnmuteAfterPttDefaultMilliseconds, 119);
+                aprsPortBox.Location = new Point(120, 119);
                 aprsPortBox.Width = 380;
                 aprsPortBox.Text = aprsIsPort.ToString(CultureInfo.InvariantCulture);
 
                 pathLabel.Text = "Path:";
                 pathLabel.AutoSize = true;
-                pathLabel.Location = new Point(SoundcardDcdOffLevelDefault, 158);
+                pathLabel.Location = new Point(12, 158);
 
                 pathBox.DropDownStyle = ComboBoxStyle.DropDownList;
-                pathBox.Location = new Point(SoundcardRxUnmuteAfterPttDefaultMilliseconds, 154);
+                pathBox.Location = new Point(120, 154);
                 pathBox.Width = 180;
                 pathBox.BackColor = Color.White;
                 pathBox.ForeColor = Color.Black;

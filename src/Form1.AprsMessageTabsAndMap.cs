@@ -258,9 +258,9 @@ namespace PacketConsolePro
             // Grid order is reversed. The trim below then removes from the front, so the entries
             // at the end of the reversed list are kept.
             entries.Reverse();
-            if (entries.Count > SoundcardRxUnmuteAfterPttDefaultMilliseconds)
+            if (entries.Count > 120)
             {
-                entries.RemoveRange(0, entries.Count - SoundcardRxUnmuteAfterPttDefaultMilliseconds);
+                entries.RemoveRange(0, entries.Count - 120);
             }
             return entries;
         }

@@ -754,7 +754,7 @@ namespace PacketConsolePro
             // DISC and two retries, shown as 2/3 and 3/3, and the link is forced inactive 5 s
             // after the third.
             radioState.DisconnectAttemptCount++;
-            radioState.NextDisconnectRetryUtc = DateTime.UtcNow.AddMilliseconds(5000);
+            radioState.NextDisconnectRetryUtc = DateTime.UtcNow.AddMilliseconds(BbsAx25DisconnectRetryMilliseconds);
             if (retry)
             {
                 retryCount++;
@@ -778,10 +778,9 @@ namespace PacketConsolePro
             if (bbsAx25Timer == null)
             {
                 bbsAx25Timer = new Timer();
-                // The tick interval reuses the MaximumMessageLogRows constant as a millisecond
-                // value. All timeouts here are compared against the clock, so they do not depend
-                // on the exact interval.
-                bbsAx25Timer.Interval = Form1.MaximumMessageLogRows;
+                // The tick interval is 500 milliseconds. All timeouts here are compared against
+                // the clock, so they do not depend on the exact interval.
+                bbsAx25Timer.Interval = 500;
                 bbsAx25Timer.Tick += BbsAx25Timer_Tick;
             }
 
@@ -825,7 +824,7 @@ namespace PacketConsolePro
                     if (!radioState.DisconnectStarted &&
                         radioState.ConnectionEstablished &&
                         IsBbsForwardSessionActive(callsign) &&
-                        now - bbsForwardSession.LastActivityUtc >= TimeSpan.FromMilliseconds(60000))
+                        now - bbsForwardSession.LastActivityUtc >= TimeSpan.FromMilliseconds(BbsForwardResponseTimeoutMilliseconds))
                     {
                         if (bbsForwardSession.Stage == BbsForwardStage.WaitingDisconnect &&
                             bbsForwardSession.CurrentMessageId == 0 &&

@@ -270,7 +270,7 @@ namespace PacketConsolePro
             {
                 sizeBytes = 0;
             }
-            if (sizeBytes < BbsMaximumInputLineLength)
+            if (sizeBytes < 1024)
             {
                 return sizeBytes.ToString(CultureInfo.InvariantCulture) + " B";
             }
@@ -318,7 +318,7 @@ namespace PacketConsolePro
                 bbsAllowBulletinsSetting = ParseBbsBoolean(GetBbsElementValue(root, "AllowBulletins"), bbsAllowBulletinsSetting);
                 // Numeric values are clamped to their range rather than rejected. Text that does
                 // not parse keeps the current value.
-                bbsMaximumMessageSizeKbSetting = ParseBbsInteger(GetBbsElementValue(root, "MaximumMessageSizeKb"), bbsMaximumMessageSizeKbSetting, 1, BbsMaximumInputLineLength);
+                bbsMaximumMessageSizeKbSetting = ParseBbsInteger(GetBbsElementValue(root, "MaximumMessageSizeKb"), bbsMaximumMessageSizeKbSetting, 1, 1024);
                 bbsMessageRetentionDaysSetting = ParseBbsInteger(GetBbsElementValue(root, "RetentionDays"), bbsMessageRetentionDaysSetting, 0, 3650);
                 string databaseFile = GetBbsElementValue(root, "DatabaseFile");
                 // A blank DatabaseFile or BeaconText keeps the existing value, so clearing it in
@@ -655,12 +655,12 @@ namespace PacketConsolePro
             }
             catch (IOException ex)
             {
-                MessageBox.Show(this, "Unable to save BBS text file:" + Environment.NewLine + destination + Environment.NewLine + ex.Message, BbsTextsDirectoryName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(this, "Unable to save BBS text file:" + Environment.NewLine + destination + Environment.NewLine + ex.Message, "BBS texts", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
             catch (UnauthorizedAccessException ex)
             {
-                MessageBox.Show(this, "Unable to save BBS text file:" + Environment.NewLine + destination + Environment.NewLine + ex.Message, BbsTextsDirectoryName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(this, "Unable to save BBS text file:" + Environment.NewLine + destination + Environment.NewLine + ex.Message, "BBS texts", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
         }

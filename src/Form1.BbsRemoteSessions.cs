@@ -231,11 +231,11 @@ namespace PacketConsolePro
                         atBbsTextBox.Text,
                         subjectTextBox.Text,
                         bodyTextBox.Text);
-                    // The limit is the configured size multiplied by BbsMaximumInputLineLength,
+                    // The limit is the configured size multiplied by 1024,
                     // and it is floored at one unit. The same formula is repeated in the Store
                     // handler, so the red warning colour and the refusal to store always match.
                     int maximumBytes = Math.Max(1, bbsMaximumMessageSizeKbSetting)
-                        * BbsMaximumInputLineLength;
+                        * 1024;
 
                     sizeLabel.Text = FormatBbsSize(size)
                         + " / "
@@ -335,7 +335,7 @@ namespace PacketConsolePro
                         subject,
                         body);
                     int maximumSize = Math.Max(1, bbsMaximumMessageSizeKbSetting)
-                        * BbsMaximumInputLineLength;
+                        * 1024;
                     if (messageSize > maximumSize)
                     {
                         MessageBox.Show(
@@ -874,13 +874,13 @@ namespace PacketConsolePro
             {
                 return;
             }
-            // The beacon text is cut to BbsDefaultTransportPayloadBytes characters. This is a
+            // The beacon text is cut to 128 characters. This is a
             // character count, not an encoded byte count.
-            if (beaconInformation.Length > BbsDefaultTransportPayloadBytes)
+            if (beaconInformation.Length > 128)
             {
                 beaconInformation = beaconInformation.Substring(
                     0,
-                    BbsDefaultTransportPayloadBytes);
+                    128);
             }
 
             QueueTransmitFrameFrom(

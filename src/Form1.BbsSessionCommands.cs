@@ -9,9 +9,6 @@ namespace PacketConsolePro
         private const int BbsMaximumInputLineLength = 1024;
         private const int BbsMaximumTransportPayloadBytes = 256;
         private const int SoundcardTxQueueMaxFrames = 50;
-        /// <summary>
-        /// Also used as the default TX tail when settings fail to load.
-        /// </summary>
         private const int SoundcardRxUnmuteAfterPttDefaultMilliseconds = 120;
         private const int SoundcardDcdOffLevelDefault = 12;
 
@@ -387,7 +384,7 @@ namespace PacketConsolePro
 
             session.PendingBodyLines.Add(line);
             int sizeBytes = CalculateBbsMessageSizeBytes(string.IsNullOrWhiteSpace(session.PendingFrom) ? session.RemoteCallsign : session.PendingFrom, session.PendingTo, session.PendingAtBbs, session.PendingSubject, string.Join(Environment.NewLine, session.PendingBodyLines.ToArray()));
-            int maximumSizeBytes = Math.Max(1, bbsMaximumMessageSizeKbSetting) * BbsMaximumInputLineLength;
+            int maximumSizeBytes = Math.Max(1, bbsMaximumMessageSizeKbSetting) * 1024;
             if (sizeBytes > maximumSizeBytes)
             {
                 ResetBbsPendingSessionMessage(session);
@@ -599,7 +596,7 @@ namespace PacketConsolePro
             }
 
             int sizeBytes = CalculateBbsMessageSizeBytes(from, session.PendingTo, session.PendingAtBbs, session.PendingSubject, body);
-            int maximumSizeBytes = Math.Max(1, bbsMaximumMessageSizeKbSetting) * BbsMaximumInputLineLength;
+            int maximumSizeBytes = Math.Max(1, bbsMaximumMessageSizeKbSetting) * 1024;
             if (sizeBytes > maximumSizeBytes)
             {
                 ResetBbsPendingSessionMessage(session);

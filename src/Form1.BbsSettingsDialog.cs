@@ -420,7 +420,7 @@ public partial class Form1 : Form
         {
             Dock = DockStyle.Fill,
             Minimum = 1,
-            Maximum = BbsMaximumInputLineLength,
+            Maximum = 1024,
             Increment = 1,
             Margin = new Padding(0, 5, 0, 4)
         };

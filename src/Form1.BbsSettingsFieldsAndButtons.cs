@@ -152,9 +152,9 @@ namespace PacketConsolePro
             layout.Controls.Add(CreateBbsSettingsUnitLabel("min"), 3, 0);
 
             layout.Controls.Add(CreateBbsSettingsLabel("Beacon text:"), 0, 1);
-            // The beacon text length is limited by BbsDefaultTransportPayloadBytes. MaxLength
+            // The beacon text length is limited to 128. MaxLength
             // counts characters, not encoded bytes.
-            beaconTextBox = CreateBbsSettingsTextBox(BbsDefaultTransportPayloadBytes, false);
+            beaconTextBox = CreateBbsSettingsTextBox(128, false);
             beaconTextBox.Multiline = true;
             beaconTextBox.ScrollBars = ScrollBars.Vertical;
             beaconTextBox.AcceptsReturn = true;

@@ -256,7 +256,7 @@ namespace PacketConsolePro
                 return true;
             }
 
-            DialogResult answer = MessageBox.Show(this, "Save changes to " + bbsCurrentTextTemplateKey + ".TXT?", BbsTextsDirectoryName, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+            DialogResult answer = MessageBox.Show(this, "Save changes to " + bbsCurrentTextTemplateKey + ".TXT?", "BBS texts", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
             if (answer == DialogResult.Cancel)
             {
                 return false;
@@ -410,7 +410,7 @@ namespace PacketConsolePro
             if (string.Equals(bbsCurrentTextTemplateKey, "PROMPT", StringComparison.Ordinal)
                 && !text.TrimEnd().EndsWith(">", StringComparison.Ordinal))
             {
-                MessageBox.Show(this, "The BBS prompt must end with '>' for KISS/BBS compatibility.", BbsTextsDirectoryName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(this, "The BBS prompt must end with '>' for KISS/BBS compatibility.", "BBS texts", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
 
@@ -440,7 +440,7 @@ namespace PacketConsolePro
                 return;
             }
 
-            DialogResult answer = MessageBox.Show(this, "Restore the default text for " + definition.Key + "?", BbsTextsDirectoryName, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            DialogResult answer = MessageBox.Show(this, "Restore the default text for " + definition.Key + "?", "BBS texts", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (answer != DialogResult.Yes)
             {
                 return;
@@ -463,7 +463,7 @@ namespace PacketConsolePro
 
             if (IsBbsTextEditorDirty())
             {
-                DialogResult answer = MessageBox.Show(this, "Discard unsaved changes and reload the TXT file?", BbsTextsDirectoryName, MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
+                DialogResult answer = MessageBox.Show(this, "Discard unsaved changes and reload the TXT file?", "BBS texts", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                 if (answer != DialogResult.Yes)
                 {
                     return;
@@ -486,7 +486,7 @@ namespace PacketConsolePro
                 // unchanged.
                 if (ex is IOException || ex is UnauthorizedAccessException)
                 {
-                    MessageBox.Show(this, ex.Message, BbsTextsDirectoryName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(this, ex.Message, "BBS texts", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
                 throw;

@@ -192,7 +192,7 @@ namespace PacketConsolePro
             Bitmap bitmap = new Bitmap(size.Width, size.Height);
 
             using (Graphics graphics = Graphics.FromImage(bitmap))
-            using (Pen pen = new Pen(Color.Red, Math.Max(2, size.Width / SoundcardDcdOnLevelDefault)))
+            using (Pen pen = new Pen(Color.Red, Math.Max(2, size.Width / 18)))
             using (Font font = new Font("Segoe UI", Math.Max(7f, size.Width / 5f), FontStyle.Bold))
             using (SolidBrush brush = new SolidBrush(Color.Red))
             {
@@ -356,8 +356,8 @@ namespace PacketConsolePro
             this.components = new System.ComponentModel.Container();
             this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.ClientSize = new System.Drawing.Size(1600, MaximumPacketMonitorRows);
-            this.MinimumSize = new System.Drawing.Size(PacketBaudRateDefault, 760);
+            this.ClientSize = new System.Drawing.Size(1600, 1000);
+            this.MinimumSize = new System.Drawing.Size(1200, 760);
             this.Name = "Form1";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "WeltaTec";
@@ -386,14 +386,14 @@ namespace PacketConsolePro
                 diagnosticForm.ShowIcon = false;
                 diagnosticForm.ShowInTaskbar = false;
                 diagnosticForm.ClientSize = new Size(960, 660);
-                diagnosticForm.Padding = new Padding(SoundcardDcdOffLevelDefault);
+                diagnosticForm.Padding = new Padding(12);
 
                 statusTextBox.Multiline = true;
                 statusTextBox.ReadOnly = true;
                 statusTextBox.ScrollBars = ScrollBars.Both;
                 statusTextBox.WordWrap = false;
                 statusTextBox.Font = new Font("Consolas", 9F);
-                statusTextBox.Location = new Point(SoundcardDcdOffLevelDefault, SoundcardDcdOffLevelDefault);
+                statusTextBox.Location = new Point(12, 12);
                 statusTextBox.Size = new Size(936, 585);
                 statusTextBox.Text = BuildDiagnosticStatusText();
 

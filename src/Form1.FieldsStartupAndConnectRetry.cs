@@ -19,7 +19,7 @@ namespace PacketConsolePro
 {
     public partial class Form1 : Form
     {
-        private string selectedAprsMapProvider = "aprs.fi";
+        private string selectedAprsMapProvider = AprsMapProviderAprsFi;
         private string aprsLastMapKey = string.Empty;
         private string aprsLastMapProvider = string.Empty;
         private double aprsLastMapLatitudeValue = double.NaN;
@@ -136,7 +136,7 @@ namespace PacketConsolePro
         private int aprsIsPort = 14580;
         private string aprsIsMessageTemplate = DefaultAprsMessageTemplate;
         private string aprsRfMessageTemplate = DefaultAprsMessageTemplate;
-        private string selectedAprsRfPath = "WIDE1-1,WIDE2-1";
+        private string selectedAprsRfPath = AprsRfPathWide2;
         private string selectedAprsSymbolCode = "/Z";
         private string aprsManualLatitudeText = string.Empty;
         private string aprsManualLongitudeText = string.Empty;
@@ -178,7 +178,7 @@ namespace PacketConsolePro
         private DateTime lastSerialRxDecodeErrorUtc = DateTime.MinValue;
         private string localCallsign = "NOCALL";
         private string selectedComPort = "COM3";
-        private int selectedBaudRate = 1200;
+        private int selectedBaudRate = PacketBaudRateDefault;
         private string selectedTncMode = "Sound Card";
         private string pttMode = "None";
         private string pttSerialPort = string.Empty;
@@ -192,12 +192,12 @@ namespace PacketConsolePro
         private int soundcardRxInputLevelPercent = 100;
         private string soundcardRxDeviceName = string.Empty;
         private string soundcardTxDeviceName = string.Empty;
-        private int soundcardTxAudioLevelPercent = 55;
+        private int soundcardTxAudioLevelPercent = SoundcardTxAudioLevelDefaultPercent;
         private string soundcardLastStatus = "Audio devices not initialized yet";
         private int soundcardInputLevel = -1;
         private int soundcardLastRxAverageLevel = -1;
-        private int soundcardDcdOnLevel = 18;
-        private int soundcardDcdOffLevel = 12;
+        private int soundcardDcdOnLevel = SoundcardDcdOnLevelDefault;
+        private int soundcardDcdOffLevel = SoundcardDcdOffLevelDefault;
         private readonly SoundcardRxPipeline soundcardRxPipeline = new SoundcardRxPipeline();
         private readonly AfskPllDemodulator soundcardAfskPllDemodulator = new AfskPllDemodulator(12000d);
         private readonly AfskSymbolClock soundcardAfskSymbolClock = new AfskSymbolClock(12000d, 1200d);
@@ -223,7 +223,7 @@ namespace PacketConsolePro
         private string soundcardTxRuntimeStatusText = string.Empty;
         private DateTime soundcardTxRuntimeStatusHoldUntilUtc = DateTime.MinValue;
         private DateTime soundcardRxMutedUntilUtc = DateTime.MinValue;
-        private int soundcardRxUnmuteAfterPttMilliseconds = 120;
+        private int soundcardRxUnmuteAfterPttMilliseconds = SoundcardRxUnmuteAfterPttDefaultMilliseconds;
         private readonly object soundcardSetupTestToneWaveLock = new object();
         private IntPtr soundcardSetupTestToneWaveOutHandle = IntPtr.Zero;
         private readonly List<string> connectedStationTabs = new List<string>();
@@ -412,7 +412,7 @@ namespace PacketConsolePro
                 // In that case the panel should stay on the normal startup/info page
                 // and should never open monitor/connected-client views.
                 if (serialPortText.Length == 0 ||
-                    string.Equals(serialPortText, AprsRfPathNoneDisplayText, StringComparison.OrdinalIgnoreCase))
+                    string.Equals(serialPortText, "None", StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }

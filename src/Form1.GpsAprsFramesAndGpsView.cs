@@ -28,7 +28,7 @@ namespace PacketConsolePro
     {
         /// <summary>
         /// A value of -1 means no delay. Sources whose name lacks "ms" are treated as counts in 10
-        /// ms units when they fall in 1..SoundcardTxQueueMaxFrames, so 30 becomes 300 ms. Zero and
+        /// ms units when they fall in 1..50, so 30 becomes 300 ms. Zero and
         /// larger values pass through unchanged.
         /// </summary>
         private int NormalizeGpsAprsTxDelayMilliseconds(int rawValue, string sourceName)
@@ -40,7 +40,7 @@ namespace PacketConsolePro
 
             if (!sourceLower.Contains("ms"))
             {
-                if (rawValue > 0 && rawValue <= SoundcardTxQueueMaxFrames)
+                if (rawValue > 0 && rawValue <= 50)
                 {
                     return rawValue * 10;
                 }
@@ -525,8 +525,8 @@ namespace PacketConsolePro
                     // up as an exception and becomes the error text.
                     tcpClient.EndConnect(result);
 
-                    tcpClient.ReceiveTimeout = BbsAx25DisconnectRetryMilliseconds;
-                    tcpClient.SendTimeout = BbsAx25DisconnectRetryMilliseconds;
+                    tcpClient.ReceiveTimeout = 5000;
+                    tcpClient.SendTimeout = 5000;
 
                     using (NetworkStream stream = tcpClient.GetStream())
                     {
@@ -691,7 +691,7 @@ namespace PacketConsolePro
             valueLabel.Text = "--";
             valueLabel.Dock = DockStyle.Fill;
             valueLabel.Font = new Font("Segoe UI", 8f, FontStyle.Bold);
-            valueLabel.ForeColor = Color.FromArgb(SoundcardTxQueueMaxFrames, SoundcardTxQueueMaxFrames, SoundcardTxQueueMaxFrames);
+            valueLabel.ForeColor = Color.FromArgb(50, 50, 50);
             valueLabel.TextAlign = ContentAlignment.MiddleLeft;
 
             table.Controls.Add(nameLabel, 0, rowIndex);
@@ -1001,8 +1001,8 @@ namespace PacketConsolePro
             {
                 graphics.FillEllipse(markerBrush, centerX - 8, centerY - 8, 16, 16);
                 graphics.DrawEllipse(markerPen, centerX - 8, centerY - 8, 16, 16);
-                graphics.DrawLine(crossPen, centerX - SoundcardDcdOnLevelDefault, centerY, centerX + SoundcardDcdOnLevelDefault, centerY);
-                graphics.DrawLine(crossPen, centerX, centerY - SoundcardDcdOnLevelDefault, centerX, centerY + SoundcardDcdOnLevelDefault);
+                graphics.DrawLine(crossPen, centerX - 18, centerY, centerX + 18, centerY);
+                graphics.DrawLine(crossPen, centerX, centerY - 18, centerX, centerY + 18);
             }
         }
 

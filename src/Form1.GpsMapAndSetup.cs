@@ -629,7 +629,7 @@ namespace PacketConsolePro
             // The "none" path text is also accepted as a disabled port.
             return string.IsNullOrWhiteSpace(portName) ||
                    string.Equals(portName, "Disabled", StringComparison.OrdinalIgnoreCase) ||
-                   string.Equals(portName, AprsRfPathNoneDisplayText, StringComparison.OrdinalIgnoreCase);
+                   string.Equals(portName, "None", StringComparison.OrdinalIgnoreCase);
         }
 
         private string NormalizeGpsPortSelection(string portName)

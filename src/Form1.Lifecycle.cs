@@ -572,7 +572,7 @@ public partial class Form1 : Form
             Size = new Size(105, 23),
             DropDownStyle = ComboBoxStyle.DropDownList
         };
-        pttModeComboBox.Items.AddRange(new object[] { AprsRfPathNoneDisplayText, "Serial RTS", "Serial DTR", "Soundcard GPIO - later" });
+        pttModeComboBox.Items.AddRange(new object[] { "None", "Serial RTS", "Serial DTR", "Soundcard GPIO - later" });
         // The stored PTT mode is normalised so it matches one of the listed entries.
         pttModeComboBox.Text = NormalizePttModeName(pttMode);
 

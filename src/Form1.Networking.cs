@@ -312,9 +312,9 @@ namespace PacketConsolePro
                 answer = answer.Replace("  ", " ");
             }
 
-            if (answer.Length > SoundcardLevelSampleRate)
+            if (answer.Length > 12000)
             {
-                answer = answer.Substring(0, SoundcardLevelSampleRate) + " [truncated]";
+                answer = answer.Substring(0, 12000) + " [truncated]";
             }
 
             return answer;

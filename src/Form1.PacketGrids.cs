@@ -63,33 +63,33 @@ namespace PacketConsolePro
                 { "18:42:01", "OE1KBC", "APZ100", "", "UI", "PID: F0" },
                 { "18:42:03", "DL3YAP-7", "CQ", "", "BEACON", "144.575" },
                 { "18:42:05", "SP9YFF", "CQ", "", "BEACON", "144.775" },
-                { "18:42:07", "HA8ABC", "KN4CRD", AprsRfPathWide1, "UI", "> Connect" },
-                { "18:42:07", "HA8ABC", "KN4CRD", AprsRfPathWide1, "UI", "Connect" },
-                { "18:42:08", "HA7NODE", "HA8ABC", AprsRfPathWide1, "UA", "RR" },
-                { "18:42:11", "HA8ABC", "HA7NODE", AprsRfPathWide1, "SABM", "I" },
-                { "18:42:11", "HA7NODE", "HA8ABC", AprsRfPathWide1, "UA", "I" },
-                { "18:42:13", "HA8ABC", "HA7NODE", AprsRfPathWide1, "UI", "PID: F0" },
+                { "18:42:07", "HA8ABC", "KN4CRD", "WIDE1-1", "UI", "> Connect" },
+                { "18:42:07", "HA8ABC", "KN4CRD", "WIDE1-1", "UI", "Connect" },
+                { "18:42:08", "HA7NODE", "HA8ABC", "WIDE1-1", "UA", "RR" },
+                { "18:42:11", "HA8ABC", "HA7NODE", "WIDE1-1", "SABM", "I" },
+                { "18:42:11", "HA7NODE", "HA8ABC", "WIDE1-1", "UA", "I" },
+                { "18:42:13", "HA8ABC", "HA7NODE", "WIDE1-1", "UI", "PID: F0" },
                 { "18:42:25", "KN4CRD", "HA7NODE", "WIDE2-1", "UI", "Hello!" },
                 { "18:42:55", "HA7NODE", "KN4CRD", "WIDE2-1", "UI", "2 bulletins" },
                 { "18:43:12", "HA7NODE", "KN4CRD", "WIDE2-1", "DISC", "Disconnected" },
                 { "18:43:30", "N6TOW-10", "CQ", "", "BEACON", "144.670" },
                 { "18:43:32", "G4POP", "CQ", "", "BEACON", "144.825" },
                 { "18:43:44", "HA5KDR", "CQ", "", "BEACON", "Node active" },
-                { "18:43:59", "HG8LXL", "APRS", AprsRfPathWide1, "UI", "Position report" },
+                { "18:43:59", "HG8LXL", "APRS", "WIDE1-1", "UI", "Position report" },
                 { "18:44:12", "S57PKT", "HA7NODE", "WIDE2-1", "SABM", "Connect request" },
-                { "18:44:13", "HA7NODE", "S57PKT", "WIDE2-1", "UA", ConnectionStateConnected },
+                { "18:44:13", "HA7NODE", "S57PKT", "WIDE2-1", "UA", "Connected" },
                 { "18:44:18", "S57PKT", "HA7NODE", "WIDE2-1", "I", "L" },
                 { "18:44:21", "HA7NODE", "S57PKT", "WIDE2-1", "I", "Node list follows" },
                 { "18:44:33", "9A1ZAG", "CQ", "", "BEACON", "Zagreb gateway" },
                 { "18:44:40", "OM3KII", "CQ", "", "BEACON", "JN88" },
-                { "18:44:51", "YO5PBG", "HA3BBS", AprsRfPathWide1, "UI", "Mailbox check" },
+                { "18:44:51", "YO5PBG", "HA3BBS", "WIDE1-1", "UI", "Mailbox check" },
                 { "18:45:02", "I3XTY", "CQ", "", "BEACON", "North Italy packet" },
                 { "18:45:16", "HA3BBS", "KN4CRD", "WIDE2-1", "UI", "Bulletin update" },
                 { "18:45:29", "OE3XSR", "CQ", "", "BEACON", "Link test" },
                 { "18:45:41", "DL1PKT-7", "HA7NODE", "WIDE2-1", "I", "Forwarding start" },
                 { "18:45:56", "HA7NODE", "DL1PKT-7", "WIDE2-1", "RR", "Receive ready" },
-                { "18:46:10", "HA8ABC", "HA7NODE", AprsRfPathWide1, "DISC", "Link closed" },
-                { "18:46:22", "HA7NODE", "HA8ABC", AprsRfPathWide1, "UA", "Disconnect ack" }
+                { "18:46:10", "HA8ABC", "HA7NODE", "WIDE1-1", "DISC", "Link closed" },
+                { "18:46:22", "HA7NODE", "HA8ABC", "WIDE1-1", "UA", "Disconnect ack" }
             };
 
             for (int i = 0; i < frames.GetLength(0); i++)
@@ -98,7 +98,7 @@ namespace PacketConsolePro
             string[,] messages =
             {
                 { "18:41:58", "RX", "HA8ABC", "CQ", "BEACON", "", "144.800 MHz" },
-                { "18:42:07", "RX", "HA8ABC", "KN4CRD", AprsRfPathWide1, "UI", "Connect" },
+                { "18:42:07", "RX", "HA8ABC", "KN4CRD", "WIDE1-1", "UI", "Connect" },
                 { "18:42:25", "TX", "KN4CRD", "HA7NODE", "WIDE2-1", "UI", "Hello!" },
                 { "18:42:29", "RX", "HA7NODE", "KN4CRD", "WIDE2-1", "UI", "You are welcome. Good signal." },
                 { "18:42:55", "TX", "KN4CRD", "HA7NODE", "WIDE2-1", "UI", "B" },
@@ -108,7 +108,7 @@ namespace PacketConsolePro
                 { "18:44:21", "RX", "HA7NODE", "S57PKT", "WIDE2-1", "I", "Node list follows" },
                 { "18:45:16", "RX", "HA3BBS", "KN4CRD", "WIDE2-1", "UI", "Bulletin update" },
                 { "18:45:41", "RX", "DL1PKT-7", "HA7NODE", "WIDE2-1", "I", "Forwarding start" },
-                { "18:46:10", "TX", "HA8ABC", "HA7NODE", AprsRfPathWide1, "DISC", "Link closed" }
+                { "18:46:10", "TX", "HA8ABC", "HA7NODE", "WIDE1-1", "DISC", "Link closed" }
             };
 
             for (int i = 0; i < messages.GetLength(0); i++)

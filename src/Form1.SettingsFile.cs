@@ -51,10 +51,9 @@ namespace PacketConsolePro
             }
             else if (string.Equals(key, "TxDelayMs", StringComparison.OrdinalIgnoreCase))
             {
-                // The upper limit for TX delay is the shared constant
-                // BbsAx25DisconnectRetryMilliseconds, not a fixed number. Out-of-range numbers are
+                // The upper limit for TX delay is 5000 ms. Out-of-range numbers are
                 // clamped, while text that does not parse keeps the current value.
-                txDelayMs = ParseIntegerSetting(value, txDelayMs, 0, BbsAx25DisconnectRetryMilliseconds);
+                txDelayMs = ParseIntegerSetting(value, txDelayMs, 0, 5000);
             }
             else if (string.Equals(key, "TxTailMs", StringComparison.OrdinalIgnoreCase))
             {
@@ -511,7 +510,7 @@ namespace PacketConsolePro
         /// </summary>
         private string NormalizePttModeName(string value)
         {
-            string text = string.IsNullOrWhiteSpace(value) ? AprsRfPathNoneDisplayText : value.Trim();
+            string text = string.IsNullOrWhiteSpace(value) ? "None" : value.Trim();
 
             // These exact strings are compared elsewhere, in IsPttSerialModeName and
             // BuildPttStatusText, so changing them here means changing them there too.
@@ -531,7 +530,7 @@ namespace PacketConsolePro
                 return "Soundcard GPIO - later";
             }
 
-            return AprsRfPathNoneDisplayText;
+            return "None";
         }
 
         private bool IsPttSerialModeName(string value)
@@ -637,16 +636,16 @@ namespace PacketConsolePro
             // These are the defaults; the loaded settings may replace them later within the clamps
             // used in ApplyLoadedSetting.
             ConnectRetryMaxAttempts = 3;
-            ConnectRetryIntervalMilliseconds = BbsAx25DisconnectRetryMilliseconds;
+            ConnectRetryIntervalMilliseconds = 5000;
             DisconnectRetryMaxAttempts = 2;
             DisconnectRetryIntervalMilliseconds = 3000;
             InformationRetryMaxAttempts = 3;
-            InformationRetryIntervalMilliseconds = BbsAx25DisconnectRetryMilliseconds;
+            InformationRetryIntervalMilliseconds = 5000;
             InformationQueueMaxMessages = 10;
-            LinkSupervisionIdleMilliseconds = BbsForwardResponseTimeoutMilliseconds;
-            LinkSupervisionRetryMilliseconds = BbsForwardResponseTimeoutMilliseconds;
+            LinkSupervisionIdleMilliseconds = 60000;
+            LinkSupervisionRetryMilliseconds = 60000;
             LinkSupervisionMaxAttempts = 2;
-            MessageOnlyTabTtlMilliseconds = BbsForwardResponseTimeoutMilliseconds;
+            MessageOnlyTabTtlMilliseconds = 60000;
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ namespace PacketConsolePro
 				selectedBaudRate = PacketBaudRateDefault;
 				selectedTncMode = TncInterfaceBackendSoundcard;
 				txDelayMs = 500;
-				txTailMs = SoundcardRxUnmuteAfterPttDefaultMilliseconds;
+				txTailMs = 120;
 				ccaEnabled = true;
 				ResetSoundcardDeviceSelections();
 				SetSoundcardTxAudioLevelPercent(SoundcardTxAudioLevelDefaultPercent);

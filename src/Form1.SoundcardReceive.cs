@@ -190,7 +190,7 @@ namespace PacketConsolePro
             }
 
             // Each buffer holds at least 4800 bytes. That is 1200 stereo 16-bit frames.
-            int bufferLength = Math.Max(BbsMaximumQueuedTransportFrames, 4800);
+            int bufferLength = Math.Max(64, 4800);
             int headerSize = Marshal.SizeOf(typeof(WaveHeader));
             bool allBuffersReady = false;
 
@@ -1060,14 +1060,14 @@ namespace PacketConsolePro
         /// <summary>
         /// The offline decode runs only for a burst with no live frames. This keeps frames already
         /// decoded live from being dispatched a second time. The burst must also hold at least
-        /// PacketBaudRateDefault samples.
+        /// 1200 samples.
         /// </summary>
         private void RunSoundcardAudioPhaseFallbackIfNeeded(string reason)
         {
             if (!soundcardRxBurstActive && !soundcardRawCapture.IsActive)
                 return;
 
-            if (soundcardAudioFallbackSamples.Count < PacketBaudRateDefault)
+            if (soundcardAudioFallbackSamples.Count < 1200)
             {
                 soundcardRawCapture.AppendStatus("audio phase fallback skipped, not enough samples");
                 return;

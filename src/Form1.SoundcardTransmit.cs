@@ -516,17 +516,17 @@ public partial class Form1 : Form
 
 	private byte[] BuildSoundcardSetupTestTonePcm(int frequencyHz, int levelPercent, int durationMilliseconds)
 	{
-		int toneFrequencyHz = ((frequencyHz > 0) ? frequencyHz : PacketBaudRateDefault);
-		// Duration is clamped to at least 100 ms and at most BbsAx25DisconnectRetryMilliseconds. A
-		// non-positive frequency falls back to PacketBaudRateDefault.
-		int toneDurationMilliseconds = Math.Max(100, Math.Min(BbsAx25DisconnectRetryMilliseconds, durationMilliseconds));
+		int toneFrequencyHz = ((frequencyHz > 0) ? frequencyHz : 1200);
+		// Duration is clamped to at least 100 ms and at most SoundcardSetupTestToneMaximumMilliseconds.
+		// A non-positive frequency falls back to 1200 Hz.
+		int toneDurationMilliseconds = Math.Max(100, Math.Min(SoundcardSetupTestToneMaximumMilliseconds, durationMilliseconds));
 		double amplitude = GetSoundcardSetupTestToneAmplitude(levelPercent);
-		int sampleCount = SoundcardLevelSampleRate * toneDurationMilliseconds / MaximumPacketMonitorRows;
+		int sampleCount = SoundcardLevelSampleRate * toneDurationMilliseconds / 1000;
 		// Stereo 16-bit little-endian: 4 bytes per sample frame, with the same sample written to
 		// both channels.
 		byte[] pcmBytes = new byte[sampleCount * 2 * 2];
 		double phase = 0.0;
-		double phaseStep = 6.2831853071795862 * (double)toneFrequencyHz / 12000.0;
+		double phaseStep = 6.2831853071795862 * (double)toneFrequencyHz / SoundcardLevelSampleRate;
 		for (int i = 0; i < sampleCount; i++)
 		{
 			short sample = (short)Math.Round(Math.Sin(phase) * amplitude * 32767.0);
@@ -775,7 +775,7 @@ public partial class Form1 : Form
 			// Wait budget is the buffer's play time plus 2000 ms of slack, never under 100 ms
 			// before the slack. The loop polls every 20 ms; if the done flag never appears, the
 			// device is reported lost and a TimeoutException is thrown.
-			int timeoutMilliseconds = Math.Max(100, pcmBytes.Length * MaximumPacketMonitorRows / Math.Max(1, waveFormat.nAvgBytesPerSec)) + 2000;
+			int timeoutMilliseconds = Math.Max(100, pcmBytes.Length * 1000 / Math.Max(1, waveFormat.nAvgBytesPerSec)) + 2000;
 			for (int waited = 0; waited <= timeoutMilliseconds; waited += 20)
 			{
 				// Bit 1 of dwFlags is the waveOut done flag. The driver sets it in the unmanaged

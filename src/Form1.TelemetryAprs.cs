@@ -42,11 +42,11 @@ namespace PacketConsolePro
             // value is snapped to the nearest allowed packet interval.
             int requestedMinutes = NormalizePacketBeaconIntervalMinutes(GetAprsBeaconIntervalFromComboBox(intervalComboBox));
             bool enabled = requestedMinutes > 0;
-            // AprsRfMapStationExpireMinutes is the factor used to turn minutes into seconds here.
+            // 60 is the factor used to turn minutes into seconds here.
             // When disabled, the previous interval is kept so it can be restored later.
-            int seconds = enabled ? requestedMinutes * AprsRfMapStationExpireMinutes : beaconIntervalSeconds;
+            int seconds = enabled ? requestedMinutes * 60 : beaconIntervalSeconds;
             if (seconds <= 0)
-                seconds = NormalizePacketBeaconIntervalMinutes(beaconIntervalSeconds / AprsRfMapStationExpireMinutes) * AprsRfMapStationExpireMinutes;
+                seconds = NormalizePacketBeaconIntervalMinutes(beaconIntervalSeconds / 60) * 60;
             if (seconds <= 0)
                 seconds = 300;
 
@@ -235,7 +235,7 @@ namespace PacketConsolePro
 
         /// <summary>
         /// Reads the leading number from an item such as "30 min" or "2 h". An hour suffix, in
-        /// English or Hungarian, multiplies it by AprsRfMapStationExpireMinutes. Anything else,
+        /// English or Hungarian, multiplies it by 60. Anything else,
         /// including zero, returns 0, which means disabled.
         /// </summary>
         private int GetAprsBeaconIntervalFromComboBox(ComboBox comboBox)
@@ -250,7 +250,7 @@ namespace PacketConsolePro
             Match match = Regex.Match(value, @"^(\d+)\s*(h|hour|hours|óra|órás)?", RegexOptions.IgnoreCase);
             int parsed;
             if (match.Success && int.TryParse(match.Groups[1].Value, out parsed) && parsed > 0)
-                return string.IsNullOrWhiteSpace(match.Groups[2].Value) ? parsed : parsed * AprsRfMapStationExpireMinutes;
+                return string.IsNullOrWhiteSpace(match.Groups[2].Value) ? parsed : parsed * 60;
             return 0;
         }
 
@@ -282,8 +282,8 @@ namespace PacketConsolePro
         /// </summary>
         private string FormatAprsBeaconIntervalText(int minutes)
         {
-            if (minutes >= 300 && minutes % AprsRfMapStationExpireMinutes == 0)
-                return (minutes / AprsRfMapStationExpireMinutes).ToString(CultureInfo.InvariantCulture) + " h";
+            if (minutes >= 300 && minutes % 60 == 0)
+                return (minutes / 60).ToString(CultureInfo.InvariantCulture) + " h";
             return minutes.ToString(CultureInfo.InvariantCulture) + " min";
         }
 

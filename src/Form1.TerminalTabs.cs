@@ -733,7 +733,7 @@ namespace PacketConsolePro
                 insertButton.Location = new Point(210, 137);
                 insertButton.Size = new Size(75, 28);
 
-                sendButton.Text = AprsStatusSendButtonReadyText;
+                sendButton.Text = "Send";
                 sendButton.Location = new Point(295, 137);
                 sendButton.Size = new Size(75, 28);
 

@@ -180,7 +180,7 @@ namespace PacketConsolePro
             btnConnect = CreateToolButton("Connect");
             btnDisconnect = CreateToolButton("Disconnect");
             btnMonitor = CreateToolButton("Monitor");
-            btnSend = CreateToolButton(AprsStatusSendButtonReadyText);
+            btnSend = CreateToolButton("Send");
             btnBbs = CreateToolButton("BBS");
             btnNodes = CreateToolButton("Nodes");
             btnHeard = CreateToolButton("Heard");
@@ -361,7 +361,7 @@ namespace PacketConsolePro
             statusBufferProgressBar.Minimum = 0;
             statusBufferProgressBar.Maximum = 100;
             statusBufferProgressBar.Value = 0;
-            statusBufferProgressBar.Margin = new Padding(2, 3, SoundcardDcdOffLevelDefault, 3);
+            statusBufferProgressBar.Margin = new Padding(2, 3, 12, 3);
 
             // The order here is the left-to-right order on the status bar. The spring labels sit
             // between the port group, the connection text, the buffer group and the clock group.
@@ -545,7 +545,7 @@ namespace PacketConsolePro
             var nameLabel = new Label
             {
                 Location = new Point(0, 1),
-                Size = new Size(88, SoundcardDcdOnLevelDefault),
+                Size = new Size(88, 18),
                 Text = name,
                 Font = new Font("Segoe UI", 8.5F),
                 ForeColor = Color.Black,
@@ -555,7 +555,7 @@ namespace PacketConsolePro
             valueLabel = new Label
             {
                 Location = new Point(88, 1),
-                Size = new Size(100, SoundcardDcdOnLevelDefault),
+                Size = new Size(100, 18),
                 Text = value,
                 Font = new Font("Segoe UI", 8.5F),
                 ForeColor = Color.Black,
@@ -580,7 +580,7 @@ namespace PacketConsolePro
             var nameLabel = new Label
             {
                 Location = new Point(0, 1),
-                Size = new Size(88, SoundcardDcdOnLevelDefault),
+                Size = new Size(88, 18),
                 Text = "GPS:",
                 Font = new Font("Segoe UI", 8.5F),
                 ForeColor = Color.Black,
@@ -590,7 +590,7 @@ namespace PacketConsolePro
             tncGpsValueLabel = new Label
             {
                 Location = new Point(88, 1),
-                Size = new Size(100, SoundcardDcdOnLevelDefault),
+                Size = new Size(100, 18),
                 Text = BuildGpsTncStatusText(),
                 Font = new Font("Segoe UI", 8.5F),
                 ForeColor = Color.Black,
@@ -615,7 +615,7 @@ namespace PacketConsolePro
             tncBufferNameLabel = new Label
             {
                 Location = new Point(0, 1),
-                Size = new Size(88, SoundcardDcdOnLevelDefault),
+                Size = new Size(88, 18),
                 Text = "Buffer:",
                 Font = new Font("Segoe UI", 8.5F),
                 ForeColor = Color.Black,
@@ -625,7 +625,7 @@ namespace PacketConsolePro
             tncBufferValueLabel = new Label
             {
                 Location = new Point(88, 1),
-                Size = new Size(34, SoundcardDcdOnLevelDefault),
+                Size = new Size(34, 18),
                 Text = "0%",
                 Font = new Font("Segoe UI", 8.5F),
                 ForeColor = Color.Black,
@@ -722,7 +722,7 @@ namespace PacketConsolePro
             var packetMonitorDecodeCheckBox = new CheckBox
             {
                 Size = new Size(75, 22),
-                Margin = new Padding(SoundcardDcdOnLevelDefault, 5, 3, 0),
+                Margin = new Padding(18, 5, 3, 0),
                 Text = "Decode",
                 Checked = true
             };
@@ -742,7 +742,7 @@ namespace PacketConsolePro
             var packetMonitorOptionsButton = new Button
             {
                 Size = new Size(86, 27),
-                Margin = new Padding(SoundcardDcdOnLevelDefault, 0, 0, 0),
+                Margin = new Padding(18, 0, 0, 0),
                 Text = "Options..."
             };
             buttonPanel.Controls.Add(packetMonitorPauseButton);
@@ -787,8 +787,8 @@ namespace PacketConsolePro
 
             messageLogGrid.Columns[0].Width = 110;
             messageLogGrid.Columns[1].Width = 105;
-            messageLogGrid.Columns[2].Width = SoundcardRxUnmuteAfterPttDefaultMilliseconds;
-            messageLogGrid.Columns[3].Width = SoundcardRxUnmuteAfterPttDefaultMilliseconds;
+            messageLogGrid.Columns[2].Width = 120;
+            messageLogGrid.Columns[3].Width = 120;
             messageLogGrid.Columns[4].Width = 110;
             messageLogGrid.Columns[5].Width = 80;
             // The message column fills the remaining width, and the other six columns are fixed.
@@ -801,7 +801,7 @@ namespace PacketConsolePro
                 Dock = DockStyle.Fill,
                 FlowDirection = FlowDirection.TopDown,
                 WrapContents = false,
-                Padding = new Padding(4, SoundcardDcdOffLevelDefault, 4, 0)
+                Padding = new Padding(4, 12, 4, 0)
             };
 
             messageLogClearButton = new Button

@@ -101,7 +101,7 @@ public partial class Form1
 		{
 			Dock = DockStyle.Right,
 			Width = 90,
-			Text = AprsStatusSendButtonReadyText,
+			Text = "Send",
 			UseVisualStyleBackColor = true
 		};
 

@@ -54,7 +54,7 @@ namespace PacketConsolePro
             packetViaTextBox.Text = GetPacketBeaconStringSetting(new[] { "beaconVia", "beaconViaPath", "packetBeaconVia", "packetBeaconViaPath", "beaconPath", "packetBeaconPath" }, "");
             packetViaTextBox.Enabled = HasPacketBeaconStringSetting(new[] { "beaconVia", "beaconViaPath", "packetBeaconVia", "packetBeaconViaPath", "beaconPath", "packetBeaconPath" });
 
-            using Button packetSendButton = new() { Text = AprsStatusSendButtonReadyText, Location = new Point(636, 57), Size = new Size(74, 23), Font = new Font("Segoe UI", 8F, FontStyle.Regular) };
+            using Button packetSendButton = new() { Text = "Send", Location = new Point(636, 57), Size = new Size(74, 23), Font = new Font("Segoe UI", 8F, FontStyle.Regular) };
 
             using Label packetTextLabel = new() { Text = "Text:", AutoSize = true, Location = new Point(14, 98), Font = new Font("Segoe UI", 8F, FontStyle.Regular) };
             using TextBox packetTextTextBox = new()

@@ -261,7 +261,7 @@ namespace PacketConsolePro
         private void LogAprsIsServerMessage(string line)
         {
             DateTime now = DateTime.UtcNow;
-            if ((now - lastAprsIsServerMessageLogUtc).TotalMinutes < 5)
+            if ((now - lastAprsIsServerMessageLogUtc).TotalMinutes < AprsIsServerMessageLogThrottleMinutes)
                 return;
 
             lastAprsIsServerMessageLogUtc = now;
@@ -306,7 +306,7 @@ namespace PacketConsolePro
         private void LogAprsIsConnectedStatus()
         {
             DateTime now = DateTime.UtcNow;
-            if ((now - lastAprsIsStatusLogUtc).TotalMinutes < 5)
+            if ((now - lastAprsIsStatusLogUtc).TotalMinutes < AprsIsStatusLogThrottleMinutes)
                 return;
 
             lastAprsIsStatusLogUtc = now;
@@ -418,7 +418,7 @@ namespace PacketConsolePro
         private void LogAprsIsDisconnected(string sourceCallsign, string path)
         {
             DateTime now = DateTime.UtcNow;
-            if ((now - lastAprsIsDisconnectedLogUtc).TotalSeconds < 10)
+            if ((now - lastAprsIsDisconnectedLogUtc).TotalSeconds < AprsIsDisconnectedLogThrottleSeconds)
                 return;
 
             lastAprsIsDisconnectedLogUtc = now;
@@ -536,7 +536,7 @@ namespace PacketConsolePro
 
         private static string BuildAprsPositionInformation(double latitude, double longitude)
         {
-            return "!" + FormatAprsCoordinate(latitude, true) + "/" + FormatAprsCoordinate(longitude, false) + "#WeltaTec Repeater for Windows";
+            return "!" + FormatAprsCoordinate(latitude, true) + "/" + FormatAprsCoordinate(longitude, false) + "#" + AprsIsOwnPositionComment;
         }
 
         /// <summary>
@@ -670,7 +670,7 @@ namespace PacketConsolePro
             // At most 8 path elements; empty elements such as ",," or a trailing comma are
             // rejected rather than skipped.
             string[] items = path.Split(',');
-            if (items.Length > 8)
+            if (items.Length > MaxAx25PathElements)
             {
                 errorMessage = "too many path elements";
                 return false;

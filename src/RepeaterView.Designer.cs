@@ -437,16 +437,16 @@ public partial class RepeaterView
         this.timingLayout.Size = new Size(209, 145);
         this.timingLayout.TabIndex = 0;
 
-        ConfigureNumericUpDown(this.txDelayNumericUpDown, "txDelayNumericUpDown", 5000, MaxRfRepeatQueueLength, AprsIsUploadTimerIntervalMs);
+        ConfigureNumericUpDown(this.txDelayNumericUpDown, "txDelayNumericUpDown", 5000, 50, 500);
         this.txDelayNumericUpDown.TabIndex = 1;
 
-        ConfigureNumericUpDown(this.idleNumericUpDown, "idleNumericUpDown", 10000, MaxAprsIsUploadQueueLength, 1500);
+        ConfigureNumericUpDown(this.idleNumericUpDown, "idleNumericUpDown", 10000, 100, 1500);
         this.idleNumericUpDown.TabIndex = 3;
 
-        ConfigureNumericUpDown(this.holdoffNumericUpDown, "holdoffNumericUpDown", 5000, MaxRfRepeatQueueLength, 300);
+        ConfigureNumericUpDown(this.holdoffNumericUpDown, "holdoffNumericUpDown", 5000, 50, 300);
         this.holdoffNumericUpDown.TabIndex = 5;
 
-        ConfigureNumericUpDown(this.maxTxNumericUpDown, "maxTxNumericUpDown", 60000, AprsIsUploadTimerIntervalMs, 10000);
+        ConfigureNumericUpDown(this.maxTxNumericUpDown, "maxTxNumericUpDown", 60000, 500, 10000);
         this.maxTxNumericUpDown.TabIndex = 7;
 
         ConfigureRepeaterGroupBox(this.aprsIsGroupBox, "aprsIsGroupBox", "APRS-IS upload");
@@ -649,7 +649,7 @@ public partial class RepeaterView
         ConfigureGridColumn(this.sourceColumn, "sourceColumn", "Source", 130);
         ConfigureGridColumn(this.pathColumn, "pathColumn", "Path", 240);
         this.decisionColumn.HeaderText = "Decision";
-        this.decisionColumn.MinimumWidth = MaxAprsIsUploadsPerMinute;
+        this.decisionColumn.MinimumWidth = 120;
         this.decisionColumn.Name = "decisionColumn";
         this.decisionColumn.ReadOnly = true;
         this.decisionColumn.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;

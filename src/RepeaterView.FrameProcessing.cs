@@ -984,26 +984,26 @@ namespace PacketConsolePro
             PruneRateLimitQueue(rfRepeatTransmitTimes, nowUtc);
             // At most 30 repeats in the rolling window across all sources; the log text says the
             // window is one minute.
-            if (rfRepeatTransmitTimes.Count >= 30)
+            if (rfRepeatTransmitTimes.Count >= MaxRfRepeatsPerMinute)
             {
                 // The shared log timestamp limits these waiting messages to one every five seconds
                 // for both limits together.
-                if ((nowUtc - lastRfRateLimitLogUtc).TotalSeconds >= 5)
+                if ((nowUtc - lastRfRateLimitLogUtc).TotalSeconds >= RepeaterWaitLogThrottleSeconds)
                 {
                     lastRfRateLimitLogUtc = nowUtc;
-                    AddRepeaterLog("RF WAIT", pending == null ? string.Empty : pending.Source, pending == null ? string.Empty : pending.RepeatedPath, "rate limit " + 30.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/min");
+                    AddRepeaterLog("RF WAIT", pending == null ? string.Empty : pending.Source, pending == null ? string.Empty : pending.RepeatedPath, "rate limit " + MaxRfRepeatsPerMinute.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/min");
                 }
                 return false;
             }
 
             // Each source is limited to 10 repeats in the window, so one busy station cannot use
             // up the whole 30.
-            if (!IsSourceRateAvailable(rfRepeatTransmitTimesBySource, pending == null ? string.Empty : pending.Source, 10, nowUtc))
+            if (!IsSourceRateAvailable(rfRepeatTransmitTimesBySource, pending == null ? string.Empty : pending.Source, MaxRfRepeatsPerSourcePerMinute, nowUtc))
             {
-                if ((nowUtc - lastRfRateLimitLogUtc).TotalSeconds >= 5)
+                if ((nowUtc - lastRfRateLimitLogUtc).TotalSeconds >= RepeaterWaitLogThrottleSeconds)
                 {
                     lastRfRateLimitLogUtc = nowUtc;
-                    AddRepeaterLog("RF WAIT", pending == null ? string.Empty : pending.Source, pending == null ? string.Empty : pending.RepeatedPath, "source rate limit " + 10.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/min");
+                    AddRepeaterLog("RF WAIT", pending == null ? string.Empty : pending.Source, pending == null ? string.Empty : pending.RepeatedPath, "source rate limit " + MaxRfRepeatsPerSourcePerMinute.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/min");
                 }
                 return false;
             }

@@ -36,7 +36,7 @@ namespace PacketConsolePro
 
             if (aprsIsUploadTransmitTimes.Count >= MaxAprsIsUploadsPerMinute)
             {
-                if ((nowUtc - lastAprsIsRateLimitLogUtc).TotalSeconds >= 5)
+                if ((nowUtc - lastAprsIsRateLimitLogUtc).TotalSeconds >= RepeaterWaitLogThrottleSeconds)
                 {
                     lastAprsIsRateLimitLogUtc = nowUtc;
 
@@ -55,10 +55,10 @@ namespace PacketConsolePro
             if (!IsSourceRateAvailable(
                     aprsIsUploadTransmitTimesBySource,
                     pending == null ? string.Empty : pending.Source,
-                    30,
+                    MaxAprsIsUploadsPerSourcePerMinute,
                     nowUtc))
             {
-                if ((nowUtc - lastAprsIsRateLimitLogUtc).TotalSeconds >= 5)
+                if ((nowUtc - lastAprsIsRateLimitLogUtc).TotalSeconds >= RepeaterWaitLogThrottleSeconds)
                 {
                     lastAprsIsRateLimitLogUtc = nowUtc;
 
@@ -66,7 +66,7 @@ namespace PacketConsolePro
                         "IS WAIT",
                         pending == null ? string.Empty : pending.Source,
                         pending == null ? string.Empty : pending.Path,
-                        "source rate limit " + 30.ToString(CultureInfo.InvariantCulture) + "/min");
+                        "source rate limit " + MaxAprsIsUploadsPerSourcePerMinute.ToString(CultureInfo.InvariantCulture) + "/min");
                 }
 
                 return false;
@@ -237,7 +237,7 @@ namespace PacketConsolePro
 
             // Only one "RF WAIT" line is written every 5 seconds, so polling while the channel is
             // busy does not flood the log.
-            if ((nowUtc - lastRfIdleWaitLogUtc).TotalSeconds >= 5)
+            if ((nowUtc - lastRfIdleWaitLogUtc).TotalSeconds >= RepeaterWaitLogThrottleSeconds)
             {
                 lastRfIdleWaitLogUtc = nowUtc;
 
@@ -332,7 +332,7 @@ namespace PacketConsolePro
 
             string cleanReason = string.IsNullOrWhiteSpace(reason) ? "unknown error" : reason.Trim();
 
-            if (pending.AttemptCount < 2)
+            if (pending.AttemptCount < MaxRfOutputRetryCount)
             {
                 pending.AttemptCount++;
                 pending.DueTimeUtc = DateTime.UtcNow.Add(RfOutputRetryDelay);
@@ -346,7 +346,7 @@ namespace PacketConsolePro
                     pending.RepeatedPath,
                     cleanReason + ", retry " +
                     pending.AttemptCount.ToString(CultureInfo.InvariantCulture) + "/" +
-                    2.ToString(CultureInfo.InvariantCulture));
+                    MaxRfOutputRetryCount.ToString(CultureInfo.InvariantCulture));
 
                 UpdateRuntimeStatusText();
                 EnsureRfRepeatTimer();
@@ -1036,7 +1036,7 @@ namespace PacketConsolePro
 
             string cleanReason = string.IsNullOrWhiteSpace(reason) ? "unknown error" : reason.Trim();
 
-            if (pending.AttemptCount < 3)
+            if (pending.AttemptCount < MaxAprsIsUploadRetryCount)
             {
                 pending.AttemptCount++;
                 pending.RetryAfterUtc = DateTime.UtcNow.Add(AprsIsUploadRetryDelay);
@@ -1047,7 +1047,7 @@ namespace PacketConsolePro
                     pending.Path,
                     cleanReason + ", retry " +
                     pending.AttemptCount.ToString(CultureInfo.InvariantCulture) + "/" +
-                    3.ToString(CultureInfo.InvariantCulture));
+                    MaxAprsIsUploadRetryCount.ToString(CultureInfo.InvariantCulture));
 
                 UpdateRuntimeStatusText();
                 EnsureAprsIsUploadTimer();

@@ -27,9 +27,9 @@ namespace PacketConsolePro
         public SoundcardAudioPhaseDecoder(int sampleRate)
         {
             this.sampleRate = sampleRate <= 0 ? 12000 : sampleRate;
-            // Mark is 1200 Hz, the same as the baud rate, so this equals samples per bit. At 12000
+            // The baud rate is 1200, so this equals samples per bit. At 12000
             // Hz that is 10 samples.
-            samplesPerSymbol = Math.Max(1, (int)Math.Round(this.sampleRate / MarkFrequencyHz));
+            samplesPerSymbol = Math.Max(1, (int)Math.Round(this.sampleRate / 1200.0));
             // Symbol windows are tried at up to 24 starting offsets. At 12000 Hz every one of the
             // 10 sample offsets is tried, so one of them lines up closely with the bit boundaries.
             phaseCount = Math.Min(samplesPerSymbol, 24);
