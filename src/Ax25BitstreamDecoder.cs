@@ -1049,8 +1049,8 @@ namespace PacketConsolePro
             }
 
             int payloadByteCount = frameBytesWithFcs.Length - 2;
-            // After the 16-byte check above the payload is always at least 14 bytes, so this
-            // second check never rejects anything.
+            // After the 16-byte check above the payload is at least 14 bytes; a 16-byte frame is
+            // still rejected here.
             if (payloadByteCount < MinimumCrcCandidateBytes - 1)
             {
                 return;

@@ -859,11 +859,9 @@ namespace PacketConsolePro
 
             foreach (string sentence in completeSentences)
             {
-                // Each sentence gets its own captured copy for its delegate.
-                string sentenceCopy = sentence;
                 BeginInvokeIfAvailable(delegate()
                 {
-                    HandleGpsNmeaSentence(sentenceCopy);
+                    HandleGpsNmeaSentence(sentence);
                 });
             }
         }

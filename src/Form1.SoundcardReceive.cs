@@ -190,7 +190,7 @@ namespace PacketConsolePro
             }
 
             // Each buffer holds at least 4800 bytes. That is 1200 stereo 16-bit frames.
-            int bufferLength = Math.Max(64, 4800);
+            int bufferLength = 4800;
             int headerSize = Marshal.SizeOf(typeof(WaveHeader));
             bool allBuffersReady = false;
 

@@ -848,21 +848,21 @@ public partial class Form1 : Form
 	{
 		if (rxComboBox != null)
 		{
-			string selectedDeviceName = NormalizeSoundcardDeviceName(rxComboBox.Text);
-			if (selectedDeviceName.Length == 0)
+			string selectedRxDeviceName = NormalizeSoundcardDeviceName(rxComboBox.Text);
+			if (selectedRxDeviceName.Length == 0)
 			{
-				selectedDeviceName = soundcardRxDeviceName;
+				selectedRxDeviceName = soundcardRxDeviceName;
 			}
-			LoadSoundcardDeviceListIntoComboBox(rxComboBox, GetSoundcardInputDeviceNames(), selectedDeviceName, SoundcardDefaultInputDeviceName);
+			LoadSoundcardDeviceListIntoComboBox(rxComboBox, GetSoundcardInputDeviceNames(), selectedRxDeviceName, SoundcardDefaultInputDeviceName);
 		}
 		if (txComboBox != null)
 		{
-			string selectedDeviceName2 = NormalizeSoundcardDeviceName(txComboBox.Text);
-			if (selectedDeviceName2.Length == 0)
+			string selectedTxDeviceName = NormalizeSoundcardDeviceName(txComboBox.Text);
+			if (selectedTxDeviceName.Length == 0)
 			{
-				selectedDeviceName2 = soundcardTxDeviceName;
+				selectedTxDeviceName = soundcardTxDeviceName;
 			}
-			LoadSoundcardDeviceListIntoComboBox(txComboBox, GetSoundcardOutputDeviceNames(), selectedDeviceName2, SoundcardDefaultOutputDeviceName);
+			LoadSoundcardDeviceListIntoComboBox(txComboBox, GetSoundcardOutputDeviceNames(), selectedTxDeviceName, SoundcardDefaultOutputDeviceName);
 		}
 	}
 

@@ -275,8 +275,8 @@ void AddAprsInfoTab()
 		void AprsStationsGrid_CellDoubleClick(object? sender, DataGridViewCellEventArgs e)
 		{
 			if (e.RowIndex < 0 || aprsStationsGrid == null || e.RowIndex >= aprsStationsGrid.Rows.Count) return;
-			object? cv = aprsStationsGrid.Rows[e.RowIndex].Cells["Call"].Value;
-			string call = cv == null ? string.Empty : cv.ToString().Trim();
+			object? callValue = aprsStationsGrid.Rows[e.RowIndex].Cells["Call"].Value;
+			string call = callValue == null ? string.Empty : callValue.ToString().Trim();
 			if (call.Length == 0) return;
 			OpenAprsMessageTab(call);
 		}

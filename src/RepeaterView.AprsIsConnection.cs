@@ -840,12 +840,12 @@ namespace PacketConsolePro
 
             const double radioBitRate = 1200.0;
             const int bitsPerByte = 8;
-            const int ax25Ax25FlagBytes = 36;
+            const int ax25FramingBytes = 36;
             const double safetyMultiplier = 1.15;
 
             // Adds 36 bytes for AX.25 framing and 15% margin at 1200 bit/s. An 80-character line
             // takes 116 * 8 * 1.15 / 1.2 ≈ 889.4 ms, giving 890 ms plus txDelayMs.
-            double airBytes = Math.Max(0, lineLength) + ax25Ax25FlagBytes;
+            double airBytes = Math.Max(0, lineLength) + ax25FramingBytes;
             double airMs = airBytes * bitsPerByte * safetyMultiplier * 1000.0 / radioBitRate;
             return Math.Max(0, txDelayMs) + (int)Math.Ceiling(airMs);
         }

@@ -162,7 +162,7 @@ namespace PacketConsolePro
 
         private void DecodeBitsForPhase(string bits, int phase, SoundcardAudioPhaseDecodeResult result, HashSet<string> acceptedFrameKeys)
         {
-            if (string.IsNullOrWhiteSpace(bits) || bits.Length < MinimumFrameBytesWithFcs)
+            if (string.IsNullOrWhiteSpace(bits) || bits.Length < 16)
                 return;
 
             List<int> flagPositions = FindExactFlagPositions(bits);
