@@ -309,8 +309,14 @@ namespace PacketConsolePro
                     return;
                 }
 
-                // Ones still counted before the flag belong to the frame; they must be written out
-                // before HandleFlag closes it, or the frame loses its last bits.
+                // A bit ahead of an exact flag's eight is the frame's last data bit; it is released
+                // first. Ones still counted before the flag belong to the frame; they must be
+                // written out before HandleFlag closes it, or the frame loses its last bits.
+                while (exact7EFlag && delayedBitCount > 8)
+                {
+                    byteCountFromBit += ProcessDataBit(PopOldestDelayedBit(), out abortSeen, out longOneRunSeen, out frameCandidate, out oneRunLength);
+                }
+
                 FlushPendingDataOnes();
                 flagSeen = true;
                 flagsSeen++;

@@ -431,8 +431,10 @@ namespace PacketConsolePro
                 return;
 
             SoundcardWaveInBuffer matchedBuffer = null;
-            // The lock protects the buffer list against Stop clearing and disposing it while this
-            // callback runs. The header is read after the lock is released.
+            WaveHeader returnedHeader = default(WaveHeader);
+            // The lock protects the buffer list and its header memory against Stop clearing and
+            // disposing them while this callback runs, so the header is read under it. Data is a
+            // managed array and stays readable after the lock is released.
             lock (soundcardWaveInLock)
             {
                 foreach (SoundcardWaveInBuffer buffer in soundcardWaveInBuffers)
@@ -440,6 +442,7 @@ namespace PacketConsolePro
                     if (buffer != null && buffer.HeaderPointer == parameter1)
                     {
                         matchedBuffer = buffer;
+                        returnedHeader = buffer.ReadHeader();
                         break;
                     }
                 }
@@ -448,7 +451,6 @@ namespace PacketConsolePro
             if (matchedBuffer == null)
                 return;
 
-            WaveHeader returnedHeader = matchedBuffer.ReadHeader();
             // The recorded byte count is capped at the buffer length so that PCM processing never
             // reads past the buffer.
             int recordedBytes = (int)Math.Min(returnedHeader.dwBytesRecorded, returnedHeader.dwBufferLength);
@@ -456,23 +458,28 @@ namespace PacketConsolePro
 
             // The buffer is not re-queued once Stop has cleared the handle or the backend is
             // closed. Re-queuing then would hand the driver a buffer that is about to be disposed.
-            if (soundcardWaveInHandle == IntPtr.Zero || !soundcardBackendOpen)
-                return;
-
-            try
+            // Stop clears the handle before it disposes under the lock, so the check and the
+            // write-back are made under it too.
+            lock (soundcardWaveInLock)
             {
-                // dwBytesRecorded is reset before the header is written back, so the next fill
-                // starts from zero.
-                returnedHeader.dwBytesRecorded = 0;
-                matchedBuffer.WriteHeader(returnedHeader);
-                uint result = waveInAddBuffer(soundcardWaveInHandle, matchedBuffer.HeaderPointer, matchedBuffer.HeaderSize);
+                if (soundcardWaveInHandle == IntPtr.Zero || !soundcardBackendOpen)
+                    return;
 
-                if (result != MMSYSERR_NOERROR)
+                try
+                {
+                    // dwBytesRecorded is reset before the header is written back, so the next fill
+                    // starts from zero.
+                    returnedHeader.dwBytesRecorded = 0;
+                    matchedBuffer.WriteHeader(returnedHeader);
+                    uint result = waveInAddBuffer(soundcardWaveInHandle, matchedBuffer.HeaderPointer, matchedBuffer.HeaderSize);
+
+                    if (result != MMSYSERR_NOERROR)
+                        HandleSoundcardDeviceLostFromAnyThread("RX audio device lost");
+                }
+                catch
+                {
                     HandleSoundcardDeviceLostFromAnyThread("RX audio device lost");
-            }
-            catch
-            {
-                HandleSoundcardDeviceLostFromAnyThread("RX audio device lost");
+                }
             }
         }
         /// <summary>

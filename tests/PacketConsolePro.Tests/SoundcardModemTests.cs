@@ -84,6 +84,8 @@ public class SoundcardModemTests
             decoder.ProcessBits(bits.Bits, bits.BitCount);
             while (decoder.TryDequeueDecodedFrameNoFcs(out byte[] frame))
             {
+                // A clean frame is whole up to its closing flag: no bit is padded back in.
+                Assert.Equal(0, decoder.LastCandidateTailPadBits);
                 frames.Add(frame);
                 liveFrames++;
                 liveTotal++;
